@@ -1,0 +1,76 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+namespace CefSharpScraper.Cryptography
+{
+    public static class Certificate
+    {
+        /// <summary>
+        /// Returns null when the user selects nothing. Only the first selected certificate is used.
+        /// </summary>
+        public static X509Certificate2 SelectFromStore(StoreName store = StoreName.My, StoreLocation location = StoreLocation.CurrentUser)
+        {
+            X509Certificate2 certificate = null;
+            var x509Store = new X509Store(store, location);
+            x509Store.Open(OpenFlags.ReadOnly);
+            var cert = X509Certificate2UI.SelectFromCollection(x509Store.Certificates, "Select Certificate", "", X509SelectionFlag.SingleSelection);
+            if (cert.Count > 0)
+            {
+                var enumerator = cert.GetEnumerator();
+                enumerator.MoveNext();
+                certificate = enumerator.Current;
+            }
+            x509Store.Close();
+            return certificate;
+        }
+        public static X509Certificate2 LoadFromFile(string path, string password) => new X509Certificate2(path, password);
+        public static string ExportPublicKey(this X509Certificate2 cert) => cert.PublicKey.Key.ToXmlString(false);
+        /// <summary>
+        /// Signs a SHA-512 hash with PKCS#1 v1.5 padding. This needs a private key that casts to
+        /// RSACryptoServiceProvider.
+        /// </summary>
+        public static byte[] Sign(byte[] data, X509Certificate2 cert)
+        {
+            using (cert.GetRSAPrivateKey()) { }
+            using var privKey = (RSACryptoServiceProvider)cert.PrivateKey;
+            if (privKey == null) throw new Exception("No valid cert was found");
+            using var csp = new RSACryptoServiceProvider();
+            // The private key parameters are copied into a fresh provider that does the signing.
+            csp.FromXmlString(privKey.ToXmlString(true));
+            using var rsa = SHA512.Create();
+            var hash = rsa.ComputeHash(data);
+            return csp.SignHash(hash, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+        }
+        public static byte[] Sign(string text, X509Certificate2 cert)
+        {
+            if (string.IsNullOrWhiteSpace(text)) throw new ArgumentException("Cannot sign blank text.");
+            // The text is trimmed and encoded as UTF-8 here and in Verify, so "  a " and "a" give
+            // the same signature.
+            return Sign(new UTF8Encoding().GetBytes(text.Trim()), cert);
+        }
+        /// <summary>
+        /// Tries each public key in turn and returns true on the first match. An empty key list
+        /// gives false.
+        /// </summary>
+        private static bool Verify(byte[] data, byte[] signature, params string[] publicKeysXML)
+        {
+
+            using var csp = new RSACryptoServiceProvider();
+            using var rsa = SHA512.Create();
+            var hash = rsa.ComputeHash(data);
+            foreach (var publicKeyXML in publicKeysXML)
+            {
+                csp.FromXmlString(publicKeyXML);
+                if (csp.VerifyHash(hash, signature, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1)) return true;
+            }
+            return false;
+        }
+        public static bool Verify(string text, byte[] signature, params string[] publicKeysXML)
+        {
+            // Blank text throws rather than returning false.
+            if (string.IsNullOrWhiteSpace(text)) throw new ArgumentException("Cannot verify blank text.");
+            return Verify(new UTF8Encoding().GetBytes(text.Trim()), signature, publicKeysXML);
+        }
+    }
+}

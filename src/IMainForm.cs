@@ -1,0 +1,14 @@
+using CefSharpShared;
+namespace CefSharpScraper
+{
+    public interface IMainForm
+    {
+        /// <summary>
+        /// When changesPercentage is false, the operation reports no percentage.
+        /// </summary>
+        IProgressOperation StartProgressOperation(bool changesPercentage, string text = null);
+        void ShowQuery(string query);
+        void ShowLog(bool scrollToBottom);
+        void SelectItem(object dataSource);
+    }
+}

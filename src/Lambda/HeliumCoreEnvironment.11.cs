@@ -1,0 +1,6 @@
+namespace CefSharpScraper.Lambda
+{
+    public partial class HeliumCoreEnvironment
+    {
+    }
+}
