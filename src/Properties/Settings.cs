@@ -1,0 +1,19 @@
+using System.Configuration;
+
+namespace CefSharpScraper.Properties
+{
+    /// <summary>
+    /// The program's settings; application settings can be changed in the program's .config file.
+    /// </summary>
+    internal sealed class Settings : ApplicationSettingsBase
+    {
+        public static Settings Default { get; } = (Settings)Synchronized(new Settings());
+
+        /// <summary>
+        /// The activation server; the shipped value is the licence-server stand-in on this machine.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("http://127.0.0.1:8765/activate/")]
+        public string ActivatorURL => (string)this[nameof(ActivatorURL)];
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the maker's Utilities library (not available): countables and linked lists, the
+// read-only collections that the program passes around. Written from how the program calls them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Utilities
+{
+    public interface INamed
+    {
+        string Name { get; }
+    }
+
+    /// <summary>A read-only list with a known count.</summary>
+    public interface ICountable<out T> : IReadOnlyList<T> { }
+
+    public class Countable<T> : ICountable<T>
+    {
+        private readonly IReadOnlyList<T> Items;
+        public Countable(IReadOnlyList<T> items) { Items = items; }
+        public T this[int index] => Items[index];
+        public int Count => Items.Count;
+        public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class Countable
+    {
+        public static ICountable<T> AsCountable<T>(this IReadOnlyList<T> items) => items as ICountable<T> ?? new Countable<T>(items);
+        public static ICountable<T> AsCountable<T>(this T[] items) => new Countable<T>(items);
+        public static ICountable<T> AsCountable<T>(this List<T> items) => new Countable<T>(items);
+        public static ICountable<T> ToCountable<T>(this IEnumerable<T> items) => new Countable<T>(items.ToArray());
+        public static ICountable<T> Empty<T>() => new Countable<T>(new T[0]);
+        public static ICountable<T> Unit<T>(T item) => new Countable<T>(new[] { item });
+        public static ICountable<T> Units<T>(params T[] items) => new Countable<T>(items);
+        public static ICountable<T> Reverse<T>(this ICountable<T> items) => items.AsEnumerable().Reverse().ToCountable();
+    }
+
+    /// <summary>An immutable cons list.</summary>
+    public interface ILinkedList<out T> : IEnumerable<T>
+    {
+        R Read<R>(Func<T, ILinkedList<T>, R> onCons, R onEmpty);
+    }
+
+    public static class LinkedList
+    {
+        private sealed class Node<T> : ILinkedList<T>
+        {
+            public static readonly Node<T> Nil = new Node<T>(default, null);
+            private readonly T Head;
+            private readonly Node<T> Tail;
+            public Node(T head, Node<T> tail) { Head = head; Tail = tail; }
+            public R Read<R>(Func<T, ILinkedList<T>, R> onCons, R onEmpty) => Tail == null ? onEmpty : onCons(Head, Tail);
+            public IEnumerator<T> GetEnumerator()
+            {
+                for (var node = this; node.Tail != null; node = node.Tail) yield return node.Head;
+            }
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+
+        public static ILinkedList<T> Empty<T>() => Node<T>.Nil;
+        public static ILinkedList<T> Cons<T>(T head, ILinkedList<T> tail) => new Node<T>(head, (Node<T>)tail);
+        public static ILinkedList<T> Unit<T>(T item) => Cons(item, Empty<T>());
+        public static ILinkedList<T> FromEnumerable<T>(IEnumerable<T> items) => items.AsLinkedList();
+        public static ILinkedList<T> AsLinkedList<T>(this IEnumerable<T> items)
+        {
+            var result = Empty<T>();
+            foreach (var item in items.Reverse()) result = Cons(item, result);
+            return result;
+        }
+    }
+}

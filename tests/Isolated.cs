@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+
+// Isolated runs change process-wide environment variables, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CefSharpScraper.Tests
+{
+    /// <summary>
+    /// Runs a test body in a new application domain whose user folders (home, application data)
+    /// are a fresh temporary folder, so the program's static state starts from nothing.
+    /// </summary>
+    public static class Isolated
+    {
+        /// <summary>
+        /// With no home given the installation is new, and the program's registry values, which Mono
+        /// keeps in one place for the whole process, are cleared too. The body must capture nothing.
+        /// </summary>
+        public static void Run(Action body, string home = null)
+        {
+            var fresh = home == null;
+            home = home ?? NewHome();
+            var saved = (Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            var domain = AppDomain.CreateDomain("isolated-" + Guid.NewGuid(), null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                if (fresh) domain.DoCallBack(ClearRegistry);
+                domain.DoCallBack(new CrossAppDomainDelegate(body));
+                domain.DoCallBack(() => System.Windows.Forms.Application.UserAppDataRegistry.Flush());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("HOME", saved.Item1);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved.Item2);
+            }
+        }
+
+        static void ClearRegistry()
+        {
+            var key = System.Windows.Forms.Application.UserAppDataRegistry;
+            foreach (var name in key.GetValueNames()) key.DeleteValue(name);
+            key.Flush();
+        }
+
+        public static string NewHome()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "cefsharpscraper-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            return home;
+        }
+    }
+}
