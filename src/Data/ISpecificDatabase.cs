@@ -41,7 +41,7 @@ namespace CefSharpScraper.Data
         string PrimaryKey(string tableName);
         int PrimaryKeyIndex(string tableName);
         IReadOnlyList<string> GetColumnNames(string sql);
-        IReadOnlyList<(Type, string)> GetColumns(string sql);
+        IReadOnlyList<(Type type, string name)> GetColumns(string sql);
         void Save();
         /// <summary>
         /// The result may be null. Callers check before committing.

@@ -7,6 +7,7 @@ namespace CefSharpScraper.Data
         /// one.
         /// </summary>
         Default = 0,
+        None = Default,
         Ignore = 1,
         Replace = 2
     }

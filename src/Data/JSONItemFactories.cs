@@ -1,4 +1,3 @@
-using QWhale.Syntax;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

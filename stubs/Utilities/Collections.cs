@@ -35,6 +35,24 @@ namespace Utilities
         public static ICountable<T> Unit<T>(T item) => new Countable<T>(new[] { item });
         public static ICountable<T> Units<T>(params T[] items) => new Countable<T>(items);
         public static ICountable<T> Reverse<T>(this ICountable<T> items) => items.AsEnumerable().Reverse().ToCountable();
+        public static ICountable<int> Range(int start, int count) => Enumerable.Range(start, count).ToCountable();
+        public static ICountable<R> Cast<R>(this ICountable<object> items) => items.SelectLazy(item => (R)item);
+        /// <summary>Maps the items when they are read.</summary>
+        public static ICountable<R> SelectLazy<T, R>(this ICountable<T> items, Func<T, R> select) => new Lazy<T, R>(items, select);
+        public static ICountable<T> Segment<T>(this ICountable<T> items, int start, int count) => items.Skip(start).Take(count).ToCountable();
+        public static ICountable<T> Segment<T>(this ICountable<T> items, int start) => items.Segment(start, items.Count - start);
+        public static IEnumerable<T> ExceptAt<T>(this IEnumerable<T> items, int index) => items.Where((item, i) => i != index);
+
+        private class Lazy<T, R> : ICountable<R>
+        {
+            private readonly ICountable<T> Items;
+            private readonly Func<T, R> Select;
+            public Lazy(ICountable<T> items, Func<T, R> select) { Items = items; Select = select; }
+            public R this[int index] => Select(Items[index]);
+            public int Count => Items.Count;
+            public IEnumerator<R> GetEnumerator() => Items.Select(Select).GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        }
     }
 
     /// <summary>An immutable cons list.</summary>
@@ -69,5 +87,16 @@ namespace Utilities
             foreach (var item in items.Reverse()) result = Cons(item, result);
             return result;
         }
+    }
+}
+
+namespace Utilities
+{
+    public static class LinkedLists
+    {
+        public static ILinkedList<R> Select<T, R>(this ILinkedList<T> list, Func<T, R> select) => Enumerable.Select(list, select).AsLinkedList();
+
+        /// <summary>The items from the given position on.</summary>
+        public static ILinkedList<T> AsLinkedList<T>(this ICountable<T> items, int start) => items.Skip(start).AsLinkedList();
     }
 }

@@ -7,11 +7,12 @@ namespace Utilities
 {
     public static class SafeXmlSerializer
     {
+        /// <summary>The root element is named after the value's own type, so it reads back as that type.</summary>
         public static string Serialize<T>(T value)
         {
             using (var writer = new StringWriter())
             {
-                new XmlSerializer(typeof(T)).Serialize(writer, value);
+                new XmlSerializer(value.GetType()).Serialize(writer, value);
                 return writer.ToString();
             }
         }

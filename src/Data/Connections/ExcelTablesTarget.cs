@@ -45,6 +45,7 @@ namespace CefSharpScraper.Data.Connections
                 Disposed = true;
                 Workbook.Save();
                 Workbook.Dispose();
+                Stream.Dispose();
             }
         }
     }
@@ -104,6 +105,7 @@ namespace CefSharpScraper.Data.Connections
                 }
                 SheetExporter.Dispose();
                 Workbook.Dispose();
+                Stream.Dispose();
             }
         }
     }

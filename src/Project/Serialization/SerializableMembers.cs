@@ -1,4 +1,3 @@
-using CefSharpScraper.Project.Inputs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,7 +40,7 @@ namespace CefSharpScraper.Project.Serialization
         public abstract UniversalType Deserialize();
 
         public static SerializableUniversalType Serialize(UniversalType source) =>
-            source.Switch(
+            source.Switch<SerializableUniversalType>(
                 (simple) => new SerializableSimpleType { Kind = ((UniversalType)simple).Kind },
                 (list) => new SerializableListType { ItemType = Serialize(list.ItemType) },
                 (obj) => new SerializableObjectType { Members = new List<SerializableObjectMember>(obj.Members.SelectLazy(m =>

@@ -1,0 +1,117 @@
+// Stand-in for the maker's TreeLanguage library (not available): the universal types that describe
+// data kept outside the language (tables, JSON), written for real from how the program uses them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Utilities;
+
+namespace TreeLanguage.Core.Cache
+{
+    public enum UniversalTypeKind { String, Number, Bool, List, MemberObject, Tree }
+
+    public enum UniversalSimpleTypeKind { STRING, NUMBER, BOOLEAN }
+
+    public abstract class UniversalType
+    {
+        public abstract UniversalTypeKind Kind { get; }
+
+        public abstract R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree);
+
+        public void Switch(Action<UniversalSimpleType> simple, Action<UniversalListType> list, Action<UniversalObjectType> obj, Action<UniversalTreeType> tree) =>
+            Switch<Utilities.Void>(s => { simple(s); return default; }, l => { list(l); return default; }, o => { obj(o); return default; }, t => { tree(t); return default; });
+
+        /// <summary>
+        /// Whether both types have the same shape; member names compare case-insensitively unless
+        /// caseSensitive is set.
+        /// </summary>
+        public bool IsSameAs(UniversalType other, bool caseSensitive)
+        {
+            if (other == null || other.Kind != Kind) return false;
+            return Switch(
+                simple => true,
+                list => list.ItemType.IsSameAs(((UniversalListType)other).ItemType, caseSensitive),
+                obj =>
+                {
+                    var members = ((UniversalObjectType)other).Members;
+                    var comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+                    return obj.Members.Count == members.Count && obj.Members.Zip(members, (a, b) =>
+                        string.Equals(a.Name, b.Name, comparison) && a.Type.IsSameAs(b.Type, caseSensitive)).All(same => same);
+                },
+                tree => tree.ItemType.IsSameAs(((UniversalTreeType)other).ItemType, caseSensitive));
+        }
+
+        public override string ToString() => Switch(
+            simple => simple.Kind.ToString().ToUpperInvariant(),
+            list => "[" + list.ItemType + "]",
+            obj => "{" + string.Join(", ", obj.Members.Select(m => m.Name + ": " + m.Type)) + "}",
+            tree => "<TREE " + tree.ItemType + ">");
+    }
+
+    public class UniversalSimpleType : UniversalType
+    {
+        public static readonly UniversalSimpleType String = new UniversalSimpleType(UniversalTypeKind.String);
+        public static readonly UniversalSimpleType Number = new UniversalSimpleType(UniversalTypeKind.Number);
+        public static readonly UniversalSimpleType Bool = new UniversalSimpleType(UniversalTypeKind.Bool);
+
+        public override UniversalTypeKind Kind { get; }
+
+        public UniversalSimpleType(UniversalTypeKind kind)
+        {
+            if (kind != UniversalTypeKind.String && kind != UniversalTypeKind.Number && kind != UniversalTypeKind.Bool)
+                throw new ArgumentException("A simple type is a string, a number or a bool.");
+            Kind = kind;
+        }
+
+        public override R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree) => simple(this);
+
+        public R Switch<R>(Func<R> onString, Func<R> onNumber, Func<R> onBool) =>
+            Kind == UniversalTypeKind.String ? onString() : Kind == UniversalTypeKind.Number ? onNumber() : onBool();
+
+        public void Switch(Action onString, Action onNumber, Action onBool) =>
+            (Kind == UniversalTypeKind.String ? onString : Kind == UniversalTypeKind.Number ? onNumber : onBool)();
+    }
+
+    public class UniversalListType : UniversalType
+    {
+        public readonly UniversalType ItemType;
+        public UniversalListType(UniversalType itemType) { ItemType = itemType; }
+        public override UniversalTypeKind Kind => UniversalTypeKind.List;
+        public override R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree) => list(this);
+    }
+
+    public class UniversalObjectMember : INamed
+    {
+        public string Name { get; }
+        public UniversalType Type { get; }
+        public UniversalObjectMember(string name, UniversalType type) { Name = name; Type = type; }
+    }
+
+    public class UniversalObjectType : UniversalType
+    {
+        public readonly ICountable<UniversalObjectMember> Members;
+        /// <summary>The position of each member by its name.</summary>
+        public readonly IReadOnlyDictionary<string, int> MemberIndexes;
+
+        public UniversalObjectType(ICountable<UniversalObjectMember> members)
+        {
+            Members = members;
+            MemberIndexes = members.Select((m, i) => (m.Name, i)).ToDictionary(p => p.Name, p => p.i);
+        }
+
+        public override UniversalTypeKind Kind => UniversalTypeKind.MemberObject;
+        public override R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree) => obj(this);
+    }
+
+    /// <summary>A tree: a value and a list of child trees.</summary>
+    public class UniversalTreeType : UniversalType
+    {
+        public readonly UniversalType ItemType;
+        public UniversalTreeType(UniversalType itemType) { ItemType = itemType; }
+        public override UniversalTypeKind Kind => UniversalTypeKind.Tree;
+        public override R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree) => tree(this);
+
+        /// <summary>The object a tree is written as: its value and its children.</summary>
+        public UniversalObjectType NodeType => new UniversalObjectType(Countable.Units(
+            new UniversalObjectMember("value", ItemType), new UniversalObjectMember("children", new UniversalListType(this))));
+    }
+}

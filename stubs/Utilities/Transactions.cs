@@ -1,0 +1,92 @@
+// Stand-in for the maker's Utilities library (not available): transactions over a manager that
+// begins, commits and rolls back, and a pile of pending requests.
+using System;
+using System.Collections.Generic;
+
+namespace Utilities
+{
+    public interface IUnsafeTransactionManager
+    {
+        void BeginTransaction(Transaction transaction);
+        void CommitTransaction();
+        void RollbackTransaction();
+    }
+
+    /// <summary>A manager that does nothing, for transactions that only need their lock.</summary>
+    public class DummyUnsafeTransactionManager : IUnsafeTransactionManager
+    {
+        public void BeginTransaction(Transaction transaction) { }
+        public void CommitTransaction() { }
+        public void RollbackTransaction() { }
+    }
+
+    /// <summary>
+    /// Begins at construction; disposing it without a commit rolls it back. Disposed is raised
+    /// once, after either.
+    /// </summary>
+    public class Transaction : IDisposable
+    {
+        private readonly IUnsafeTransactionManager Manager;
+        public readonly object State;
+        private bool Committed;
+        private bool IsDisposed;
+
+        public event EventHandler Disposed;
+
+        public Transaction(IUnsafeTransactionManager manager, object state)
+        {
+            Manager = manager;
+            State = state;
+            Manager.BeginTransaction(this);
+        }
+
+        public void Commit()
+        {
+            if (Committed || IsDisposed) throw new InvalidOperationException("The transaction has already ended.");
+            Manager.CommitTransaction();
+            Committed = true;
+        }
+
+        public void Dispose()
+        {
+            if (IsDisposed) return;
+            IsDisposed = true;
+            try
+            {
+                if (!Committed) Manager.RollbackTransaction();
+            }
+            finally
+            {
+                Disposed?.Invoke(this, EventArgs.Empty);
+            }
+        }
+    }
+
+    /// <summary>Counts the requests that are not disposed yet.</summary>
+    public class RequestPile
+    {
+        private int Pending;
+        public bool IsEmpty => Pending == 0;
+
+        public IDisposable CreateRequest()
+        {
+            System.Threading.Interlocked.Increment(ref Pending);
+            return new ActionDisposable(() => System.Threading.Interlocked.Decrement(ref Pending));
+        }
+    }
+
+    /// <summary>The result of a function that returns nothing.</summary>
+    public struct Void
+    {
+        public static readonly Void Value = new Void();
+    }
+
+    public static class Functions
+    {
+        public static Func<T, Void> MakeVoidFunc<T>(this Action<T> action) => t =>
+        {
+            action(t);
+            return Void.Value;
+        };
+    }
+}
