@@ -8,7 +8,7 @@ namespace CefSharpScraper
         /// Returns a string array and a string to the child process with the given process id.
         /// </summary>
         [OperationContract]
-        (string[], string) Initialize(int processId);
+        (string[] args, string workingDirectory) Initialize(int processId);
         [OperationContract]
         void Log(string message, LogSeverity severity);
         [OperationContract]

@@ -1,4 +1,4 @@
-using CefSharpShared.States.RecordingBrowser;
+using static CefSharpShared.States.RecordingBrowser;
 using CefSharpScraper.Lambda;
 using System.Threading;
 using System.Drawing;

@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
-using TreeLanguage.Commands;
 using TreeLanguage.Core;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.LambdaEnvironment;
 using TreeLanguage.Core.Runtime;
-using TreeLanguage.Core.Syntax;
 using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Utils;
 using Utilities;

@@ -11,7 +11,7 @@ namespace CefSharpScraper.Lambda
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
                 ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], arg =>
             {
-                return elem.ThenEvaluateScript(context.Browser, ct, arg);
+                return elem.NowEvaluateJavaScript(context.Browser, context, ct, arg, "null");
             }));
         }
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> BrowserLoad()

@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.DevTools.DOM;
 using CefSharpScraper.Cryptography;
 using CefSharpScraper.Project;
 using CefSharpShared.Crawling.CommonCrawl;
@@ -8,10 +7,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using TreeLanguage.Core;
-using TreeLanguage.Core.Compiling;
-using TreeLanguage.Core.Parsing;
 using TreeLanguage.Core.Runtime;
-using TreeLanguage.Core.Runtime.Internals;
 using TreeLanguage.Parsing;
 using TreeLanguage.Utils;
 using Utilities;
@@ -212,7 +208,7 @@ namespace CefSharpScraper.Lambda
             var scraperContext = (IScraperContext)context;
             // Without a parallel mode, or when no subcontext can be created, the answer is false
             // and the element argument is never evaluated.
-            if (scraperContext.AutoParallelMode == FullAutoParallelMode.None ||
+            if (scraperContext.AutoParallelMode == FullAutoParallelMode.Off ||
                 !scraperContext.CanCreateSubcontext)
                 return StackMonad.Complete(BooleanValue.Create(false));
 

@@ -5,7 +5,6 @@ using LambdaGUI;
 using System.IO;
 using TreeLanguage;
 using TreeLanguage.Core;
-using TreeLanguage.Core.Ast;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.Runtime;
 using TreeLanguage.Utils;
@@ -16,14 +15,11 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using static TreeLanguage.Core.LambdaStackMonad;
 using CefSharpScraper.Lambda;
-using FileSystemManager = CefSharpScraper.Data.FileSystemManager;
 using static CefSharpScraper.Data.DataBaseManagerExtensions;
 using CefSharpShared;
 
 namespace CefSharpScraper.Lambda {
 	public partial class HeliumCoreEnvironment {
-
-		public static ITypeEnvironment Instance { get; }
 
 		/// <summary>
 		/// Runs a parameterized statement and returns the affected row count as a number. Unlike
@@ -95,7 +91,7 @@ namespace CefSharpScraper.Lambda {
 				return arguments.Continue(values =>
 					context.Project.Database.TryGetValue(values.table)
 						.Select(elem => {
-							using (var targets = new ExcelTablesTarget(GetExportPath(context.Project.ExportsPath, values.file, values.overwrite), values.addHeaders, targetInitialized: false, detectDataType: UserSettings.Current.DetectDataType)) {
+							using (var targets = new ExcelTablesTarget(GetExportPath(context.Project.ExportsPath, values.file, values.overwrite), values.addHeaders, fixedHeight: false, detectType: UserSettings.Current.DetectDataType)) {
 								Exporter.ExportTables(context.Project.SpecificDatabase, elem.DatabaseItem.Select(table => table.Name), values.addHeaders, targets, ProgressOperation.None);
 							}
 							return LambdaStackMonad.Void;

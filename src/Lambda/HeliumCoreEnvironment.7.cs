@@ -121,6 +121,28 @@ namespace CefSharpScraper.Lambda
         }
 
         /// <summary>
+        /// The value a JSON.Read handler is given: a string, bool or number as itself, an array as
+        /// the JSON text of its items, and an object as pairs of member name and JSON text.
+        /// </summary>
+        private static IStackAction<ILambdaValue> Actionify(Newtonsoft.Json.Linq.JToken token)
+        {
+            switch (token)
+            {
+                case Newtonsoft.Json.Linq.JArray array:
+                    return StackMonad.Complete<ILambdaValue>(ListValue.ToLambda(array.Select(item => StringValue.Create(item.ToString(Newtonsoft.Json.Formatting.None)))));
+                case Newtonsoft.Json.Linq.JObject obj:
+                    return StackMonad.Complete<ILambdaValue>(ListValue.ToLambda(obj.Properties().Select(p =>
+                        LambdaPair.Create(StringValue.Create(p.Name), StringValue.Create(p.Value.ToString(Newtonsoft.Json.Formatting.None))))));
+                case Newtonsoft.Json.Linq.JValue value when value.Type == Newtonsoft.Json.Linq.JTokenType.Boolean:
+                    return StackMonad.Complete<ILambdaValue>(BooleanValue.Create((bool)value));
+                case Newtonsoft.Json.Linq.JValue value when value.Type == Newtonsoft.Json.Linq.JTokenType.Integer || value.Type == Newtonsoft.Json.Linq.JTokenType.Float:
+                    return StackMonad.Complete<ILambdaValue>(NumberValue.Create((double)value));
+                default:
+                    return StackMonad.Complete<ILambdaValue>(StringValue.Create((string)token));
+            }
+        }
+
+        /// <summary>
         /// The read-only check runs before the action is built. For a read-only project, no
         /// arguments are evaluated.
         /// </summary>

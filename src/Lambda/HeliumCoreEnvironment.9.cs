@@ -1,4 +1,3 @@
-using CefSharpScraper.Actions;
 using CefSharpScraper.KindGeneration;
 using CefSharpShared;
 using System;
@@ -17,8 +16,6 @@ namespace CefSharpScraper.Lambda
 {
     public partial class HeliumCoreEnvironment
     {
-        public static ITypeEnvironment Instance { get; }
-
         /// <summary>
         /// Lists every global in the environment as "name : type", sorted by name so the output
         /// order stays stable between runs.
@@ -306,7 +303,8 @@ namespace CefSharpScraper.Lambda
             {
                 return ContinueAsLiteral(args[0], (string cSharpCode) =>
                 {
-                    return elem.NowRunScript(scraper.Browser, scraper, ct, cSharpCode, args.Segment(1), false);
+                    return ContinueAsLiteral(args[1], (string argument) => Continue(elem.NowRunJavaScript(scraper.Browser, scraper, ct, cSharpCode, argument),
+                        run => run.result.Leave(result => Complete<ILambdaValue>(LambdaPair.Create(run.element, StringValue.Create(result))), Fail<ILambdaValue>)));
                 });
             });
         }

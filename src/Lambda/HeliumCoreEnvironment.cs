@@ -1,10 +1,7 @@
-using HeliumScraperEngine.Lambda.SystemExecutor;
 using Newtonsoft.Json;
 using TreeLanguage.Core;
-using TreeLanguage.Core.Lambda;
 using TreeLanguage.Core.LambdaEnvironment;
 using TreeLanguage.Core.Runtime;
-using TreeLanguage.Core.Structures;
 using TreeLanguage.Utils;
 using Utilities;
 

@@ -3,7 +3,6 @@ using TreeLanguage.Core;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.LambdaEnvironment;
 using TreeLanguage.Core.Runtime;
-using TreeLanguage.Core.Syntax;
 using TreeLanguage.Core.TypeChecking;
 using Utilities;
 

@@ -48,6 +48,26 @@ namespace CefSharpScraper.Lambda
         public GeneratorData GeneratorData { get; set; }
 
         /// <summary>
+        /// The first browser is this context's own; up to referenceCount of the others are lent to
+        /// subcontexts for parallel work. A debugging (or read-only) context resets its browsers
+        /// and drops their cookies when the run ends.
+        /// </summary>
+        public ScraperContext(IConverter converter, ScraperProject project, ITopElementEditor mainForm, ICountable<FullRecordingBrowser> browser, int referenceCount,
+            SavedState.SavedElements savedElements, TemporaryDatabase temporaryData, bool debug = false)
+            : base(converter, project, mainForm, browser[0].ReadOnlyBrowser)
+        {
+            AllBrowsers = browser;
+            _Browser = browser[0];
+            ChildBrowsers = browser.Skip(1).Take(Math.Max(0, referenceCount)).ToCountable();
+            MaxBrowsers = referenceCount;
+            SavedElements = savedElements;
+            TemporaryData = temporaryData;
+            ReadOnly = debug;
+            FoundSelectors = new FoundSelectors();
+            ExtensionData = new ExtensionData(project.FolderPath);
+        }
+
+        /// <summary>
         /// Borrows one child browser from the parent's queue and forwards everything else to the
         /// parent; it cannot create further subcontexts.
         /// </summary>
@@ -58,6 +78,17 @@ namespace CefSharpScraper.Lambda
             protected readonly ScraperContext Parent;
 
             private readonly SemaphoreQueueItem<FullRecordingBrowser> QueueItem;
+
+            public SubContext(ScraperContext parent, SemaphoreQueueItem<FullRecordingBrowser> queueItem)
+            {
+                Parent = parent;
+                QueueItem = queueItem;
+                ContextId = Interlocked.Increment(ref LatestContextId);
+                TemporaryData = parent.TemporaryData;
+                Converter = parent.Converter;
+                // Disposing gives the browser back to the parent's queue.
+                Disposer = new ConcurrentDisposable(queueItem.Dispose);
+            }
 
             public FullAutoParallelMode AutoParallelMode => FullAutoParallelMode.Off;
 
@@ -94,6 +125,8 @@ namespace CefSharpScraper.Lambda
             }
 
             public IThreadLogger Logger => Browser.ReadOnlyBrowser;
+
+            public ITypeEnvironment Environment => Parent.Environment;
 
             public FoundSelectors FoundSelectors => Parent.FoundSelectors;
 

@@ -154,7 +154,7 @@ namespace CefSharpScraper.Lambda
         /// Evaluates every item in parallel on its own sub-context and returns at once with a lazy
         /// list. Each element blocks only until its own task is done.
         /// </summary>
-        public static IListValue<ILambdaValue> DeepEvalTasks(ICountable<(IStackAction<ILambdaValue> thunk, HeliumConverter converter)> items, MetaType type, IExtraInfo extraInfo, IScraperContext context, CancellationToken abortToken)
+        public static IListValue<ILambdaValue> DeepEvalTasks(this ICountable<(IStackAction<ILambdaValue> thunk, HeliumConverter converter)> items, MetaType type, IExtraInfo extraInfo, IScraperContext context, CancellationToken abortToken)
         {
             if (!context.CanCreateSubcontext)
                 throw new InvalidOperationException("Cannot create sub-context.");

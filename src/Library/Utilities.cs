@@ -5,7 +5,7 @@ using Utilities;
 
 namespace CefSharpScraper.Library
 {
-    public static class Utilities
+    public static class LibraryUtilities
     {
         public static string ToJSON(this IEnumerable<INamedPair<string>> pairs)
         {

@@ -5,18 +5,13 @@ using CefSharpScraper.Library;
 using CefSharpScraper.Lambda;
 using CefSharpScraper.Utils;
 using LambdaGUI.Lambda;
-using CefSharpScraper.Forms.Tutorials;
 using CefSharpShared.States;
 using TreeLanguage.Core;
-using TreeLanguage.Core.BasicTokens;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.Runtime;
-using TreeLanguage.Core.Runtime.Values;
 using TreeLanguage.Utils;
 using Utilities;
-using CefSharpScraper.Forms.Persistence;
 using CefSharpScraper.Data;
-using ParserCore.BasicTokens.Advanced;
 namespace CefSharpScraper.Project
 {
     /// <summary>

@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TreeLanguage.Core;
+using TreeLanguage.Core.Runtime;
+using TreeLanguage.Utils;
 using Utilities;
 
 namespace CefSharpScraper.TextManipulation
@@ -79,5 +81,21 @@ namespace CefSharpScraper.TextManipulation
         }
 
         public override string ToString() => StepNumber + ". " + StepType;
+
+        /// <summary>
+        /// One built-in function per kind of step: it takes the text and the step's parameters and
+        /// gives the step's result.
+        /// </summary>
+        public static IEnumerable<ITopElement> GetTopElements() =>
+            new Step[] { new Slice(), new Replace(), new RegexManipulation(), new DateTimeConversion() }.Select(prototype =>
+                BuiltInMaker.LazyFunction(prototype.FunctionName,
+                    "STRING:text " + string.Join(" ", prototype.Parameters.Select(p => (p.Value is string ? "STRING:" : "NUM:") + p.Name.Replace(" ", ""))),
+                    "STRING",
+                    args => StackMonad.Select(StackMonad.Sequence(args.AsLinkedList()), values =>
+                    {
+                        var step = prototype.CreateEmpty();
+                        step.Deserialize(values.Skip(1).Select(v => ((ILiteralValue)v).Value).ToCountable());
+                        return (ILambdaValue)StringValue.Create(step.Run((string)((ILiteralValue)values[0]).Value));
+                    })));
     }
 }

@@ -133,3 +133,116 @@ namespace TreeLanguage
             !IsNull(value) && (value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0);
     }
 }
+
+namespace TreeLanguage
+{
+    using TreeLanguage.Core.Cache;
+
+    /// <summary>
+    /// What a member of an explicit JSON tree is: given by the functions its builder set, read only
+    /// when a reader asks.
+    /// </summary>
+    public class ExpDefinition
+    {
+        private readonly JSONMember Member;
+        private Action<ExpJSONArray> ArrayDefinition;
+        private Action<ExpJSONObject> ObjectDefinition;
+        private Func<string> StringValue;
+        private Func<double> NumberValue;
+        private Func<bool> BooleanValue;
+
+        public ExpDefinition(JSONMember member) { Member = member; }
+
+        public void StartArray(Action<ExpJSONArray> define) => ArrayDefinition = define;
+        public void StartObject(Action<ExpJSONObject> define) => ObjectDefinition = define;
+        public void ReadString(Func<string> read) => StringValue = read;
+        public void ReadNumber(Func<double> read) => NumberValue = read;
+        public void ReadBoolean(Func<bool> read) => BooleanValue = read;
+
+        private static T Defined<T>(T value) where T : class => value ?? throw new InvalidOperationException("The explicit JSON member does not define this kind of value.");
+
+        public string String() => Defined(StringValue)();
+        public double Number() => Defined(NumberValue)();
+        public bool Boolean() => Defined(BooleanValue)();
+
+        public JSONArray CreateArray(UniversalListType type)
+        {
+            var array = new ExpJSONArray(Member.Factory, type, Member);
+            Defined(ArrayDefinition)(array);
+            return array;
+        }
+
+        public JSONObject CreateObject(UniversalObjectType type)
+        {
+            var obj = new ExpJSONObject(Member.Factory, type, Member);
+            Defined(ObjectDefinition)(obj);
+            return obj;
+        }
+    }
+
+    public interface IExpMember
+    {
+        ExpDefinition Definition { get; }
+    }
+
+    public class ExpJSONRoot : JSONRoot, IExpMember
+    {
+        public ExpDefinition Definition { get; }
+        public ExpJSONRoot(JSONItemFactory factory, UniversalType type, string name) : base(factory, type, name) { Definition = new ExpDefinition(this); }
+        public void ExpStartArray(Action<ExpJSONArray> define) => Definition.StartArray(define);
+        public void ExpStartObject(Action<ExpJSONObject> define) => Definition.StartObject(define);
+    }
+
+    public class ExpJSONArrayMember : JSONArrayMember, IExpMember
+    {
+        public ExpDefinition Definition { get; }
+        public ExpJSONArrayMember(JSONItemFactory factory, UniversalType type, JSONArray parent) : base(factory, type, parent) { Definition = new ExpDefinition(this); }
+        public void ExpStartArray(Action<ExpJSONArray> define) => Definition.StartArray(define);
+        public void ExpStartObject(Action<ExpJSONObject> define) => Definition.StartObject(define);
+        public void ExpReadString(Func<string> read) => Definition.ReadString(read);
+        public void ExpReadNumber(Func<double> read) => Definition.ReadNumber(read);
+        public void ExpReadBoolean(Func<bool> read) => Definition.ReadBoolean(read);
+    }
+
+    public class ExpJSONObjectMember : JSONObjectMember, IExpMember
+    {
+        public ExpDefinition Definition { get; }
+        public ExpJSONObjectMember(JSONItemFactory factory, UniversalType type, JSONObject parent, string name) : base(factory, type, parent, name) { Definition = new ExpDefinition(this); }
+        public void ExpStartArray(Action<ExpJSONArray> define) => Definition.StartArray(define);
+        public void ExpStartObject(Action<ExpJSONObject> define) => Definition.StartObject(define);
+        public void ExpReadString(Func<string> read) => Definition.ReadString(read);
+        public void ExpReadNumber(Func<double> read) => Definition.ReadNumber(read);
+        public void ExpReadBoolean(Func<bool> read) => Definition.ReadBoolean(read);
+    }
+
+    /// <summary>A list whose members are defined one per key.</summary>
+    public class ExpJSONArray : JSONArray
+    {
+        private ILinkedList<JSONArrayMember> Defined = LinkedList.Empty<JSONArrayMember>();
+        public ExpJSONArray(JSONItemFactory factory, UniversalListType type, JSONMember parent) : base(factory, type, parent) { }
+        public override ILinkedList<JSONArrayMember> Members => Defined;
+
+        public void ExpMembers<K>(ILinkedList<K> keys, Action<K, ExpJSONArrayMember> define) =>
+            Defined = keys.Select(key =>
+            {
+                var member = new ExpJSONArrayMember(Factory, Type.ItemType, this);
+                define(key, member);
+                return (JSONArrayMember)member;
+            }).ToList().AsLinkedList();
+    }
+
+    /// <summary>An object whose members are defined when they are read.</summary>
+    public class ExpJSONObject : JSONObject
+    {
+        private Action<ExpJSONObjectMember> Define;
+        public ExpJSONObject(JSONItemFactory factory, UniversalObjectType type, JSONMember parent) : base(factory, type, parent) { }
+        public void ExpPropertyName(Action<ExpJSONObjectMember> define) => Define = define;
+
+        public JSONObjectMember CreateMember(string name, UniversalType type)
+        {
+            var member = new ExpJSONObjectMember(Factory, type, this, name);
+            Define?.Invoke(member);
+            return member;
+        }
+    }
+}

@@ -16,6 +16,8 @@ namespace TreeLanguage.Core.Cache
         void StartArray();
         void EndArray();
         void PropertyName(string name);
+        /// <summary>Names the member at this position of the open object.</summary>
+        void PropertyIndex(int index);
         void Value(string value);
         void Value(double value);
         void Value(bool value);
@@ -25,6 +27,7 @@ namespace TreeLanguage.Core.Cache
     /// <summary>Reads one value of a universal type; the caller knows the type.</summary>
     public interface IUniversalDataReader
     {
+        UniversalType Type { get; }
         string ReadString();
         double ReadNumber();
         bool ReadBoolean();
@@ -82,6 +85,8 @@ namespace TreeLanguage.Core.Cache
             Current = new JSONObjectMember(Factory, member.Type, obj, name);
         }
 
+        public void PropertyIndex(int index) => PropertyName(((JSONObject)Containers.Peek()).Type.Members[index].Name);
+
         public void Value(string value) => Factory.WriteValue(NextMember(), value);
         public void Value(double value) => Factory.WriteValue(NextMember(), value);
         public void Value(bool value) => Factory.WriteValue(NextMember(), value);
@@ -89,7 +94,10 @@ namespace TreeLanguage.Core.Cache
         public void Dispose() { }
     }
 
-    /// <summary>Reads through a JSON item factory, starting at its root or at a given member.</summary>
+    /// <summary>
+    /// Reads through a JSON item factory, starting at its root or at a given member; a member of an
+    /// explicit tree is read through its own definition.
+    /// </summary>
     public class JSONItemReader : IUniversalDataReader
     {
         private readonly JSONMember Member;
@@ -98,20 +106,27 @@ namespace TreeLanguage.Core.Cache
         public JSONItemReader(JSONMember member) { Member = member; }
         public JSONItemReader(JSONItemFactory factory, UniversalType type, string name) : this(factory.CreateRoot(type, name)) { }
 
-        public string ReadString() => Member.Factory.ReadString(Member);
-        public double ReadNumber() => Member.Factory.ReadNumber(Member);
-        public bool ReadBoolean() => Member.Factory.ReadBoolean(Member);
+        private ExpDefinition Explicit => (Member as IExpMember)?.Definition;
+
+        public UniversalType Type => Member.Type;
+        public string ReadString() => Explicit != null ? Explicit.String() : Member.Factory.ReadString(Member);
+        public double ReadNumber() => Explicit != null ? Explicit.Number() : Member.Factory.ReadNumber(Member);
+        public bool ReadBoolean() => Explicit != null ? Explicit.Boolean() : Member.Factory.ReadBoolean(Member);
 
         public IUniversalDataReader ReadProperty(string name)
         {
             var type = Member.Type is UniversalTreeType tree ? tree.NodeType : (UniversalObjectType)Member.Type;
-            Object = Object ?? Member.Factory.CreateObject(type, Member);
+            Object = Object ?? (Explicit != null ? Explicit.CreateObject(type) : Member.Factory.CreateObject(type, Member));
             var member = Object.Type.Members.FirstOrDefault(m => m.Name == name) ?? throw new ArgumentException($"The object has no member '{name}'.");
-            return new JSONItemReader(new JSONObjectMember(Member.Factory, member.Type, Object, name));
+            return new JSONItemReader(Object is ExpJSONObject exp ? exp.CreateMember(name, member.Type) : new JSONObjectMember(Member.Factory, member.Type, Object, name));
         }
 
-        public ILinkedList<IUniversalDataReader> ReadArray() =>
-            Member.Factory.CreateArray((UniversalListType)Member.Type, Member).Members.Select(m => (IUniversalDataReader)new JSONItemReader(m));
+        public ILinkedList<IUniversalDataReader> ReadArray()
+        {
+            var type = (UniversalListType)Member.Type;
+            var array = Explicit != null ? Explicit.CreateArray(type) : Member.Factory.CreateArray(type, Member);
+            return array.Members.Select(m => (IUniversalDataReader)new JSONItemReader(m));
+        }
     }
 
     public interface IUniversalDatabaseItem : INamed
@@ -124,6 +139,9 @@ namespace TreeLanguage.Core.Cache
     public interface IUniversalDatabase<out T> : IEnumerable<INamedPair<T>>, IDisposable
     {
         bool ContainsName(string name);
+        IMaybe<T> TryGetValue(string name);
+        T Add(string name, UniversalType type);
+        bool Remove(string name);
     }
 
     /// <summary>A database item as an element of the language's environment.</summary>
@@ -131,6 +149,7 @@ namespace TreeLanguage.Core.Cache
     {
         public readonly string ItemName;
         public abstract UniversalType UniversalType { get; }
+        public abstract IUniversalDatabaseItem Item { get; }
         protected DatabaseElement(string itemName) { ItemName = itemName; }
     }
 
@@ -139,5 +158,6 @@ namespace TreeLanguage.Core.Cache
         public readonly T DatabaseItem;
         public DatabaseElement(string itemName, T databaseItem) : base(itemName) { DatabaseItem = databaseItem; }
         public override UniversalType UniversalType => DatabaseItem.UniversalType;
+        public override IUniversalDatabaseItem Item => DatabaseItem;
     }
 }

@@ -18,7 +18,7 @@ namespace TreeLanguage.Core.Cache
         public abstract R Switch<R>(Func<UniversalSimpleType, R> simple, Func<UniversalListType, R> list, Func<UniversalObjectType, R> obj, Func<UniversalTreeType, R> tree);
 
         public void Switch(Action<UniversalSimpleType> simple, Action<UniversalListType> list, Action<UniversalObjectType> obj, Action<UniversalTreeType> tree) =>
-            Switch<Utilities.Void>(s => { simple(s); return default; }, l => { list(l); return default; }, o => { obj(o); return default; }, t => { tree(t); return default; });
+            Switch<Utilities.Void>(s => { simple(s); return null; }, l => { list(l); return null; }, o => { obj(o); return null; }, t => { tree(t); return null; });
 
         /// <summary>
         /// Whether both types have the same shape; member names compare case-insensitively unless
@@ -38,6 +38,36 @@ namespace TreeLanguage.Core.Cache
                         string.Equals(a.Name, b.Name, comparison) && a.Type.IsSameAs(b.Type, caseSensitive)).All(same => same);
                 },
                 tree => tree.ItemType.IsSameAs(((UniversalTreeType)other).ItemType, caseSensitive));
+        }
+
+        /// <summary>The type a JSON schema describes: strings, numbers, booleans, arrays and objects.</summary>
+        public static UniversalType FromJsonSchema(string schema) => FromJsonSchema(Newtonsoft.Json.Linq.JObject.Parse(schema));
+
+        private static UniversalType FromJsonSchema(Newtonsoft.Json.Linq.JObject schema)
+        {
+            var type = schema["type"];
+            var name = type is Newtonsoft.Json.Linq.JArray types ? types.Select(t => (string)t).FirstOrDefault(t => t != "null") : (string)type;
+            switch (name)
+            {
+                case "string": return UniversalSimpleType.String;
+                case "number":
+                case "integer": return UniversalSimpleType.Number;
+                case "boolean": return UniversalSimpleType.Bool;
+                case "array": return new UniversalListType(FromJsonSchema((Newtonsoft.Json.Linq.JObject)schema["items"] ?? new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("type", "string"))));
+                case "object": return new UniversalObjectType(((Newtonsoft.Json.Linq.JObject)schema["properties"] ?? new Newtonsoft.Json.Linq.JObject()).Properties()
+                    .Select(p => new UniversalObjectMember(p.Name, FromJsonSchema((Newtonsoft.Json.Linq.JObject)p.Value))));
+                default: throw new NotSupportedException($"A schema of type '{name}' has no universal type.");
+            }
+        }
+
+        public static UniversalType FromJsonSchema(Newtonsoft.Json.Schema.JSchema schema)
+        {
+            var type = schema.Type ?? Newtonsoft.Json.Schema.JSchemaType.None;
+            if (type.HasFlag(Newtonsoft.Json.Schema.JSchemaType.Array)) return new UniversalListType(schema.Items.Count > 0 ? FromJsonSchema(schema.Items[0]) : UniversalSimpleType.String);
+            if (type.HasFlag(Newtonsoft.Json.Schema.JSchemaType.Object)) return new UniversalObjectType(schema.Properties.Select(p => new UniversalObjectMember(p.Key, FromJsonSchema(p.Value))).ToCountable());
+            if (type.HasFlag(Newtonsoft.Json.Schema.JSchemaType.Boolean)) return UniversalSimpleType.Bool;
+            if (type.HasFlag(Newtonsoft.Json.Schema.JSchemaType.Number) || type.HasFlag(Newtonsoft.Json.Schema.JSchemaType.Integer)) return UniversalSimpleType.Number;
+            return UniversalSimpleType.String;
         }
 
         public override string ToString() => Switch(
@@ -92,9 +122,9 @@ namespace TreeLanguage.Core.Cache
         /// <summary>The position of each member by its name.</summary>
         public readonly IReadOnlyDictionary<string, int> MemberIndexes;
 
-        public UniversalObjectType(ICountable<UniversalObjectMember> members)
+        public UniversalObjectType(IEnumerable<UniversalObjectMember> members)
         {
-            Members = members;
+            Members = members.ToCountable();
             MemberIndexes = members.Select((m, i) => (m.Name, i)).ToDictionary(p => p.Name, p => p.i);
         }
 

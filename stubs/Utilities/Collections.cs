@@ -12,8 +12,18 @@ namespace Utilities
         string Name { get; }
     }
 
+    public interface IIndexable<out T>
+    {
+        T this[int index] { get; }
+        int Count { get; }
+    }
+
     /// <summary>A read-only list with a known count.</summary>
-    public interface ICountable<out T> : IReadOnlyList<T> { }
+    public interface ICountable<out T> : IReadOnlyList<T>, IIndexable<T>
+    {
+        new T this[int index] { get; }
+        new int Count { get; }
+    }
 
     public class Countable<T> : ICountable<T>
     {
@@ -30,9 +40,10 @@ namespace Utilities
         public static ICountable<T> AsCountable<T>(this IReadOnlyList<T> items) => items as ICountable<T> ?? new Countable<T>(items);
         public static ICountable<T> AsCountable<T>(this T[] items) => new Countable<T>(items);
         public static ICountable<T> AsCountable<T>(this List<T> items) => new Countable<T>(items);
+        public static ICountable<T> AsCountable<T>(T item) => Unit(item);
         public static ICountable<T> ToCountable<T>(this IEnumerable<T> items) => new Countable<T>(items.ToArray());
         public static ICountable<T> Empty<T>() => new Countable<T>(new T[0]);
-        public static ICountable<T> Unit<T>(T item) => new Countable<T>(new[] { item });
+        public static ICountable<T> Unit<T>(this T item) => new Countable<T>(new[] { item });
         public static ICountable<T> Units<T>(params T[] items) => new Countable<T>(items);
         public static ICountable<T> Reverse<T>(this ICountable<T> items) => items.AsEnumerable().Reverse().ToCountable();
         public static ICountable<int> Range(int start, int count) => Enumerable.Range(start, count).ToCountable();
@@ -42,6 +53,8 @@ namespace Utilities
         public static ICountable<T> Segment<T>(this ICountable<T> items, int start, int count) => items.Skip(start).Take(count).ToCountable();
         public static ICountable<T> Segment<T>(this ICountable<T> items, int start) => items.Segment(start, items.Count - start);
         public static IEnumerable<T> ExceptAt<T>(this IEnumerable<T> items, int index) => items.Where((item, i) => i != index);
+        public static IReadOnlyList<T> AsReadOnlyList<T>(this IEnumerable<T> items) => items as IReadOnlyList<T> ?? items.ToList();
+        public static ICountable<T> LazyConcat<T>(params Func<ICountable<T>>[] parts) => parts.SelectMany(p => p()).ToCountable();
 
         private class Lazy<T, R> : ICountable<R>
         {
@@ -59,6 +72,10 @@ namespace Utilities
     public interface ILinkedList<out T> : IEnumerable<T>
     {
         R Read<R>(Func<T, ILinkedList<T>, R> onCons, R onEmpty);
+        bool IsEmpty { get; }
+        /// <summary>Throws on an empty list.</summary>
+        T Head { get; }
+        ILinkedList<T> Tail { get; }
     }
 
     public static class LinkedList
@@ -66,10 +83,13 @@ namespace Utilities
         private sealed class Node<T> : ILinkedList<T>
         {
             public static readonly Node<T> Nil = new Node<T>(default, null);
-            private readonly T Head;
-            private readonly Node<T> Tail;
+            public readonly T Head;
+            public readonly Node<T> Tail;
             public Node(T head, Node<T> tail) { Head = head; Tail = tail; }
             public R Read<R>(Func<T, ILinkedList<T>, R> onCons, R onEmpty) => Tail == null ? onEmpty : onCons(Head, Tail);
+            public bool IsEmpty => Tail == null;
+            T ILinkedList<T>.Head => IsEmpty ? throw new InvalidOperationException("The list is empty.") : Head;
+            ILinkedList<T> ILinkedList<T>.Tail => IsEmpty ? throw new InvalidOperationException("The list is empty.") : Tail;
             public IEnumerator<T> GetEnumerator()
             {
                 for (var node = this; node.Tail != null; node = node.Tail) yield return node.Head;
@@ -81,6 +101,11 @@ namespace Utilities
         public static ILinkedList<T> Cons<T>(T head, ILinkedList<T> tail) => new Node<T>(head, (Node<T>)tail);
         public static ILinkedList<T> Unit<T>(T item) => Cons(item, Empty<T>());
         public static ILinkedList<T> FromEnumerable<T>(IEnumerable<T> items) => items.AsLinkedList();
+        public static ILinkedList<int> Range(int start, int count) => Enumerable.Range(start, count).AsLinkedList();
+        public static R Read<T, R>(this ILinkedList<T> list, Func<T, ILinkedList<T>, R> onCons, Func<R> onEmpty) => list.IsEmpty ? onEmpty() : onCons(list.Head, list.Tail);
+        /// <summary>The items from the given position on.</summary>
+        public static ILinkedList<T> AsLinkedList<T>(ICountable<T> items, int start) => items.Skip(start).AsLinkedList();
+
         public static ILinkedList<T> AsLinkedList<T>(this IEnumerable<T> items)
         {
             var result = Empty<T>();
@@ -96,7 +121,6 @@ namespace Utilities
     {
         public static ILinkedList<R> Select<T, R>(this ILinkedList<T> list, Func<T, R> select) => Enumerable.Select(list, select).AsLinkedList();
 
-        /// <summary>The items from the given position on.</summary>
-        public static ILinkedList<T> AsLinkedList<T>(this ICountable<T> items, int start) => items.Skip(start).AsLinkedList();
+        public static ILinkedList<T> AsLinkedList<T>(this ICountable<T> items, int start) => LinkedList.AsLinkedList(items, start);
     }
 }

@@ -23,6 +23,10 @@ namespace Utilities
 
         public static IEnumerable<INamedPair<T>> ToNamedPairs<T>(this IEnumerable<KeyValuePair<string, T>> items) => items.Select(kvp => Create(kvp.Key, kvp.Value));
 
+        public static IEnumerable<INamedPair<T>> ZipToPairs<T>(IEnumerable<string> names, IEnumerable<T> values) => names.Zip(values, Create);
+        public static IEnumerable<string> Names<T>(IEnumerable<INamedPair<T>> pairs) => pairs.Select(p => p.Name);
+        public static IEnumerable<T> Values<T>(IEnumerable<INamedPair<T>> pairs) => pairs.Select(p => p.Value);
+
         public static IEnumerable<INamedPair<string>> AsStringDictionary(IEnumerable<KeyValuePair<string, string>> items) => items.ToNamedPairs();
     }
 }

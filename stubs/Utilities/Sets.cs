@@ -55,7 +55,7 @@ namespace Utilities
     }
 
     /// <summary>A read-only set that tells when its items change.</summary>
-    public interface IObservableSet<T> : IReadOnlyCollection<T>
+    public interface IObservableSet<out T> : IReadOnlyCollection<T>
     {
         bool Contains(object item);
         IImmutableCollection<T> ToImmutable();

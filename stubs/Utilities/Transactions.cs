@@ -76,9 +76,15 @@ namespace Utilities
     }
 
     /// <summary>The result of a function that returns nothing.</summary>
-    public struct Void
+    public sealed class Void
     {
-        public static readonly Void Value = new Void();
+        public static readonly Void Instance = new Void();
+        private Void() { }
+    }
+
+    public static class Actions
+    {
+        public static Action<A, B> Empty<A, B>() => (a, b) => { };
     }
 
     public static class Functions
@@ -86,7 +92,7 @@ namespace Utilities
         public static Func<T, Void> MakeVoidFunc<T>(this Action<T> action) => t =>
         {
             action(t);
-            return Void.Value;
+            return Void.Instance;
         };
     }
 }

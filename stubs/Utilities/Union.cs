@@ -3,11 +3,10 @@ using System;
 
 namespace Utilities
 {
-    public interface IUnion<out T, out E>
+    public interface IUnion<out T, out E> : IUnionE<E>
     {
         bool HasValue { get; }
         T Value { get; }
-        E Error { get; }
     }
 
     public static class Union

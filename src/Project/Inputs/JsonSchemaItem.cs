@@ -1,7 +1,5 @@
 using TreeLanguage.Core;
 using TreeLanguage.Core.Cache;
-using TreeLanguage.Core.Llir.Validation;
-using TreeLanguage.Core.Parsing;
 using TreeLanguage.Core.Runtime;
 using Utilities;
 

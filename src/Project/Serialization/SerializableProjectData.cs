@@ -64,7 +64,7 @@ namespace CefSharpScraper.Project.Serialization
             };
             Upgrades[25] = (sp) => // 24-25
             {
-                sp.Settings.BrowsersSize = new BrowserSize { Mode = sp.Settings.SynchronizeSizes ? BrowserSizeMode.ProjectSetup : BrowserSizeMode.Unlimited }.ToString();
+                sp.Settings.BrowsersSize = new BrowserSize { Mode = sp.Settings.SynchronizeSizes ? BrowserSizeMode.Synchronize : BrowserSizeMode.Default }.ToString();
             };
         }
 
