@@ -76,7 +76,7 @@ namespace CefSharpScraper.Tests
             var gatherer = new TextGatherer(new BindingList<Step>(), "Title", "Short", true);
             gatherer.AddStep(Step<Slice>(0, 5));
             gatherer.AddStep(Step<Replace>("a", "b"));
-            Assert.Equal("Text.Short = Core.Map(Gather.Title, text => Transform.Replace(Transform.Slice(text, 0, 5), \"a\", \"b\"))", gatherer.GetCode());
+            Assert.Equal("Text.Short = (Core.Map Gather.Title \\text.(Transform.Replace (Transform.Slice text 0 5) \"a\" \"b\"))", gatherer.GetCode());
         }
 
         [Fact]

@@ -168,7 +168,8 @@ namespace CefSharpScraper.Project
 					AjaxReaders = new FunctionDatabase<AjaxInputItem>("Ajax.", HeliumConverter.Instance,
 								InternalTermSource.Instance, EnvManager, serializedProject.AjaxReaders.Select(r => new AjaxInputItem(r.Name, r.Value)));
 
-					Settings = serializedProject.Settings;
+					Settings = new ProjectSettings();
+					Settings.CopyFrom(serializedProject.Settings);
 
 					Code.AddElements(SerializableCodedTopElements.Deserialize(InternalTermSource.Generator, serializedProject.Code));
 

@@ -17,10 +17,17 @@ namespace Newtonsoft.Json.Schema
         public IList<JSchema> Items { get; } = new List<JSchema>();
         public IDictionary<string, JSchema> Properties { get; } = new Dictionary<string, JSchema>();
 
+        private static readonly (JsonObjectType from, JSchemaType to)[] Types =
+        {
+            (JsonObjectType.String, JSchemaType.String), (JsonObjectType.Number, JSchemaType.Number), (JsonObjectType.Integer, JSchemaType.Integer),
+            (JsonObjectType.Boolean, JSchemaType.Boolean), (JsonObjectType.Object, JSchemaType.Object), (JsonObjectType.Array, JSchemaType.Array),
+            (JsonObjectType.Null, JSchemaType.Null),
+        };
+
         internal static JSchema From(NJsonSchema.JsonSchema schema)
         {
             schema = schema.ActualSchema;
-            var result = new JSchema { Type = (JSchemaType)(int)schema.Type };
+            var result = new JSchema { Type = Types.Where(t => schema.Type.HasFlag(t.from)).Aggregate(JSchemaType.None, (all, t) => all | t.to) };
             if (schema.Item != null) result.Items.Add(From(schema.Item));
             foreach (var property in schema.ActualProperties) result.Properties[property.Key] = From(property.Value);
             return result;

@@ -1,5 +1,6 @@
 // Stand-in for the maker's TreeLanguage library (not available): the code elements of the scripting
-// language. This plain stand-in builds terms and keeps their code text; code it is given is kept as
+// language, written as the program's own generated code shows it: "(F a b)" applies F, "\x.body"
+// is a function of x. This plain stand-in builds terms and keeps their code text; code it is given is kept as
 // text in which the names are found (so globals can be renamed), and it is not type-checked or
 // evaluated.
 using System;
@@ -196,7 +197,7 @@ namespace TreeLanguage.Core
         public ApplicationTerm(ILambdaTerm function, IReadOnlyList<ILambdaTerm> arguments) { Function = function; Arguments = arguments; }
         public override IReadOnlyList<ICodedElement> Children => new[] { Function }.Concat(Arguments).ToList();
         public override ICodedElement WithChildren(IReadOnlyList<ICodedElement> children) => new ApplicationTerm((ILambdaTerm)children[0], children.Skip(1).Cast<ILambdaTerm>().ToList());
-        public override string Code => Function.Code + "(" + string.Join(", ", Arguments.Select(a => a.Code)) + ")";
+        public override string Code => "(" + string.Join(" ", new[] { Function }.Concat(Arguments).Select(a => a.Code)) + ")";
     }
 
     public class AbstractionTerm : CodedElement, ILambdaTerm
@@ -206,7 +207,7 @@ namespace TreeLanguage.Core
         public AbstractionTerm(string parameter, ILambdaTerm body) { Parameter = parameter; Body = body; }
         public override IReadOnlyList<ICodedElement> Children => new[] { Body };
         public override ICodedElement WithChildren(IReadOnlyList<ICodedElement> children) => new AbstractionTerm(Parameter, (ILambdaTerm)children[0]);
-        public override string Code => Parameter + " => " + Body.Code;
+        public override string Code => "\\" + Parameter + "." + Body.Code;
     }
 
     public class LiteralTerm<T> : CodedElement, ILiteralTerm<T>

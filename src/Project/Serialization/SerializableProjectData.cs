@@ -54,15 +54,15 @@ namespace CefSharpScraper.Project.Serialization
             Empty.DynamicInject = "";
             Empty.Extensions = null;
 
-            Upgrades[9] = (serializedProject) => // 8-9
+            Upgrades[8] = (serializedProject) => // 8-9
             {
                 serializedProject.TextGatherers = new List<SerializableTextGatherer>();
             };
-            Upgrades[22] = (sp) => // 21-22
+            Upgrades[21] = (sp) => // 21-22
             {
                 sp.Settings.ImageHandling = sp.Settings.BlockImages ? ImageHandling.BlockAndExtract : ImageHandling.Nothing;
             };
-            Upgrades[25] = (sp) => // 24-25
+            Upgrades[24] = (sp) => // 24-25
             {
                 sp.Settings.BrowsersSize = new BrowserSize { Mode = sp.Settings.SynchronizeSizes ? BrowserSizeMode.Synchronize : BrowserSizeMode.Default }.ToString();
             };

@@ -1,0 +1,1 @@
+return function (element) { return element.value || ""; };
