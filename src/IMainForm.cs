@@ -6,7 +6,7 @@ namespace CefSharpScraper
         /// <summary>
         /// When changesPercentage is false, the operation reports no percentage.
         /// </summary>
-        IProgressOperation StartProgressOperation(bool changesPercentage, string text = null);
+        IProgressOperation StartProgressOperation(bool changesPercentage = false, string text = null);
         void ShowQuery(string query);
         void ShowLog(bool scrollToBottom);
         void SelectItem(object dataSource);

@@ -6,6 +6,7 @@ using Utilities;
 using CefSharpServer;
 using CefSharpShared;
 using Newtonsoft.Json.Schema;
+using License = Newtonsoft.Json.Schema.License;
 using System.Diagnostics;
 
 namespace CefSharpScraper

@@ -1,6 +1,4 @@
-using CefSharp.WinForms;
 using LambdaGUI.Forms;
-using LambdaGUI.Input;
 using LambdaGUI.Lambda;
 using LambdaGUI.Utils;
 using Newtonsoft.Json;
@@ -10,22 +8,13 @@ using CefSharp;
 using LambdaGUI;
 using static System.Environment;
 using Utilities;
-using Utilities.Data;
-using Utilities.Async;
 using Application = System.Windows.Forms.Application;
 using CefSharpScraper.Forms;
-using CefSharpScraper.Forms.Wizard;
 using CefSharpScraper.TextManipulation;
-using QWhale.Syntax;
 using CefSharpShared;
 using CefSharpShared.Utils;
 using static TreeLanguage.Core.EnvironmentManager;
-using QWhale.Common;
-using LambdaGUI.Protos;
-using static TreeLanguage.CoreExtensions;
-using static TreeLanguage.Utilities.Shunting;
 using CefSharpScraper.Project.Serialization;
-using static QWhale.Syntax.QErrorType;
 using CefSharpScraper.Forms.Licensing;
 using CefSharpShared.States;
 using System.Management;
@@ -37,26 +26,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using CefSharpScraper.Static;
 using CefSharpScraper.Project.Inputs;
-using CefSharpScraper.Project.Serialization.Elements;
-using ProjectDatabase.Tables;
-using Request = CefSharpScraper.Licensing.Request;
 using TreeLanguage;
 using System.Threading;
-using LambdaGUI.ImGUIEditors;
 using System.Windows.Forms;
 using System.Web.UI.WebControls;
 using SourceSetExtensions = Utilities.SourceSetExtensions;
-using Utilities.Web;
-using CefSharpScraper.Project.Inputs.HttpRequests;
-using CefSharpScraper.Forms.Wizard.QuickStart;
-using CefSharpScraper.Forms.Wizard.Data;
-using CefSharpScraper.Project.Serialization.Elements.Values;
-using CefSharpScraper.Forms.Wizard.ScrapingModels;
-using CefSharpScraper.Forms.Wizard.Login;
 using ObservableSetExtensions = Utilities.ObservableSetExtensions;
-using CefSharpScraper.Project.Premade;
 using System.Collections.Immutable;
 
 namespace CefSharpScraper
@@ -97,9 +73,9 @@ namespace CefSharpScraper
                 return Task.Run(() =>
                 {
                     return ScraperProject.Load(
-                        path: path,
+                        fullPath: path,
                         readOnly: false,
-                        viewSource: () =>
+                        openOnBadCode: () =>
                         {
                             if (ignoreProjectCode) return true;
 
@@ -111,7 +87,7 @@ namespace CefSharpScraper
                             saveAfter = result.Item2;
                             return result.Item1;
                         },
-                        missingExtensionsAction: (missing) =>
+                        alertOnMissingExtensions: (missing) =>
                         {
                             string s = missing.Extensions.Count > 1 ? "s are" : " is";
 

@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 using CefSharpScraper.Cryptography;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class CryptographyTests
     {

@@ -7,7 +7,7 @@ using CefSharpShared;
 using Utilities;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class DataTests : IDisposable
     {

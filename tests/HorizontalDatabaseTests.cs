@@ -8,7 +8,7 @@ using TreeLanguage.Core.Cache;
 using Utilities;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class HorizontalDatabaseTests : IDisposable
     {

@@ -12,7 +12,7 @@ using OfficeOpenXml;
 using Utilities;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class ImportExportTests : IDisposable
     {

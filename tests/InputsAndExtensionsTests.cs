@@ -18,9 +18,9 @@ using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Utils;
 using Utilities;
 using Xunit;
-using static CefSharpScraper.Tests.Scripting;
+using static CefSharpScraper.UnitTests.Scripting;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     /// <summary>An extension as an extension assembly holds one.</summary>
     public class SumsExtension : HeliumExtension

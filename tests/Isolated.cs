@@ -4,7 +4,7 @@ using System.IO;
 // Isolated runs change process-wide environment variables, so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     /// <summary>
     /// Runs a test body in a new application domain whose user folders (home, application data)

@@ -4,7 +4,7 @@ using CefSharpScraper.Extraction;
 using CefSharpScraper.JSON;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class JsonEditorTests
     {

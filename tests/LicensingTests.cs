@@ -5,7 +5,7 @@ using CefSharpScraper.Licensing;
 using Activator = CefSharpScraper.Licensing.Activator;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class LicensingTests
     {

@@ -10,7 +10,7 @@ using TreeLanguage.Core.Cache;
 using Utilities;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class ProjectTests : IDisposable
     {

@@ -13,9 +13,9 @@ using TreeLanguage.Core.TypeChecking;
 using TreeLanguage.Utils;
 using Utilities;
 using Xunit;
-using static CefSharpScraper.Tests.Scripting;
+using static CefSharpScraper.UnitTests.Scripting;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class RuntimeTests : ProjectFixture
     {

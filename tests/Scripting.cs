@@ -11,7 +11,7 @@ using TreeLanguage.Core.Runtime;
 using TreeLanguage.Utils;
 using Utilities;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     /// <summary>A new project in a folder of its own, with a scraping context on it.</summary>
     public abstract class ProjectFixture : System.IDisposable

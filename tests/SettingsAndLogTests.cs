@@ -7,7 +7,7 @@ using CefSharpScraper.Project;
 using Utilities;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class SettingsAndLogTests
     {

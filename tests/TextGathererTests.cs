@@ -3,7 +3,7 @@ using System.Linq;
 using CefSharpScraper.TextManipulation;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class TextGathererTests
     {

@@ -2,7 +2,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using TreeLanguage.Core.Cache;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     /// <summary>Writes JSON through a universal data writer and reads it back, following the type.</summary>
     static class UniversalJson

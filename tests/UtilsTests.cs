@@ -3,7 +3,7 @@ using CefSharpScraper.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-namespace CefSharpScraper.Tests
+namespace CefSharpScraper.UnitTests
 {
     public class UtilsTests
     {

@@ -23,12 +23,10 @@ using CefSharpScraper.TextManipulation;
 using CefSharpScraper.Data.Connections;
 using CefSharpScraper.Forms.Wizard;
 using CefSharpScraper.KindGeneration;
-using TreeLanguage.Core.EnvironmentManager;
 using LambdaGUI;
 using LambdaGUI.LambdaTokens.Parsing;
 using LambdaGUI.LambdaTokens.LambdaToken;
 using LambdaGUI.Lambda;
-using LambdaGUI.Dummy.Token;
 using System.Collections.Immutable;
 using System.Xml.Serialization;
 
@@ -70,6 +68,7 @@ namespace CefSharpScraper.Forms
             }
         }
 
+        MainBrowser _Browser;
         CancellationTokenSource WizardCanceller;
         public bool ReadOnly
         {
@@ -685,7 +684,7 @@ namespace CefSharpScraper.Forms
                         ),
                         ProjectNodeInfo.Parent("Scripts", ProjectNodeImages.Script,
                             // Scripting node.
-                            Project.Scripts.ToSourceSet().Select((s) => ProjectNodeInfo.Child(s.Name, s.Type == ScriptType.Scripter ? ProjectNodeImages.Script : ProjectNodeImages.JavaScriptSelector, s, () => Countable.LazyConcat(Countable.Units<ProjectButton
+                            Project.Scripts.ToSourceSet().Select((s) => ProjectNodeInfo.Child(s.Name, s.Type == ScriptType.Raw ? ProjectNodeImages.Script : ProjectNodeImages.JavaScriptSelector, s, () => Countable.LazyConcat(Countable.Units<ProjectButton
                             >(
                                 new ProjectButton("Edit Script", true, ProjectButtonImages.Edit, () =>
                                 {
@@ -696,13 +695,13 @@ namespace CefSharpScraper.Forms
                                     // Scripter scripts are copied as written; selector scripts are
                                     // re-emitted from their JSON with true as the flag, while
                                     // edits from the browser pass false.
-                                    _ = WinForms.WindowsFuckupsWorkarounds.Clipboard.TrySetText(s.Type == ScriptType.Scripter ? s.Code : SelectorScript.SetJSON(SelectorScript.GetJSON(s.Code), true));
+                                    _ = WinForms.WindowsFuckupsWorkarounds.Clipboard.TrySetText(s.Type == ScriptType.Raw ? s.Code : SelectorScript.SetJSON(SelectorScript.GetJSON(s.Code), true));
                                 }),
                                 new ProjectButton("Remove Script", false, ProjectButtonImages.Delete, () =>
                                 {
                                     Project.Scripts.Remove(s);
                                 }, false, StandardProjectButtonType.Delete)),
-                            s.Type == ScriptType.Scripter ? Countable.Empty<ProjectButtonInfo>() : Countable.Units<ProjectButtonInfo>(
+                            s.Type == ScriptType.Raw ? Countable.Empty<ProjectButtonInfo>() : Countable.Units<ProjectButtonInfo>(
                                 // Add extra controls if this is a selector script.
                                 ProjectSeparator.Instance,
                                 new ProjectButton("Preview Selector in Browser", false, ProjectButtonImages.SelectKind, async () =>

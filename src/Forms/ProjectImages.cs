@@ -48,7 +48,10 @@ namespace CefSharpScraper.Forms
         DataInputs = 13,
         Script = 14,
         SelectorScript = 15,
-        Padlock = 16
+        Padlock = 16,
+        Assignment = 17,
+        DatabaseGear = 18,
+        JavaScriptSelector = 19
     }
     public enum StandardProjectButtonType
     {

@@ -13,8 +13,8 @@ namespace CefSharpScraper.Licensing
         internal static TrialInfo TrialInfo { get; private set; }
 
         /// <summary>
-        /// Trial state is computed once, on first use of the class. Later StartTrial or
-        /// SaveLastUsed calls do not refresh TrialInfo.
+        /// Trial state is computed on first use of the class, and again when the trial starts.
+        /// SaveLastUsed does not refresh TrialInfo.
         /// </summary>
         static TrialManager()
         {
@@ -86,6 +86,7 @@ namespace CefSharpScraper.Licensing
                 PersistentData.Save(InstallationDateKey, Encrypt(DateTime.Now.ToString()));
                 PersistentData.Save(LastUsedDateKey, Encrypt(DateTime.Now.ToString()));
                 PersistentData.Save(TrialDaysKey, Encrypt("10"));
+                TrialInfo = Authenticator.TrialInfo = GetTrialInfo();
             }
             catch (Exception)
             {

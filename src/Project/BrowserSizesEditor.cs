@@ -37,6 +37,9 @@ namespace CefSharpScraper.Project
         public int Width { get; set; }
         public int Height { get; set; }
         public BrowserSizeMode Mode { get; set; }
+        /// <summary>The size of each browser tab; it counts only when the tabs do not size themselves.</summary>
+        public System.Drawing.Size TabSize => new System.Drawing.Size(Width, Height);
+        public bool AutoSizeTab => Mode != BrowserSizeMode.Custom;
 
         public static BrowserSize Parse(string text)
         {

@@ -486,6 +486,19 @@ namespace CefSharpScraper.Project
 			HasChanges = false;
 		}
 
+		/// <summary>The number of browsers the project runs at once.</summary>
+		public int Parallel => Math.Min(Settings.MaxBrowsers, UserSettings.Current.BrowserCount);
+
+		/// <summary>The text of the file of that name in the project's folder; null when there is none.</summary>
+		public string GetResource(string name)
+		{
+			var path = Path.Combine(FolderPath, name);
+			return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+		}
+
+		/// <summary>The attributes of a premade global; no global of this build comes from a premade.</summary>
+		public IMaybe<string> GetPremadeAttributesJSON(string name) => Maybe.Nothing<string>();
+
 		public static ScraperProject Create(string folderPath, string projectName)
 		{
 			var project = new ScraperProject(folderPath, projectName, out var _);

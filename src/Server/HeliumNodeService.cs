@@ -4,7 +4,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
-using CefSharp.WinForms;
 using CefSharpServer;
 using CefSharpShared;
 using CefSharpScraper.Lambda;
@@ -59,7 +58,7 @@ namespace CefSharpScraper.Server
 			PromiseResolver = new JavaScriptPromiseResolver("___resolver");
 			Library = new LibraryObject(() => new LibraryContext(HeliumConverter.Instance, project,
 				new DummyTopElementEditor(), browsers.ToCountable(), project.Settings.MaxBrowsers,
-				SavedElements, TemporaryData, strict: true));
+				SavedElements, TemporaryData, readOnly: true));
 			// The main browser starts here without blocking the constructor. Callers await this
 			// task before using it.
 			MainBrowser = Task.Run(async () =>

@@ -12,11 +12,22 @@ using TreeLanguage.Core;
 using TreeLanguage.Core.Runtime;
 using TreeLanguage.Utils;
 using Utilities;
+using CefSharpShared.Utils;
+using CefSharpShared.States;
 
 namespace CefSharp
 {
     /// <summary>A frame of a page.</summary>
-    public interface IFrame { }
+    public interface IFrame
+    {
+        Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl, TimeSpan? timeout = null);
+    }
+
+    public class AddressChangedEventArgs : EventArgs
+    {
+        public string Address { get; }
+        public AddressChangedEventArgs(string address) { Address = address; }
+    }
 
     public enum MouseButtonType { Left = 0, Middle = 1, Right = 2 }
 
@@ -84,9 +95,13 @@ namespace CefSharpShared
     {
         long Id { get; }
         string Address { get; }
+        bool IsOffscreen { get; }
+        event EventHandler<CefSharp.AddressChangedEventArgs> AddressChanged;
+        event EventHandler<CefSharp.OffScreen.OnPaintEventArgs> NewBitmap;
         Task<List<CefSharp.Cookie>> GetCookies(string url = null);
         Task ClearElementCache();
-        void FindElement(ElementSelector selector, CancellationToken ct);
+        /// <summary>Throws at once when the element is not there.</summary>
+        Task<ElementInfo> FindElement(ElementSelector selector, CancellationToken ct);
         Task<JavaScriptResult> EvaluateReadOnlyScript(long frame, string code, int timeout);
         BrowserPromise CreatePromise();
         Task<IErrorMonad<string>> WaitForPromise(long promiseId, long browserId, long pagePromiseId, CancellationToken ct);
@@ -99,12 +114,28 @@ namespace CefSharpShared
         Task AddToSelection(long frame, IndexedSelector indexed);
         string SaveScreenshot(string fileName, TimeSpan timeout);
         Task<string> Download(string url, string fileName, bool overwrite, CancellationToken ct);
+        Task<BrowserRuntimeSettings> GetRuntimeSettings();
+        ICountable<UrlPattern> GetBlockList();
+        Screenshot ScreenshotOrNull(TimeSpan timeout);
     }
 
     /// <summary>A browser that can be driven.</summary>
     public interface IScrapingBrowser : IReadOnlyBrowser
     {
-        Task<JavaScriptResult> EvaluateJavaScript(long frame, string code, int timeout);
+        Task<JavaScriptResult> EvaluateJavaScript(long frame, string code, int timeout = -1);
+        Task<JavaScriptResult[]> EvaluateJavaScriptOnAllFrames(string code);
+        Task SetRuntimeSettings(BrowserRuntimeSettings settings);
+        Task SetBlockList(ICountable<UrlPattern> list);
+        Task SetDynamicInject(string code);
+        Task ClickElement(long frame, IndexedSelector indexed);
+        Task PressKey(long frame, int keyCode);
+        Task TypeText(long frame, string text, int delay, CancellationToken ct);
+        Task StopLoading();
+        /// <summary>Selects the elements of a selector (its JSON) in the page.</summary>
+        Task SelectKind(string json, bool all);
+        /// <summary>The selector with the elements selected in the page added to its samples.</summary>
+        Task<string> AddSelectionToKind(string json);
+        Task<string> CreateKindFromSelection();
         Task<string> HandleDownload(long frame, string code, string fileName, CancellationToken ct);
         Task Load(string url);
         Task ClearAllCookies();
@@ -113,19 +144,56 @@ namespace CefSharpShared
     /// <summary>The browser stand-in: it logs and keeps its address, and has no page.</summary>
     public class ScrapingBrowser : IScrapingBrowser
     {
+        /// <summary>Starts the browser engine: with none present, only its settings are kept.</summary>
+        public static void InitializeCef(InitCefSettings settings) => InitSettings = settings;
+        public static InitCefSettings InitSettings { get; private set; }
+
         private static long LastId;
         public long Id { get; } = Interlocked.Increment(ref LastId);
         public string Address { get; private set; } = "about:blank";
+        public bool IsOffscreen { get; }
         public event Action<LogType, string, string> Logged;
+        public event EventHandler<CefSharp.AddressChangedEventArgs> AddressChanged;
+        public event EventHandler<CefSharp.OffScreen.OnPaintEventArgs> NewBitmap;
+        private readonly BrowserRuntimeSettings Settings = new BrowserRuntimeSettings();
+        private ICountable<UrlPattern> BlockList = Countable.Empty<UrlPattern>();
+
+        public ScrapingBrowser(bool isOffscreen = false) { IsOffscreen = isOffscreen; }
 
         public void Log(LogType type, string status, string message) => Logged?.Invoke(type, status, message);
         public Task<List<CefSharp.Cookie>> GetCookies(string url = null) => Task.FromResult(new List<CefSharp.Cookie>());
         public Task ClearElementCache() => Task.CompletedTask;
         public Task PrepareToRunInBrowser() => Task.CompletedTask;
         public Task ClearAllCookies() => Task.CompletedTask;
-        public void FindElement(ElementSelector selector, CancellationToken ct) => throw new NoBrowserEngineException();
+        public Task<ElementInfo> FindElement(ElementSelector selector, CancellationToken ct) => throw new NoBrowserEngineException();
         public Task<JavaScriptResult> EvaluateReadOnlyScript(long frame, string code, int timeout) => Task.FromResult(JavaScriptResult.NoEngine());
-        public Task<JavaScriptResult> EvaluateJavaScript(long frame, string code, int timeout) => Task.FromResult(JavaScriptResult.NoEngine());
+        public Task<JavaScriptResult> EvaluateJavaScript(long frame, string code, int timeout = -1) => Task.FromResult(JavaScriptResult.NoEngine());
+        public Task<JavaScriptResult[]> EvaluateJavaScriptOnAllFrames(string code) => Task.FromResult(new[] { JavaScriptResult.NoEngine() });
+        public Task<BrowserRuntimeSettings> GetRuntimeSettings() => Task.FromResult(Settings.Copy());
+        public ICountable<UrlPattern> GetBlockList() => BlockList;
+        public Screenshot ScreenshotOrNull(TimeSpan timeout) => null;
+        public Task ClickElement(long frame, IndexedSelector indexed) => Fail<bool>();
+        public Task PressKey(long frame, int keyCode) => Fail<bool>();
+        public Task TypeText(long frame, string text, int delay, CancellationToken ct) => Fail<bool>();
+        public Task StopLoading() => Task.CompletedTask;
+        public Task SelectKind(string json, bool all) => Fail<bool>();
+        public Task<string> AddSelectionToKind(string json) => Fail<string>();
+        public Task<string> CreateKindFromSelection() => Fail<string>();
+
+        /// <summary>Takes the values that are set in the given settings.</summary>
+        public Task SetRuntimeSettings(BrowserRuntimeSettings settings)
+        {
+            Settings.Apply(settings);
+            return Task.CompletedTask;
+        }
+
+        public Task SetBlockList(ICountable<UrlPattern> list)
+        {
+            BlockList = list;
+            return Task.CompletedTask;
+        }
+
+        public Task SetDynamicInject(string code) => SetRuntimeSettings(new BrowserRuntimeSettings { DynamicJs = code });
         public BrowserPromise CreatePromise() => new BrowserPromise();
         public Task<IErrorMonad<string>> WaitForPromise(long promiseId, long browserId, long pagePromiseId, CancellationToken ct) =>
             Task.FromResult(ErrorMonad.Error<string>(new NoBrowserEngineException()));
@@ -141,7 +209,11 @@ namespace CefSharpShared
         /// <summary>Keeps the address; no page is loaded.</summary>
         public Task Load(string url)
         {
-            Address = url;
+            if (Address != url)
+            {
+                Address = url;
+                AddressChanged?.Invoke(this, new CefSharp.AddressChangedEventArgs(url));
+            }
             return Task.CompletedTask;
         }
 
@@ -203,6 +275,7 @@ namespace CefSharpShared
         public ElementsSelector AddScript(string functionBody) => Add("script", functionBody);
         public ElementsSelector Css(string css) => Add("css", css);
         public ElementsSelector AddToFrame(string type, string value) => FrameSelector.Add(type, value);
+        public ElementSelector EnterFrame() => FrameDocument(this);
 
         public override string ToString() => IsTopDocument ? "top" : (Parent.HasValue ? Parent.Value + " / " : "") + Indexed;
     }
@@ -316,7 +389,16 @@ namespace CefSharpShared.States
     public class FullRecordingBrowser : RecordingBrowser
     {
         public IScrapingBrowser ScrapingBrowser { get; }
-        public FullRecordingBrowser(IScrapingBrowser browser, RecordingBrowser parentBrowser = null) : base(browser, parentBrowser) { ScrapingBrowser = browser; }
+        public int Id { get; }
+        public FullRecordingBrowser(IScrapingBrowser browser, RecordingBrowser parentBrowser = null, int id = 0) : base(browser, parentBrowser)
+        {
+            ScrapingBrowser = browser;
+            Id = id;
+        }
+
+        /// <summary>A recorder of the browser with the given settings; the element maker makes the elements of its states.</summary>
+        public static Task<FullRecordingBrowser> Create(int id, IScrapingBrowser browser, Func<IState, ILambdaElement> createElement,
+            InitCefSettings initSettings, ScrapingBrowserSettings settings) => Task.FromResult(new FullRecordingBrowser(browser, null, id));
 
         public Task ResetBrowser()
         {

@@ -20,10 +20,11 @@ namespace CefSharpShared
     {
         public static readonly IProgressOperation None = new ProgressOperation(null);
         private readonly Action<double> Report;
-        public ProgressOperation(Action<double> report) { Report = report; }
+        private Action OnDispose;
+        public ProgressOperation(Action<double> report, Action onDispose = null) { Report = report; OnDispose = onDispose; }
 
         public ITotalProgressOperation AsTotal(long total) => new Total(this, total);
-        public void Dispose() { }
+        public void Dispose() => System.Threading.Interlocked.Exchange(ref OnDispose, null)?.Invoke();
 
         private class Total : ITotalProgressOperation
         {

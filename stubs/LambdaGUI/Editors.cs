@@ -1,7 +1,147 @@
 // Stand-in for the maker's LambdaGUI library (not available): the editor-manager plumbing of the
-// program's docked editors.
+// program's docked editors, for real: each project collection has a container that makes its editor
+// window when one of its elements is first edited, and the manager finds the container of an element.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using LambdaGUI.Forms;
+using Utilities;
+using WeifenLuo.WinFormsUI.Docking;
+
 namespace LambdaGUI
 {
-    /// <summary>Holds an editor shown in the main window.</summary>
-    public class EditorContainer { }
+    /// <summary>Makes and keeps the editor window of one collection.</summary>
+    public class EditorContainer
+    {
+        private readonly Func<object, IEditorForm> Create;
+        private readonly bool OnePerElement;
+        private readonly Dictionary<object, IEditorForm> Forms = new Dictionary<object, IEditorForm>();
+
+        /// <summary>One window edits every element of the collection.</summary>
+        public EditorContainer(Func<IEditorForm> create)
+        {
+            Create = _ => create();
+        }
+
+        /// <summary>Each element gets a window made for it.</summary>
+        public EditorContainer(Func<object, IEditorForm> create)
+        {
+            Create = create;
+            OnePerElement = true;
+        }
+
+        public void Edit(object element)
+        {
+            var key = OnePerElement ? element : this;
+            if (!Forms.TryGetValue(key, out var form) || form.IsDisposed)
+                Forms[key] = form = Create(element);
+            form.Edit(element);
+        }
+
+        public void Close()
+        {
+            foreach (var form in Forms.Values.Where(f => !f.IsDisposed).ToList()) form.Close();
+            Forms.Clear();
+        }
+    }
+}
+
+namespace LambdaGUI.Utils
+{
+    public interface IEditorManager
+    {
+        void Edit(object element);
+    }
+
+    /// <summary>Opens the editor of an element: the one registered for the collection that holds it.</summary>
+    public class EditorManager : IEditorManager
+    {
+        private readonly List<(IObservableSet<object> collection, EditorContainer container)> Containers = new List<(IObservableSet<object>, EditorContainer)>();
+
+        public EditorContainer this[IObservableSet<object> collection]
+        {
+            set
+            {
+                Containers.RemoveAll(c => c.collection == collection);
+                Containers.Add((collection, value));
+            }
+        }
+
+        public void Edit(object element)
+        {
+            var found = Containers.FirstOrDefault(c => c.collection.Contains(element));
+            if (found.container == null) throw new ArgumentException("No editor edits this element.");
+            found.container.Edit(element);
+        }
+
+        /// <summary>Closes every editor window and forgets the collections.</summary>
+        public void Clear()
+        {
+            Containers.ForEach(c => c.container.Close());
+            Containers.Clear();
+        }
+    }
+
+    /// <summary>The thread of a control: work from other threads is marshalled onto it.</summary>
+    public class ControlSyncContext : ISyncContext
+    {
+        private readonly Control Control;
+        public ControlSyncContext(Control control) { Control = control; }
+        public T InvokeIfRequired<T>(Func<T> func) => Control.InvokeRequired ? (T)Control.Invoke(func) : func();
+        public void InvokeIfRequired(Action action) => InvokeIfRequired(() => { action(); return true; });
+    }
+}
+
+namespace LambdaGUI.Forms
+{
+    /// <summary>A control that edits one element at a time.</summary>
+    public interface IEditor
+    {
+        void Edit(object element);
+    }
+
+    public interface IEditorForm
+    {
+        bool IsDisposed { get; }
+        void Edit(object element);
+        void Close();
+    }
+
+    /// <summary>What an editor window's buttons can do now.</summary>
+    public class ButtonStatus { }
+
+    public interface IHasButtonStatus
+    {
+        IPropertySource<ButtonStatus> ButtonStatusProperty { get; }
+    }
+
+    /// <summary>A docked window around an editor control.</summary>
+    public class EditorForm : DockContent, IEditorForm
+    {
+        private readonly Control Editor;
+        private readonly DockPanel DockManager;
+
+        public EditorForm(Control editor, DockPanel dockManager)
+        {
+            Editor = editor;
+            DockManager = dockManager;
+            Text = editor.Text;
+            editor.Dock = DockStyle.Fill;
+            Controls.Add(editor);
+        }
+
+        public void Edit(object element)
+        {
+            ((IEditor)Editor).Edit(element);
+            Text = element is INamed named ? named.Name : element.ToString();
+            if (DockPanel == null) Show(DockManager, DockState.Document);
+            else Activate();
+        }
+    }
+
+    public static class EditorForms
+    {
+        public static EditorForm CreateEditorForm(this Control editor, DockPanel dockManager) => new EditorForm(editor, dockManager);
+    }
 }

@@ -51,7 +51,7 @@ namespace LambdaGUI.Lambda
     }
 
     /// <summary>The context the console runs code in.</summary>
-    public abstract class ConsoleContext : IConsoleContext, IDisposable
+    public abstract partial class ConsoleContext : IConsoleContext, IDisposable
     {
         public ILambdaProject Project { get; }
         public IConverter Converter { get; }
@@ -106,7 +106,7 @@ namespace LambdaGUI.Lambda
     {
         public class Element : DatabaseElement<T>, INamedTopElement
         {
-            public string Name { get; }
+            public override string Name { get; }
             public TopElementKind Kind => TopElementKind.BuiltIn;
             public Element(string prefix, T item) : base(item.Name, item) { Name = prefix + item.Name; }
         }

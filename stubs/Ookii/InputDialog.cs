@@ -6,6 +6,12 @@ using System.Windows.Forms;
 
 namespace Ookii.Dialogs.WinForms
 {
+    public class OkButtonClickedEventArgs : CancelEventArgs
+    {
+        public string Input { get; }
+        public OkButtonClickedEventArgs(string input) { Input = input; }
+    }
+
     public class InputDialog : Component
     {
         public string WindowTitle { get; set; }
@@ -15,7 +21,7 @@ namespace Ookii.Dialogs.WinForms
         public int MaxLength { get; set; } = 32767;
 
         /// <summary>Raised when OK is clicked; setting Cancel keeps the dialog open.</summary>
-        public event CancelEventHandler OkButtonClicked;
+        public event EventHandler<OkButtonClickedEventArgs> OkButtonClicked;
 
         public DialogResult ShowDialog(IWin32Window owner = null)
         {
@@ -33,7 +39,7 @@ namespace Ookii.Dialogs.WinForms
                 {
                     if (form.DialogResult != DialogResult.OK) return;
                     Input = box.Text;
-                    var args = new CancelEventArgs();
+                    var args = new OkButtonClickedEventArgs(Input);
                     OkButtonClicked?.Invoke(this, args);
                     e.Cancel = args.Cancel;
                 };

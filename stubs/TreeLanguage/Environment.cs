@@ -169,7 +169,7 @@ namespace TreeLanguage.Core
     /// The environment of a project: the base environment with the elements of its pages. Changes
     /// made inside a transaction are told when it commits, and undone when it is not committed.
     /// </summary>
-    public class EnvironmentManager : UnsafeEnvironmentManagerBase
+    public class EnvironmentManager : UnsafeEnvironmentManagerBase, ITransactionManager, IObservableSet<object>
     {
         private readonly ITypeEnvironment BaseEnvironment;
         private readonly List<IPage> Pages = new List<IPage>();
@@ -179,6 +179,14 @@ namespace TreeLanguage.Core
         private int Depth;
 
         public event SetChangedEventHandler SetChanged;
+        public event EventHandler<TransactionCompleteEventArgs> TransactionComplete;
+
+        private IEnumerable<object> Elements => Pages.SelectMany(p => p.Elements);
+        public int Count => Elements.Count();
+        public bool Contains(object item) => Elements.Contains(item);
+        public IImmutableCollection<object> ToImmutable() => Elements.ToList().AsCollection();
+        public IEnumerator<object> GetEnumerator() => Elements.ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         public EnvironmentManager(ITypeEnvironment baseEnvironment) { BaseEnvironment = baseEnvironment; }
 
@@ -253,6 +261,7 @@ namespace TreeLanguage.Core
                 foreach (var u in undo) u();
                 foreach (var h in handlers) h.OnRollbackAction?.Invoke();
             }
+            TransactionComplete?.Invoke(this, new TransactionCompleteEventArgs(commit));
         }
 
         private interface IPageEvents
@@ -275,7 +284,7 @@ namespace TreeLanguage.Core
         }
 
         /// <summary>A set of elements of one term source in the environment.</summary>
-        public class Page<T> : IEditableSet<T>, IPage, IPageEvents where T : class
+        public class Page<T> : IEditableSet<T>, IPage, IPageEvents, ITransactionManager where T : class
         {
             private readonly List<T> Items = new List<T>();
             private readonly ITermSource Source;
@@ -301,6 +310,11 @@ namespace TreeLanguage.Core
             void IPageEvents.Raise(ISetChangedEventArgs args) => SetChanged?.Invoke(this, args);
 
             public void PerformTransaction(Action action, params TransactionHandlers[] handlers) => EnvManager.PerformTransaction(action, handlers);
+            public event EventHandler<TransactionCompleteEventArgs> TransactionComplete
+            {
+                add => EnvManager.TransactionComplete += value;
+                remove => EnvManager.TransactionComplete -= value;
+            }
 
             private void Change(ISetChangeInfo<T> change, Action undo) => EnvManager.Changed(this, new SetChangedEventArgs<T>(new[] { change }), undo);
 
@@ -326,6 +340,24 @@ namespace TreeLanguage.Core
                 if (index < 0) throw new ArgumentException("The element is not in the page.");
                 Items[index] = newItem;
                 Change(SetChangeInfo.Replace(oldItem, newItem), () => Items[index] = oldItem);
+            }
+
+            /// <summary>
+            /// Renames the global in the code of the page's elements, as a whole name with or without
+            /// its @; the elements named by it are renamed too when definitions is set.
+            /// </summary>
+            public void ReplaceGlobals(string oldName, string newName, bool definitions)
+            {
+                var reference = new System.Text.RegularExpressions.Regex(@"(?<![\w.@])(@?)" + System.Text.RegularExpressions.Regex.Escape(oldName) + @"(?![\w])");
+                var definition = new System.Text.RegularExpressions.Regex(@"^\s*@?([\w.]+)\s*=");
+                foreach (var element in Items.OfType<ICodedTopElement>().ToList())
+                {
+                    var name = definition.Match(element.Code).Groups[1];
+                    var code = reference.Replace(element.Code, match => !definitions && name.Success && match.Index + match.Groups[1].Length == name.Index
+                        ? match.Value : match.Groups[1].Value + newName);
+                    if (code != element.Code)
+                        Replace((T)element, (T)TreeLanguage.Parsing.LambdaCompiler.CompileTopElements(Generator, code).Single());
+                }
             }
 
             public Page<T> AddElements(IEnumerable<T> items)

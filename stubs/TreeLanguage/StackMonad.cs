@@ -26,6 +26,7 @@ namespace TreeLanguage.Utils
     public interface IStackResult<out T>
     {
         bool HasValue { get; }
+        bool HasError { get; }
         T Value { get; }
         /// <summary>Null when the run ended empty.</summary>
         Exception Error { get; }
@@ -36,6 +37,7 @@ namespace TreeLanguage.Utils
         public static readonly StackResult<T> Empty = new StackResult<T>(false, default, null);
         private readonly T _Value;
         public bool HasValue { get; }
+        public bool HasError => Error != null;
         public Exception Error { get; }
         public T Value => HasValue ? _Value : throw new InvalidOperationException("The action has no value.", Error);
         private StackResult(bool hasValue, T value, Exception error) { HasValue = hasValue; _Value = value; Error = error; }
@@ -166,8 +168,17 @@ namespace TreeLanguage.Utils
         public static Task<IStackResult<T>> RunWithAsyncSupport<T>(IStackAction<T> action, IStackMonadContext context, CancellationToken token) =>
             Task.Run(() => Run(action, context, token));
 
+        public static Task<IStackResult<T>> RunAsync<T>(this IStackAction<T> action, IStackMonadContext context, CancellationToken token) =>
+            RunWithAsyncSupport(action, context, token);
+
+        /// <summary>The error's message with the messages of its inner errors, one per line.</summary>
+        public static string Stringify(this Exception error) =>
+            error.InnerException == null ? error.Message : error.Message + Environment.NewLine + error.InnerException.Stringify();
+
+        public static string IndentDown(this string text, string indent) => Environment.NewLine + indent + text.Replace(Environment.NewLine, Environment.NewLine + indent);
+
         /// <summary>Tells what ended a run that has no value.</summary>
-        public static R ReadException<R>(Exception error, Func<R> onEmpty, Func<StackMonadException, R> onStackError, Func<Exception, R> onException) =>
+        public static R ReadException<R>(this Exception error, Func<R> onEmpty, Func<StackMonadException, R> onStackError, Func<Exception, R> onException) =>
             error == null ? onEmpty() : error is StackMonadException sme ? onStackError(sme) : onException(error);
     }
 

@@ -364,5 +364,14 @@ namespace TreeLanguage.Parsing
             var name = (text ?? "").Trim();
             return GlobalName.IsMatch(name) ? Maybe.Just(name) : Maybe.Nothing<string>();
         }
+
+        private static readonly Regex MemberName = new Regex(@"^[A-Za-z_]\w*$");
+
+        /// <summary>The name as a member of a module (the Name of Select.Name), or nothing when it cannot be one.</summary>
+        public static IMaybe<string> FixNamespaceMember(string text)
+        {
+            var name = (text ?? "").Trim();
+            return MemberName.IsMatch(name) ? Maybe.Just(name) : Maybe.Nothing<string>();
+        }
     }
 }

@@ -144,10 +144,54 @@ namespace TreeLanguage.Core.Cache
         bool Remove(string name);
     }
 
+    public static class UniversalDataReader
+    {
+        /// <summary>Writes the value that the reader reads, following the reader's type.</summary>
+        public static void WriteTo(IUniversalDataReader reader, IUniversalDataWriter writer) => Write(reader, reader.Type, writer);
+
+        private static void Write(IUniversalDataReader reader, UniversalType type, IUniversalDataWriter writer)
+        {
+            if (reader == null)
+            {
+                writer.Null();
+                return;
+            }
+            switch (type is UniversalTreeType tree ? tree.NodeType : type)
+            {
+                case UniversalListType list:
+                    writer.StartArray();
+                    foreach (var item in reader.ReadArray()) Write(item, list.ItemType, writer);
+                    writer.EndArray();
+                    break;
+                case UniversalObjectType obj:
+                    writer.StartObject();
+                    foreach (var member in obj.Members)
+                    {
+                        writer.PropertyName(member.Name);
+                        Write(reader.ReadProperty(member.Name), member.Type, writer);
+                    }
+                    writer.EndObject();
+                    break;
+                case UniversalSimpleType simple when simple.Kind == UniversalTypeKind.Number:
+                    writer.Value(reader.ReadNumber());
+                    break;
+                case UniversalSimpleType simple when simple.Kind == UniversalTypeKind.Bool:
+                    writer.Value(reader.ReadBoolean());
+                    break;
+                default:
+                    var text = reader.ReadString();
+                    if (text == null) writer.Null();
+                    else writer.Value(text);
+                    break;
+            }
+        }
+    }
+
     /// <summary>A database item as an element of the language's environment.</summary>
-    public abstract class DatabaseElement
+    public abstract class DatabaseElement : INamed
     {
         public readonly string ItemName;
+        public virtual string Name => ItemName;
         public abstract UniversalType UniversalType { get; }
         public abstract IUniversalDatabaseItem Item { get; }
         protected DatabaseElement(string itemName) { ItemName = itemName; }
@@ -157,6 +201,7 @@ namespace TreeLanguage.Core.Cache
     {
         public readonly T DatabaseItem;
         public DatabaseElement(string itemName, T databaseItem) : base(itemName) { DatabaseItem = databaseItem; }
+        public IUniversalDataReader CreateReader() => DatabaseItem.CreateReader();
         public override UniversalType UniversalType => DatabaseItem.UniversalType;
         public override IUniversalDatabaseItem Item => DatabaseItem;
     }

@@ -37,6 +37,14 @@ namespace Utilities
 
     public static class Countable
     {
+        public static void Deconstruct<K, V>(this KeyValuePair<K, V> pair, out K key, out V value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
+
+        public static IIndexable<T> ToIndexed<T>(this IEnumerable<T> items) => items.ToCountable();
+
         public static ICountable<T> AsCountable<T>(this IReadOnlyList<T> items) => items as ICountable<T> ?? new Countable<T>(items);
         public static ICountable<T> AsCountable<T>(this T[] items) => new Countable<T>(items);
         public static ICountable<T> AsCountable<T>(this List<T> items) => new Countable<T>(items);
@@ -55,6 +63,7 @@ namespace Utilities
         public static IEnumerable<T> ExceptAt<T>(this IEnumerable<T> items, int index) => items.Where((item, i) => i != index);
         public static IReadOnlyList<T> AsReadOnlyList<T>(this IEnumerable<T> items) => items as IReadOnlyList<T> ?? items.ToList();
         public static ICountable<T> LazyConcat<T>(params Func<ICountable<T>>[] parts) => parts.SelectMany(p => p()).ToCountable();
+        public static ICountable<T> LazyConcat<T>(this ICountable<T> first, ICountable<T> second) => LazyConcat(() => first, () => second);
 
         private class Lazy<T, R> : ICountable<R>
         {

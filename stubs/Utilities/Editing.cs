@@ -11,12 +11,7 @@ using System.Threading.Tasks;
 namespace Utilities
 {
     /// <summary>An observable set that can be edited.</summary>
-    public interface IEditableSet<T> : IObservableSet<T>
-    {
-        void Add(T item);
-        void Remove(T item);
-        void Replace(T oldItem, T newItem);
-    }
+    public interface IEditableSet<T> : IObservableSet<T>, IEditable<T>, IReplacer<T> { }
 
     public static class ObservableSet
     {

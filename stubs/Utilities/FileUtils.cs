@@ -5,6 +5,8 @@ namespace Utilities
 {
     public static class FileUtils
     {
+        public static System.Threading.Tasks.Task DeleteFileAsync(string path) => System.Threading.Tasks.Task.Run(() => File.Delete(path));
+
         /// <summary>The path itself when free, else the first of "name (2).ext", "name (3).ext", ...</summary>
         public static string NextAvailableFilename(string path)
         {

@@ -19,6 +19,15 @@ namespace Utilities
         void Log(LogType type, int threadId, string status, string message);
     }
 
+    /// <summary>A thread's log that writes to a global one under the thread's id.</summary>
+    public class GlobalThreadLogger : IThreadLogger
+    {
+        private readonly IGlobalLogger Logger;
+        private readonly int ThreadId;
+        public GlobalThreadLogger(IGlobalLogger logger, int threadId) { Logger = logger; ThreadId = threadId; }
+        public void Log(LogType type, string status, string message) => Logger?.Log(type, ThreadId, status, message);
+    }
+
     public static class Logger
     {
         /// <summary>Logs a message without a status.</summary>

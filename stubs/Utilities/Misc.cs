@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Utilities
@@ -25,6 +26,50 @@ namespace Utilities
             };
             subscribe(handler);
             return source.Task;
+        }
+    }
+
+    public static class MathUtils
+    {
+        private static readonly Random Random = new Random();
+
+        /// <summary>Letters and digits picked at random.</summary>
+        public static string RandomString(int length)
+        {
+            const string chars = "abcdefghijklmnopqrstuvwxyz0123456789";
+            lock (Random) return new string(Enumerable.Range(0, length).Select(_ => chars[Random.Next(chars.Length)]).ToArray());
+        }
+    }
+
+    public static class Extensions
+    {
+        /// <summary>Calls until the result is accepted, pausing between calls.</summary>
+        public static async Task<T> TaskCallUntil<T>(Func<Task<T>> call, Func<T, bool> accept)
+        {
+            while (true)
+            {
+                var result = await call();
+                if (accept(result)) return result;
+                await Task.Delay(100);
+            }
+        }
+    }
+
+    /// <summary>Runs the jobs given to it one after another, in the order given.</summary>
+    public class TaskQueue
+    {
+        private Task Last = Task.CompletedTask;
+        private readonly object Lock = new object();
+
+        /// <summary>The task of this job; a failed job does not stop the ones after it.</summary>
+        public Task Enqueue(Func<CancellationToken, Task> job)
+        {
+            lock (Lock)
+            {
+                var next = Last.ContinueWith(_ => job(CancellationToken.None), TaskScheduler.Default).Unwrap();
+                Last = next;
+                return next;
+            }
         }
     }
 
@@ -85,9 +130,11 @@ namespace Utilities
     {
         public static T ElseNull<T>(this IMaybe<T> maybe) where T : class => maybe.HasValue ? maybe.Value : null;
         public static T ElseThrow<T>(this IMaybe<T> maybe, Func<Exception> error) => maybe.HasValue ? maybe.Value : throw error();
-        public static void Do<T>(this IMaybe<T> maybe, Action<T> action)
+        public static void Then<T>(this IMaybe<T> maybe, Action<T> action) => maybe.Do(action);
+        public static IMaybe<T> Do<T>(this IMaybe<T> maybe, Action<T> action)
         {
             if (maybe.HasValue) action(maybe.Value);
+            return maybe;
         }
     }
 }

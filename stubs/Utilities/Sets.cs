@@ -52,14 +52,63 @@ namespace Utilities
         public static ISetChangeInfo<T> Add<T>(T item) => new SetChangeInfo<T>(SetChangedMode.Add, default, item);
         public static ISetChangeInfo<T> Remove<T>(T item) => new SetChangeInfo<T>(SetChangedMode.Remove, item, default);
         public static ISetChangeInfo<T> Replace<T>(T oldItem, T newItem) => new SetChangeInfo<T>(SetChangedMode.Replace, oldItem, newItem);
+
+        private class LazyChange<T> : ISetChangeInfo<T>
+        {
+            private readonly Lazy<T> Old, New;
+            public SetChangedMode Mode { get; }
+            public LazyChange(SetChangedMode mode, Func<T> oldItem, Func<T> newItem) { Mode = mode; Old = new Lazy<T>(oldItem); New = new Lazy<T>(newItem); }
+            public T OldItem => Mode == SetChangedMode.Add ? default : Old.Value;
+            public T NewItem => Mode == SetChangedMode.Remove ? default : New.Value;
+            object ISetChangeInfo.OldItem => OldItem;
+            object ISetChangeInfo.NewItem => NewItem;
+        }
+
+        /// <summary>A change whose items are made when first read; the item a mode has no use for is never made.</summary>
+        public static ISetChangeInfo<T> Lazy<T>(SetChangedMode mode, Func<T> oldItem, Func<T> newItem) => new LazyChange<T>(mode, oldItem, newItem);
+
+        public static ISetChangeInfo<R> Select<T, R>(ISetChangeInfo<T> change, Func<T, R> select) => Lazy(change.Mode,
+            () => select(change.OldItem), () => select(change.NewItem));
+
+        /// <summary>The change that undoes this one.</summary>
+        public static ISetChangeInfo<T> Reverse<T>(this ISetChangeInfo<T> change) =>
+            change.Mode == SetChangedMode.Add ? Remove(change.NewItem)
+            : change.Mode == SetChangedMode.Remove ? Add(change.OldItem)
+            : Replace(change.NewItem, change.OldItem);
+
+        public static void ApplyTo<T>(this ISetChangeInfo<T> change, IEditableSet<T> set)
+        {
+            switch (change.Mode)
+            {
+                case SetChangedMode.Add: set.Add(change.NewItem); break;
+                case SetChangedMode.Remove: set.Remove(change.OldItem); break;
+                case SetChangedMode.Replace: set.Replace(change.OldItem, change.NewItem); break;
+                default: throw new NotSupportedException("A reset cannot be applied.");
+            }
+        }
+    }
+
+    public interface IObservableCollection<out T> : IReadOnlyCollection<T>
+    {
+        IImmutableCollection<T> ToImmutable();
+        event SetChangedEventHandler SetChanged;
     }
 
     /// <summary>A read-only set that tells when its items change.</summary>
-    public interface IObservableSet<out T> : IReadOnlyCollection<T>
+    public interface IObservableSet<out T> : IObservableCollection<T>
     {
         bool Contains(object item);
-        IImmutableCollection<T> ToImmutable();
-        event SetChangedEventHandler SetChanged;
+    }
+
+    public interface IEditable<in T>
+    {
+        void Add(T item);
+        void Remove(T item);
+    }
+
+    public interface IReplacer<in T>
+    {
+        void Replace(T oldItem, T newItem);
     }
 
     public static class ImmutableCollection

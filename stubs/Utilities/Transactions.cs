@@ -62,6 +62,43 @@ namespace Utilities
         }
     }
 
+    public class TransactionCompleteEventArgs : EventArgs
+    {
+        public readonly bool Succeeded;
+        public TransactionCompleteEventArgs(bool succeeded) { Succeeded = succeeded; }
+    }
+
+    /// <summary>Runs actions as transactions and tells when each one ends.</summary>
+    public interface ITransactionManager
+    {
+        event EventHandler<TransactionCompleteEventArgs> TransactionComplete;
+        void PerformTransaction(Action action, params TransactionHandlers[] handlers);
+    }
+
+    public static class TransactionManager
+    {
+        public static void PerformTransaction(ITransactionManager manager, Action action, TransactionHandlers handlers) =>
+            manager.PerformTransaction(action, handlers == null ? new TransactionHandlers[0] : new[] { handlers });
+    }
+
+    /// <summary>Disposables and actions run together when the set is disposed or emptied.</summary>
+    public class DisposableSet : IDisposable
+    {
+        private readonly List<IDisposable> Items = new List<IDisposable>();
+        public void Add(IDisposable item) => Items.Add(item);
+        public void Add(Action onDispose) => Items.Add(new ActionDisposable(onDispose));
+        public void AddRange(params IDisposable[] items) => Items.AddRange(items);
+
+        public void RemoveAndDisposeAll()
+        {
+            var items = Items.ToArray();
+            Items.Clear();
+            foreach (var item in items) item.Dispose();
+        }
+
+        public void Dispose() => RemoveAndDisposeAll();
+    }
+
     /// <summary>Counts the requests that are not disposed yet.</summary>
     public class RequestPile
     {
@@ -84,6 +121,7 @@ namespace Utilities
 
     public static class Actions
     {
+        public static Action Empty() => () => { };
         public static Action<A, B> Empty<A, B>() => (a, b) => { };
     }
 

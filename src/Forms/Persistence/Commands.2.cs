@@ -13,6 +13,7 @@ namespace CefSharpScraper.Forms.Persistence
         object SerializeCommand(TIn command);
         TOut DeserializeCommand(object data);
     }
+    public interface ICommandType<T> : ICommandType<T, T> { }
     public interface ICommand<T>
     {
         ICommandType<T> Type { get; }

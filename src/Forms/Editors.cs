@@ -1,0 +1,299 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using CefSharpScraper.Data;
+using CefSharpScraper.DataBinding;
+using CefSharpScraper.Lambda;
+using CefSharpScraper.Project;
+using CefSharpScraper.Project.Inputs;
+using CefSharpScraper.TextManipulation;
+using LambdaGUI.Forms;
+using LambdaGUI.Lambda;
+using LambdaGUI.Utils;
+using TreeLanguage.Core;
+using TreeLanguage.Parsing;
+using TreeLanguage.Utils;
+using Utilities;
+
+namespace CefSharpScraper.Forms
+{
+    /// <summary>
+    /// An editor of one project item as text: Apply puts the changed item in the project in place of
+    /// the edited one.
+    /// </summary>
+    public abstract class TextItemEditor : UserControl, IEditor
+    {
+        protected readonly TextBox TextBox = new TextBox
+        {
+            Multiline = true, AcceptsReturn = true, AcceptsTab = true, WordWrap = false,
+            ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9)
+        };
+        private readonly FlowLayoutPanel Buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+        protected object Element { get; private set; }
+
+        protected TextItemEditor()
+        {
+            Controls.Add(TextBox);
+            Controls.Add(Buttons);
+            AddButton("Apply", () => Element = Apply(Element, TextBox.Text));
+        }
+
+        protected void AddButton(string text, Action action) => AddButton(text, () =>
+        {
+            action();
+            return Task.CompletedTask;
+        });
+
+        protected void AddButton(string text, Func<Task> action)
+        {
+            var button = new Button { Text = text, AutoSize = true };
+            button.Click += async (s, e) =>
+            {
+                try
+                {
+                    if (Element != null) await action();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            };
+            Buttons.Controls.Add(button);
+        }
+
+        public void Edit(object element)
+        {
+            Element = element;
+            TextBox.Text = GetText(element);
+        }
+
+        protected abstract string GetText(object element);
+
+        /// <summary>Puts the item made from the text in the project; gives the item edited from now on.</summary>
+        protected abstract object Apply(object element, string text);
+    }
+
+    public class NamedKindEditor : TextItemEditor
+    {
+        private readonly KindDatabase Kinds;
+        public NamedKindEditor(KindDatabase kinds) { Kinds = kinds; }
+        protected override string GetText(object element) => ((NamedKind)element).Json;
+        protected override object Apply(object element, string text)
+        {
+            var kind = (NamedKind)element;
+            var changed = new NamedKind(kind.Name, text);
+            Kinds.Replace(kind, changed);
+            return changed;
+        }
+    }
+
+    public class GathererEditor : TextItemEditor
+    {
+        private readonly IEditableSet<Gatherer> Gatherers;
+        public GathererEditor(IEditableSet<Gatherer> gatherers, MainBrowser browser, DatabaseLog log) { Gatherers = gatherers; }
+        protected override string GetText(object element) => ((Gatherer)element).Code;
+        protected override object Apply(object element, string text)
+        {
+            var gatherer = (Gatherer)element;
+            var changed = new Gatherer(gatherer.Name, text, gatherer.Visible, gatherer.Locked);
+            Gatherers.Replace(gatherer, changed);
+            return changed;
+        }
+    }
+
+    public class MetaScriptEditor : TextItemEditor
+    {
+        private readonly ScriptDatabase Scripts;
+        public MetaScriptEditor(ScriptDatabase scripts, MainBrowser browser, DatabaseLog log) { Scripts = scripts; }
+        protected override string GetText(object element) => ((Script)element).Code;
+        protected override object Apply(object element, string text)
+        {
+            var script = (Script)element;
+            var changed = new Script(script.Name, text);
+            Scripts.Replace(script, changed);
+            return changed;
+        }
+    }
+
+    /// <summary>Edits the schema of a JSON or Ajax reader; the window closes once the reader is replaced.</summary>
+    public class JsonSchemaEditor : TextItemEditor
+    {
+        private readonly Action<(object, string, string)> Replace;
+        public JsonSchemaEditor(Action<(object, string, string)> replace) { Replace = replace; }
+        protected override string GetText(object element) => ((IJsonSchemaItem)element).Schema;
+        protected override object Apply(object element, string text)
+        {
+            Replace((element, ((IJsonSchemaItem)element).Name, text));
+            FindForm()?.Close();
+            return null;
+        }
+    }
+
+    /// <summary>Edits a global's code; Run runs it in a new context.</summary>
+    public class AssignmentEditor : TextItemEditor
+    {
+        public IMainForm MainForm { get; set; }
+        public IEditorManager EditorManager { get; set; }
+        public MainBrowser MainBrowser { get; set; }
+        public ScraperProject Project { get; set; }
+        public UILambdaRunner Runner { get; set; }
+        public string[] ExcludedNamespaces { get; set; }
+        public Func<bool, Task<ScraperContext>> CreateContext { get; set; }
+
+        public AssignmentEditor()
+        {
+            AddButton("Run", async () =>
+            {
+                var context = await CreateContext(false);
+                var run = TypeEnvironment.PrepareToRun(context.Environment, ((IAssignmentElement)Element).Value, true);
+                var result = await StackMonad.RunWithAsyncSupport(run.Thunk, context, Runner.CancellationToken);
+                MessageBox.Show(result.HasValue ? "Done." : result.Error?.Message ?? "Stopped.");
+            });
+        }
+
+        protected override string GetText(object element) => ((IAssignmentElement)element).Code;
+        protected override object Apply(object element, string text)
+        {
+            var changed = LambdaCompiler.CompileAssignment(Project.Assignments.Generator, text);
+            Project.Assignments.Replace((IAssignmentElement)element, changed);
+            return changed;
+        }
+    }
+
+    /// <summary>Shows the attributes of a premade global; its code is changed through its wizard.</summary>
+    public class PremadeEditor : TextItemEditor
+    {
+        public MainBrowser Browser { get; set; }
+        public ScraperProject Project { get; set; }
+        protected override string GetText(object element) => Project.GetPremadeAttributesJSON(((IAssignmentElement)element).Name).ElseNull();
+        protected override object Apply(object element, string text) => throw new NotSupportedException("Premade globals are changed through their wizard.");
+    }
+
+    /// <summary>Edits the SQL of a query.</summary>
+    public class QueryEditor : TextItemEditor
+    {
+        public IMainForm MainForm { get; set; }
+        public ISpecificDatabase Database { get; set; }
+        public FunctionDatabase<QueryInputItem> QueryDatabase { get; set; }
+
+        public QueryEditor()
+        {
+            AddButton("Show Results", () => MainForm.ShowQuery(((QueryInputItem)Element).Query.ProduceQuery(Database)));
+        }
+
+        protected override string GetText(object element) => ((QueryInputItem)element).Query.Template;
+        protected override object Apply(object element, string text)
+        {
+            var query = (QueryInputItem)element;
+            var changed = QueryInputItem.Create(query.Name, Database, new SampleParameterizedQuery(text, query.Query.Arguments));
+            QueryDatabase.Replace(query, changed);
+            return changed;
+        }
+    }
+
+    /// <summary>The rows of a table, edited in place.</summary>
+    public class TableNameEditor : UserControl, IEditor
+    {
+        private readonly DataGridView Grid = new DataGridView { Dock = DockStyle.Fill };
+        private TableName Table;
+        public IMainForm MainForm { get; set; }
+
+        public TableNameEditor()
+        {
+            var query = new Button { Text = "Query", Dock = DockStyle.Top };
+            query.Click += (s, e) => MainForm.ShowQuery("select * from `" + Table.Name.Replace("`", "``") + "`");
+            Controls.Add(Grid);
+            Controls.Add(query);
+        }
+
+        public void Edit(object element)
+        {
+            Table = (TableName)element;
+            (Grid.DataSource as IDisposable)?.Dispose();
+            Grid.DataSource = BindingData.CreateForTable(Table.Parent.Database, Table.Name);
+        }
+    }
+
+    /// <summary>Edits a text transformation: where its text comes from and its steps, tried on a sample.</summary>
+    public class TextManipulationControl : UserControl, IEditor
+    {
+        private static readonly Type[] StepTypes = { typeof(Slice), typeof(Replace), typeof(RegexManipulation), typeof(DateTimeConversion) };
+        private readonly ComboBox SourceBox = new ComboBox { Dock = DockStyle.Top };
+        private readonly ListBox StepList = new ListBox { Dock = DockStyle.Left, Width = 150 };
+        private readonly PropertyGrid StepGrid = new PropertyGrid { Dock = DockStyle.Fill };
+        private readonly TextBox SampleBox = new TextBox { Dock = DockStyle.Bottom };
+        private readonly TextBox ResultBox = new TextBox { Dock = DockStyle.Bottom, ReadOnly = true };
+        private TextGatherer Original, Working;
+
+        public MainBrowser Browser { get; set; }
+        public ScraperProject Project { get; set; }
+
+        public TextManipulationControl()
+        {
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+            foreach (var type in StepTypes)
+                AddButton(buttons, "Add " + type.Name, () => Working.AddStep((Step)System.Activator.CreateInstance(type)));
+            AddButton(buttons, "Remove Step", () => Working.RemoveStep((Step)StepList.SelectedItem));
+            AddButton(buttons, "Apply", () =>
+            {
+                Working.TextSource = SourceBox.Text;
+                Project.TextGatherers.Replace(Original, Working);
+                Edit(Working);
+            });
+            Controls.Add(StepGrid);
+            Controls.Add(StepList);
+            Controls.Add(SourceBox);
+            Controls.Add(buttons);
+            Controls.Add(ResultBox);
+            Controls.Add(SampleBox);
+            StepList.SelectedIndexChanged += (s, e) => StepGrid.SelectedObject = StepList.SelectedItem;
+            StepGrid.PropertyValueChanged += (s, e) => ShowResult();
+            SampleBox.TextChanged += (s, e) => ShowResult();
+        }
+
+        private void AddButton(Control parent, string text, Action action)
+        {
+            var button = new Button { Text = text, AutoSize = true };
+            button.Click += (s, e) =>
+            {
+                try
+                {
+                    action();
+                    ShowResult();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            };
+            parent.Controls.Add(button);
+        }
+
+        public void Edit(object element)
+        {
+            Original = (TextGatherer)element;
+            Working = Original.Clone();
+            SourceBox.Items.Clear();
+            SourceBox.Items.AddRange(Project.Extractors.Select(g => (object)g.Name).ToArray());
+            SourceBox.Text = Working.TextSource;
+            StepList.DataSource = Working.Steps;
+            ShowResult();
+        }
+
+        private void ShowResult()
+        {
+            try
+            {
+                ResultBox.Text = Working.Execute(SampleBox.Text);
+            }
+            catch (Exception ex)
+            {
+                ResultBox.Text = ex.Message;
+            }
+        }
+    }
+}

@@ -1,0 +1,309 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using CefSharpScraper.Data;
+using CefSharpScraper.Forms;
+using CefSharpScraper.Forms.Licensing;
+using CefSharpScraper.Lambda;
+using CefSharpScraper.Licensing;
+using CefSharpScraper.Project;
+using CefSharpShared;
+using CefSharpShared.States;
+using LambdaGUI.Forms;
+using LambdaGUI.Lambda;
+using LambdaGUI.Utils;
+using Utilities;
+using WeifenLuo.WinFormsUI.Docking;
+
+namespace CefSharpScraper
+{
+    /// <summary>The main window's controls, menus and docked windows, and the state they share.</summary>
+    public partial class ScraperForm
+    {
+        private DockPanel dockPanel;
+        private ScraperStatusStrip statusStrip;
+        private MenuStrip menuStrip;
+        private ToolStripMenuItem recentFilesToolStripMenuItem, saveToolStripMenuItem, saveAsToolStripMenuItem,
+            projectSettingsToolStripMenuItem, dynamicInjectToolStripMenuItem, blockedURLsToolStripMenuItem;
+
+        private ProjectExplorer ProjectExplorer;
+        private DockContent ExplorerForm, BrowserForm;
+        private BrowserTabControl BrowserTabControl;
+        private MainBrowser MainBrowser;
+        private CodeEditorForm CodeEditor;
+        private ConsoleForm Console;
+        private ToolForm<SqlControl> SqlForm;
+        private ToolForm<DynamicInjectControl> DynamicInjectForm;
+        private ToolForm<BlockedListControl> BlockedListForm;
+        private ToolForm<LogControl> LogForm;
+        private MRUManager _MRUManager;
+
+        private readonly EditorManager ProjectEditorManager = new EditorManager();
+        private readonly DisposableSet ProjectDisposables = new DisposableSet();
+        private readonly SavedState.SavedElements SavedElements;
+        private readonly TemporaryDatabase TemporaryData = new TemporaryDatabase();
+        private readonly UILambdaRunner Runner = new UILambdaRunner();
+        private readonly string[] ExcludedNamespaces = new string[0];
+        /// <summary>The context of the main browser, for the open project.</summary>
+        private ScraperContext BrowserContext;
+        private readonly BrowserSizeManager BrowserSizeManager = new BrowserSizeManager();
+        private readonly TaskQueue SetBrowserCodeQueue = new TaskQueue();
+        private readonly RequestPile IgnoreProjectChanges = new RequestPile();
+        private string _CurrentFilePath;
+        private ScraperProject _Project;
+
+        public ISyncContext SyncContext { get; }
+        public readonly IProperty<DatabaseLog> CurrentLogProperty = Property.FromValue<DatabaseLog>(null, _ => { }, _ => { });
+        public bool ReadOnly => false;
+        public event EventHandler ProjectChanged;
+        public DockPanel DockPanel => dockPanel;
+        public ScraperStatusStrip StatusStrip => statusStrip;
+        private ProxyManager ProxyManager => ProxyManager.Instance;
+
+        public ScraperForm()
+        {
+            InitializeComponent();
+            SyncContext = new ControlSyncContext(this);
+            SavedElements = new SavedState.SavedElements(SynchronizationContext.Current);
+            Task.Run(CreateEnvironmentLoadedCallback());
+            OnProjectChanged(null);
+        }
+
+        /// <summary>Setting it closes the project that was open and sets the window up for the new one.</summary>
+        public ScraperProject Project
+        {
+            get => _Project;
+            set
+            {
+                var old = _Project;
+                _Project = value;
+                BrowserContext?.Dispose();
+                BrowserContext = value == null ? null : new ScraperContext(HeliumConverter.Instance, value, this, Countable.Unit(MainBrowser.Recorder), 1, SavedElements, TemporaryData);
+                OnProjectChanged(value);
+                if (old != value) old?.Dispose();
+            }
+        }
+
+        private void InitializeComponent()
+        {
+            Text = "Helium Scraper";
+            Size = new System.Drawing.Size(1200, 800);
+            dockPanel = new DockPanel { Dock = DockStyle.Fill, Theme = new PlainTheme(), DocumentStyle = DocumentStyle.DockingWindow };
+            statusStrip = new ScraperStatusStrip();
+            menuStrip = new MenuStrip();
+
+            menuStrip.Items.Add(Menu("&File",
+                Item("&New...", NewProject),
+                Item("&Open...", OpenProject),
+                recentFilesToolStripMenuItem = Item("Recent Files", null),
+                new ToolStripSeparator(),
+                saveToolStripMenuItem = Item("&Save", SaveProject),
+                saveAsToolStripMenuItem = Item("Save &As...", saveAsToolStripMenuItem_Click),
+                new ToolStripSeparator(),
+                Item("E&xit", (s, e) => Close())));
+            menuStrip.Items.Add(Menu("&Project",
+                projectSettingsToolStripMenuItem = Item("Project &Settings...", ShowProjectSettings),
+                dynamicInjectToolStripMenuItem = Item("&Dynamic Inject", (s, e) => DynamicInjectForm.Show(dockPanel, DockState.DockBottom)),
+                blockedURLsToolStripMenuItem = Item("&Blocked URLs", (s, e) => BlockedListForm.Show(dockPanel, DockState.DockBottom))));
+            menuStrip.Items.Add(Menu("&View",
+                Item("Project &Explorer", (s, e) => ExplorerForm.Show(dockPanel, DockState.DockLeft)),
+                Item("&Browser", (s, e) => BrowserForm.Show(dockPanel, DockState.Document)),
+                Item("&Code", (s, e) => CodeEditor.Show(dockPanel, DockState.Document)),
+                Item("C&onsole", (s, e) => Console.Show(dockPanel, DockState.DockBottom)),
+                Item("&SQL", (s, e) => SqlForm.Show(dockPanel, DockState.DockBottom)),
+                Item("&Log", (s, e) => ShowLog(true))));
+            menuStrip.Items.Add(Menu("&Help",
+                Item("&Licence...", (s, e) =>
+                {
+                    using (var form = new LicensingForm()) form.ShowDialog(this);
+                })));
+            _MRUManager = new MRUManager(recentFilesToolStripMenuItem, this);
+
+            Controls.Add(dockPanel);
+            Controls.Add(statusStrip);
+            Controls.Add(menuStrip);
+            MainMenuStrip = menuStrip;
+
+            MainBrowser = new MainBrowser { Dock = DockStyle.Fill };
+            BrowserTabControl = new BrowserTabControl { Dock = DockStyle.Fill };
+            BrowserTabControl.TabPages.Add(new TabPage("Main") { Controls = { MainBrowser } });
+            BrowserForm = new DockContent { Text = "Browser", HideOnClose = true, Controls = { BrowserTabControl } };
+
+            ProjectExplorer = new ProjectExplorer(ProjectEditorManager, this) { Dock = DockStyle.Fill, Browser = MainBrowser, Runner = Runner };
+            ExplorerForm = new DockContent { Text = "Project Explorer", HideOnClose = true, Controls = { ProjectExplorer } };
+
+            CodeEditor = new CodeEditorForm { HideOnClose = true };
+            Console = new ConsoleForm { HideOnClose = true };
+            SqlForm = new ToolForm<SqlControl>("SQL");
+            DynamicInjectForm = new ToolForm<DynamicInjectControl>("Dynamic Inject");
+            BlockedListForm = new ToolForm<BlockedListControl>("Blocked URLs");
+            LogForm = new ToolForm<LogControl>("Log");
+
+            BrowserForm.Show(dockPanel, DockState.Document);
+            ExplorerForm.Show(dockPanel, DockState.DockLeft);
+        }
+
+        private static ToolStripMenuItem Menu(string text, params ToolStripItem[] items)
+        {
+            var menu = new ToolStripMenuItem(text);
+            menu.DropDownItems.AddRange(items);
+            return menu;
+        }
+
+        private static ToolStripMenuItem Item(string text, EventHandler click) => new ToolStripMenuItem(text, null, click);
+
+        /// <summary>The main window opens only while the licence or the trial allows it.</summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            SplashScreen.CloseSplash();
+            if (!Authenticator.CanContinue())
+                using (var form = new LicensingForm()) form.ShowDialog();
+            if (!Authenticator.CanContinue())
+            {
+                Close();
+                return;
+            }
+            TrialManager.SaveLastUsed();
+            base.OnLoad(e);
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (!UserAllowsSwitchProject())
+                e.Cancel = true;
+            else
+                Project = null;
+            base.OnFormClosing(e);
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            TemporaryData.Dispose();
+            base.OnFormClosed(e);
+        }
+
+        private async void NewProject(object sender, EventArgs e)
+        {
+            using (var dialog = new NewProjectDialog())
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                try
+                {
+                    string folder = dialog.ProjectFolder, name = dialog.ProjectName;
+                    await SwitchProject(() => Task.Run(() =>
+                    {
+                        Directory.CreateDirectory(folder);
+                        return ScraperProject.Create(folder, name);
+                    }));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            }
+        }
+
+        private async void OpenProject(object sender, EventArgs e)
+        {
+            using (var dialog = new OpenFileDialog { Filter = "Projects (*.hss)|*.hss", InitialDirectory = Globals.ProjectsFolder })
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                    await UILoadProject(dialog.FileName, true, false);
+        }
+
+        public void OpenMRUFile(string fileName) => UILoadProject(fileName, true, false).Forget();
+
+        private void SaveProject(object sender, EventArgs e)
+        {
+            try
+            {
+                Project.Save();
+                statusStrip.LeftStatus.Post("Saved", 3000);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+        }
+
+        /// <summary>Copies the saved project to a new folder and name, and opens the copy.</summary>
+        private async Task SaveProjectAs(string folder, string name)
+        {
+            var oldFiles = ScraperProject.GetProjectFiles(Project.FolderPath, Project.ProjectName).ToList();
+            var newFiles = ScraperProject.GetProjectFiles(folder, name).ToList();
+            Project.Save();
+            await SwitchProject(() => Task.FromResult<ScraperProject>(null));
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < oldFiles.Count; i++)
+                File.Copy(oldFiles[i], newFiles[i]);
+            await LoadProject(newFiles[0], false, true);
+            Project?.Save();
+        }
+
+        private void ShowProjectSettings(object sender, EventArgs e)
+        {
+            using (var form = new Form { Text = "Project Settings", Size = new System.Drawing.Size(450, 550), StartPosition = FormStartPosition.CenterParent })
+            {
+                form.Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = Project.Settings });
+                form.ShowDialog(this);
+            }
+        }
+
+        public IProgressOperation StartProgressOperation(bool changesPercentage = false, string text = null)
+        {
+            var status = statusStrip.LeftStatus.Show(text ?? "Working...");
+            return new ProgressOperation(
+                changesPercentage ? fraction => SyncInvoke(() => statusStrip.RightStatus.Show($"{fraction:P0}")) : (Action<double>)null,
+                () => SyncInvoke(() =>
+                {
+                    status.Dispose();
+                    statusStrip.RightStatus.Show("");
+                }));
+        }
+
+        public void ShowQuery(string query)
+        {
+            SqlForm.Control.Query = query;
+            SqlForm.Show(dockPanel, DockState.DockBottom);
+            SqlForm.Control.Run();
+        }
+
+        public void ShowLog(bool scrollToBottom)
+        {
+            LogForm.Control.Reload();
+            LogForm.Show(dockPanel, DockState.DockBottom);
+            if (scrollToBottom) LogForm.Control.ScrollToBottom();
+        }
+
+        public void SelectItem(object dataSource) => ProjectExplorer.SelectItem(dataSource);
+
+        private void UpdateLogProject() => LogForm.Control.Log = Project?.Log;
+
+        private void UpdateCurrentFilePath() => SetCurrentFilePath(Project?.ProjectFilePath);
+
+        private Task<ILinkedList<FullRecordingBrowser>> GetAllBrowsers() => Task.FromResult(LinkedList.Unit(MainBrowser.Recorder));
+
+        private ICountable<FullRecordingBrowser> GetBrowsers() => Countable.Unit(MainBrowser.Recorder);
+
+        private void SyncInvoke(Action action) => SyncContext.InvokeIfRequired(action);
+
+        /// <summary>Stops the processes this program started, such as those of the browser engine.</summary>
+        public static void KillProcesses()
+        {
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId FROM Win32_Process WHERE ParentProcessId=" + Process.GetCurrentProcess().Id))
+                    foreach (var process in searcher.Get())
+                        Process.GetProcessById(Convert.ToInt32(process["ProcessId"])).Kill();
+            }
+            catch (Exception ex)
+            {
+                SimpleLog.Log(ex);
+            }
+        }
+    }
+}
