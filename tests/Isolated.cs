@@ -32,7 +32,11 @@ namespace CefSharpScraper.UnitTests
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // A domain left with a window's work half done may not unload; the run goes on
+                // without waiting for it.
+                var unload = new System.Threading.Thread(() => AppDomain.Unload(domain)) { IsBackground = true };
+                unload.Start();
+                unload.Join(TimeSpan.FromSeconds(20));
                 Environment.SetEnvironmentVariable("HOME", saved.Item1);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved.Item2);
             }

@@ -10,7 +10,7 @@ using System.Data.Common;
 using TreeLanguage;
 
 namespace CefSharpScraper.Data {
-	public class TableName {
+	public class TableName : INamed {
 		private readonly string _Name;
 		public readonly HorizontalDatabaseItem Parent;
 		public string Name => _Name;

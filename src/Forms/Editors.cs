@@ -216,6 +216,12 @@ namespace CefSharpScraper.Forms
             (Grid.DataSource as IDisposable)?.Dispose();
             Grid.DataSource = BindingData.CreateForTable(Table.Parent.Database, Table.Name);
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) (Grid.DataSource as IDisposable)?.Dispose();
+            base.Dispose(disposing);
+        }
     }
 
     /// <summary>Edits a text transformation: where its text comes from and its steps, tried on a sample.</summary>
