@@ -228,6 +228,41 @@ namespace CefSharpScraper.UnitTests
         });
 
         [Fact]
+        public void OpeningAProjectFinishesInTheStartedProgram() => Isolated.Run(() =>
+        {
+            TrialManager.StartTrial();
+            MakeShop();
+            File.Delete(Path.Combine(Path.GetDirectoryName(ShopFile), "Data.sqlite"));
+            var deadline = DateTime.Now.AddSeconds(30);
+            var (opened, tipShown) = (false, false);
+            var timer = new Timer { Interval = 100, Enabled = true };
+            timer.Tick += (s, e) =>
+            {
+                var window = Application.OpenForms.OfType<ScraperForm>().FirstOrDefault(f => f.Visible);
+                var tip = Application.OpenForms.OfType<TipForm>().FirstOrDefault(f => f.Visible);
+                if (tip != null)
+                {
+                    tipShown = true;
+                    tip.Close();
+                }
+                else if (window != null && !opened)
+                {
+                    opened = true;
+                    window.OpenMRUFile(ShopFile);
+                }
+                else if (window != null && (tipShown || DateTime.Now > deadline))
+                {
+                    timer.Stop();
+                    window.Project = null;
+                    window.Close();
+                }
+            };
+            typeof(ScraperForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+            timer.Dispose();
+            Assert.True(tipShown);
+        });
+
+        [Fact]
         public void UnhandledExceptionOnTheWindowIsLoggedBeforeClosing() => Isolated.Run(() =>
         {
             TrialManager.StartTrial();

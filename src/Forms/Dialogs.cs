@@ -174,6 +174,9 @@ namespace CefSharpScraper
 
         public static void ShowSplash()
         {
+            // Mono marshals every window's posted work to the thread that first made a control, so
+            // that thread must be this one and not the splash's.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var thread = new Thread(() =>
             {
                 var splash = new Form

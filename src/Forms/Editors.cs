@@ -77,46 +77,43 @@ namespace CefSharpScraper.Forms
         protected abstract object Apply(object element, string text);
     }
 
-    public class NamedKindEditor : TextItemEditor
+    /// <summary>An editor of the items of one project set, as text.</summary>
+    public abstract class SetItemEditor<T> : TextItemEditor where T : class
     {
-        private readonly KindDatabase Kinds;
-        public NamedKindEditor(KindDatabase kinds) { Kinds = kinds; }
-        protected override string GetText(object element) => ((NamedKind)element).Json;
+        private readonly IEditableSet<T> Items;
+        private readonly Func<T, string> Text;
+        private readonly Func<T, string, T> Change;
+
+        protected SetItemEditor(IEditableSet<T> items, Func<T, string> text, Func<T, string, T> change)
+        {
+            Items = items;
+            Text = text;
+            Change = change;
+        }
+
+        protected override string GetText(object element) => Text((T)element);
         protected override object Apply(object element, string text)
         {
-            var kind = (NamedKind)element;
-            var changed = new NamedKind(kind.Name, text);
-            Kinds.Replace(kind, changed);
+            var changed = Change((T)element, text);
+            Items.Replace((T)element, changed);
             return changed;
         }
     }
 
-    public class GathererEditor : TextItemEditor
+    public class NamedKindEditor : SetItemEditor<NamedKind>
     {
-        private readonly IEditableSet<Gatherer> Gatherers;
-        public GathererEditor(IEditableSet<Gatherer> gatherers, MainBrowser browser, DatabaseLog log) { Gatherers = gatherers; }
-        protected override string GetText(object element) => ((Gatherer)element).Code;
-        protected override object Apply(object element, string text)
-        {
-            var gatherer = (Gatherer)element;
-            var changed = new Gatherer(gatherer.Name, text, gatherer.Visible, gatherer.Locked);
-            Gatherers.Replace(gatherer, changed);
-            return changed;
-        }
+        public NamedKindEditor(KindDatabase kinds) : base(kinds, kind => kind.Json, (kind, json) => new NamedKind(kind.Name, json)) { }
     }
 
-    public class MetaScriptEditor : TextItemEditor
+    public class GathererEditor : SetItemEditor<Gatherer>
     {
-        private readonly ScriptDatabase Scripts;
-        public MetaScriptEditor(ScriptDatabase scripts, MainBrowser browser, DatabaseLog log) { Scripts = scripts; }
-        protected override string GetText(object element) => ((Script)element).Code;
-        protected override object Apply(object element, string text)
-        {
-            var script = (Script)element;
-            var changed = new Script(script.Name, text);
-            Scripts.Replace(script, changed);
-            return changed;
-        }
+        public GathererEditor(IEditableSet<Gatherer> gatherers, MainBrowser browser, DatabaseLog log)
+            : base(gatherers, gatherer => gatherer.Code, (gatherer, code) => new Gatherer(gatherer.Name, code, gatherer.Visible, gatherer.Locked)) { }
+    }
+
+    public class MetaScriptEditor : SetItemEditor<Script>
+    {
+        public MetaScriptEditor(ScriptDatabase scripts, MainBrowser browser, DatabaseLog log) : base(scripts, script => script.Code, (script, code) => new Script(script.Name, code)) { }
     }
 
     /// <summary>Edits the schema of a JSON or Ajax reader; the window closes once the reader is replaced.</summary>
