@@ -248,7 +248,10 @@ namespace CefSharpScraper
         {
             using (var form = new Form { Text = "Project Settings", Size = new System.Drawing.Size(450, 550), StartPosition = FormStartPosition.CenterParent })
             {
+                var close = new Button { Text = "Close", Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel };
                 form.Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = Project.Settings });
+                form.Controls.Add(close);
+                form.CancelButton = close;
                 form.ShowDialog(this);
             }
         }
