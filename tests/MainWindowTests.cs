@@ -58,8 +58,11 @@ namespace CefSharpScraper.UnitTests
             return new ScraperForm();
         }
 
+        /// <summary>The message box shown now, if any: Mono's message box is a form of its own type.</summary>
+        static Form OpenMessageBox() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+
         static Func<Action> OnMessageBox(string text, string button) => () =>
-            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm") is Form box ? () =>
+            OpenMessageBox() is Form box ? () =>
             {
                 Assert.Contains(text, (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
                 box.Invoke(new Action(() => Click(box, button)));
@@ -282,7 +285,7 @@ namespace CefSharpScraper.UnitTests
             };
             timer.Tick += (s, e) =>
             {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+                var box = OpenMessageBox();
                 if (box != null) box.Invoke(new Action(() => Click(box, "OK")));
             };
             typeof(ScraperForm).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });

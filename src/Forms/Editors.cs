@@ -195,7 +195,7 @@ namespace CefSharpScraper.Forms
     /// <summary>The rows of a table, edited in place.</summary>
     public class TableNameEditor : UserControl, IEditor
     {
-        private readonly DataGridView Grid = new DataGridView { Dock = DockStyle.Fill };
+        private readonly RowsGrid Grid = new RowsGrid { Dock = DockStyle.Fill };
         private TableName Table;
         public IMainForm MainForm { get; set; }
 
@@ -210,14 +210,7 @@ namespace CefSharpScraper.Forms
         public void Edit(object element)
         {
             Table = (TableName)element;
-            (Grid.DataSource as IDisposable)?.Dispose();
-            Grid.DataSource = BindingData.CreateForTable(Table.Parent.Database, Table.Name);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) (Grid.DataSource as IDisposable)?.Dispose();
-            base.Dispose(disposing);
+            Grid.ShowRows(BindingData.CreateForTable(Table.Parent.Database, Table.Name));
         }
     }
 

@@ -25,11 +25,27 @@ namespace CefSharpScraper.Forms
         }
     }
 
+    /// <summary>A grid of database rows; the rows it shows are released when it shows others or is disposed.</summary>
+    public class RowsGrid : DataGridView
+    {
+        public void ShowRows(IDisposable rows)
+        {
+            (DataSource as IDisposable)?.Dispose();
+            DataSource = rows;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) (DataSource as IDisposable)?.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
     /// <summary>Runs SQL on the project's database and shows the rows it gives.</summary>
     public class SqlControl : UserControl
     {
         private readonly TextBox QueryBox = new TextBox { Dock = DockStyle.Top, Multiline = true, Height = 80, ScrollBars = ScrollBars.Vertical };
-        private readonly DataGridView Grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true };
+        private readonly RowsGrid Grid = new RowsGrid { Dock = DockStyle.Fill, ReadOnly = true };
         public ISpecificDatabase DataBase { get; set; }
 
         public string Query
@@ -49,12 +65,11 @@ namespace CefSharpScraper.Forms
 
         public void Run()
         {
-            (Grid.DataSource as IDisposable)?.Dispose();
-            Grid.DataSource = null;
+            Grid.ShowRows(null);
             try
             {
                 if (DataBase == null) throw new InvalidOperationException("No project is open.");
-                Grid.DataSource = BindingData.CreateForQuery(DataBase, Query);
+                Grid.ShowRows(BindingData.CreateForQuery(DataBase, Query));
             }
             catch (Exception ex)
             {
@@ -103,7 +118,7 @@ namespace CefSharpScraper.Forms
     /// <summary>The rows of a project's log.</summary>
     public class LogControl : UserControl
     {
-        private readonly DataGridView Grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true };
+        private readonly RowsGrid Grid = new RowsGrid { Dock = DockStyle.Fill, ReadOnly = true };
         private DatabaseLog _Log;
 
         public LogControl() { Controls.Add(Grid); }
@@ -120,8 +135,7 @@ namespace CefSharpScraper.Forms
 
         public void Reload()
         {
-            (Grid.DataSource as IDisposable)?.Dispose();
-            Grid.DataSource = _Log == null ? null : BindingData.CreateForQuery(_Log.Database, "select `time`, `type`, `text` from `" + _Log.TableName + "`");
+            Grid.ShowRows(_Log == null ? null : BindingData.CreateForQuery(_Log.Database, "select `time`, `type`, `text` from `" + _Log.TableName + "`"));
         }
 
         public void ScrollToBottom()

@@ -156,7 +156,6 @@ namespace CefSharpShared
         public event EventHandler<CefSharp.AddressChangedEventArgs> AddressChanged;
         public event EventHandler<CefSharp.OffScreen.OnPaintEventArgs> NewBitmap;
         private readonly BrowserRuntimeSettings Settings = new BrowserRuntimeSettings();
-        private ICountable<UrlPattern> BlockList = Countable.Empty<UrlPattern>();
 
         public ScrapingBrowser(bool isOffscreen = false) { IsOffscreen = isOffscreen; }
 
@@ -170,7 +169,8 @@ namespace CefSharpShared
         public Task<JavaScriptResult> EvaluateJavaScript(long frame, string code, int timeout = -1) => Task.FromResult(JavaScriptResult.NoEngine());
         public Task<JavaScriptResult[]> EvaluateJavaScriptOnAllFrames(string code) => Task.FromResult(new[] { JavaScriptResult.NoEngine() });
         public Task<BrowserRuntimeSettings> GetRuntimeSettings() => Task.FromResult(Settings.Copy());
-        public ICountable<UrlPattern> GetBlockList() => BlockList;
+        public ICountable<UrlPattern> GetBlockList() =>
+            Settings.UrlBlockList is IIndexable<UrlPattern> list ? Countable.Range(0, list.Count).SelectLazy(i => list[i]) : Countable.Empty<UrlPattern>();
         public Screenshot ScreenshotOrNull(TimeSpan timeout) => null;
         public Task ClickElement(long frame, IndexedSelector indexed) => Fail<bool>();
         public Task PressKey(long frame, int keyCode) => Fail<bool>();
@@ -187,11 +187,7 @@ namespace CefSharpShared
             return Task.CompletedTask;
         }
 
-        public Task SetBlockList(ICountable<UrlPattern> list)
-        {
-            BlockList = list;
-            return Task.CompletedTask;
-        }
+        public Task SetBlockList(ICountable<UrlPattern> list) => SetRuntimeSettings(new BrowserRuntimeSettings { UrlBlockList = list });
 
         public Task SetDynamicInject(string code) => SetRuntimeSettings(new BrowserRuntimeSettings { DynamicJs = code });
         public BrowserPromise CreatePromise() => new BrowserPromise();
