@@ -23,10 +23,10 @@ namespace CefSharpScraper.UnitTests
     public class MainWindowTests
     {
         // The documents folder is the same for every test of the process, the application data folder is not.
-        static string ShopFile => Path.Combine(Globals.AppDataDir, "Shop", "Shop.hss");
+        internal static string ShopFile => Path.Combine(Globals.AppDataDir, "Shop", "Shop.hss");
 
         /// <summary>Fills the new-project dialog with a folder of this test and the name, and clicks OK.</summary>
-        static void CreateIn(NewProjectDialog dialog, string name)
+        internal static void CreateIn(NewProjectDialog dialog, string name)
         {
             All<TextBox>(dialog).Single(t => t.Text == Globals.ProjectsFolder).Text = Globals.AppDataDir;
             All<TextBox>(dialog).Single(t => t.Text == "Project").Text = name;
@@ -34,7 +34,7 @@ namespace CefSharpScraper.UnitTests
         }
 
         /// <summary>A saved project named Shop, in a folder of its own, with one of each part.</summary>
-        static void MakeShop()
+        internal static void MakeShop()
         {
             using (var project = ScraperProject.Create(Directory.CreateDirectory(Path.GetDirectoryName(ShopFile)).FullName, "Shop"))
             {
@@ -51,7 +51,7 @@ namespace CefSharpScraper.UnitTests
         }
 
         /// <summary>The main window with the trial started and the Shop project made.</summary>
-        static ScraperForm ShopWindow()
+        internal static ScraperForm ShopWindow()
         {
             TrialManager.StartTrial();
             MakeShop();
@@ -59,23 +59,23 @@ namespace CefSharpScraper.UnitTests
         }
 
         /// <summary>The message box shown now, if any: Mono's message box is a form of its own type.</summary>
-        static Form OpenMessageBox() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+        internal static Form OpenMessageBox() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
 
-        static Func<Action> OnMessageBox(string text, string button) => () =>
+        internal static Func<Action> OnMessageBox(string text, string button) => () =>
             OpenMessageBox() is Form box ? () =>
             {
                 Assert.Contains(text, (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
                 box.Invoke(new Action(() => Click(box, button)));
             } : (Action)null;
 
-        static Func<Action> OnTip(string text, string button) =>
+        internal static Func<Action> OnTip(string text, string button) =>
             On<TipForm>(tip =>
             {
                 Assert.Contains(text, All<Label>(tip).First().Text);
                 Click(tip, button);
             });
 
-        static TreeView Explorer(Form window) => All<ProjectExplorer>(window).Single().Controls.OfType<WinForms.Nodes.EditableNodeEditor>().Single().Controls.OfType<TreeView>().Single();
+        internal static TreeView Explorer(Form window) => All<ProjectExplorer>(window).Single().Controls.OfType<WinForms.Nodes.EditableNodeEditor>().Single().Controls.OfType<TreeView>().Single();
 
         [Fact]
         public void StartingTheTrialOpensTheMainWindow() => Isolated.Run(() =>
