@@ -97,6 +97,10 @@ namespace CefSharpScraper.DataBinding
 
                     if (updates.Count > 0)
                     {
+                        // The list already shows the row at this index, so the database's notice
+                        // of the insert is not passed on as one more row.
+                        int index = TableManager.RealCount;
+                        using (IgnoreChanges.CreateRequest())
                         TableManager.UseDatabase(database =>
                         {
                             long id;
@@ -116,6 +120,7 @@ namespace CefSharpScraper.DataBinding
                             // Values are written by an update after the row exists.
                             database.UpdateCommand(TableManager.TableName, id, updates);
                         });
+                        FireListChanged(new ListChangedEventArgs(ListChangedType.ItemChanged, index));
                     }
                     else
                     {

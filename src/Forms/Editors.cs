@@ -203,6 +203,11 @@ namespace CefSharpScraper.Forms
         {
             var query = new Button { Text = "Query", Dock = DockStyle.Top };
             query.Click += (s, e) => MainForm.ShowQuery("select * from `" + Table.Name.Replace("`", "``") + "`");
+            // Mono's grid drops its own new row once the list adds it; the list's pending row is
+            // shown as a plain last row instead, written once a cell of it is edited and made
+            // again, after the grid is done, once it is written or dropped.
+            Grid.AllowUserToAddRows = false;
+            Grid.CellEndEdit += (s, e) => (Grid.DataSource as EditableBindingData)?.EndNew(e.RowIndex);
             Controls.Add(Grid);
             Controls.Add(query);
         }
@@ -210,7 +215,13 @@ namespace CefSharpScraper.Forms
         public void Edit(object element)
         {
             Table = (TableName)element;
-            Grid.ShowRows(BindingData.CreateForTable(Table.Parent.Database, Table.Name));
+            var rows = BindingData.CreateForTable(Table.Parent.Database, Table.Name);
+            Grid.ShowRows(rows);
+            if (rows is EditableBindingData editable)
+            {
+                editable.AddNew();
+                editable.ListChanged += (s, e) => BeginInvoke(new Action(() => { if (!editable.HasNew) editable.AddNew(); }));
+            }
         }
     }
 

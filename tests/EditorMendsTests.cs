@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using CefSharpScraper.Data;
+using CefSharpScraper.Forms;
+using Xunit;
+using static CefSharpScraper.UnitTests.MainWindowTests;
+using static CefSharpScraper.UnitTests.Ui;
+
+namespace CefSharpScraper.UnitTests
+{
+    /// <summary>The editors of the Shop project's parts, used as a user does.</summary>
+    public class EditorMendsTests
+    {
+        /// <summary>Presses the key in the grid.</summary>
+        static void Key(DataGridView grid, Keys key) =>
+            typeof(DataGridView).GetMethod("ProcessDataGridViewKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new KeyEventArgs(key) });
+
+        /// <summary>Types the text into the cell and presses Return.</summary>
+        static void Enter(DataGridView grid, int row, int column, string text)
+        {
+            grid.CurrentCell = grid[column, row];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            Key(grid, Keys.Enter);
+        }
+
+        /// <summary>Opens the Shop window and the editor of its part, then acts in the editor once it shows.</summary>
+        static void InShop<T>(string parent, string name, Action<ScraperForm, T> act, params Func<Action>[] more) where T : Control
+        {
+            var window = ShopWindow();
+            Drive(window, new[]
+            {
+                When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
+                When(() => window.Project != null, () => DoubleClick(Ui.Nodes(Explorer(window).Nodes).Single(n => n.Parent?.Text == parent && n.Text == name))),
+                When(() => All<T>(window).Any(c => c.Visible), () => act(window, All<T>(window).First(c => c.Visible)))
+            }.Concat(more).ToArray());
+        }
+
+        static IEnumerable<string> SavedRows(string sql)
+        {
+            using (var database = new SqliteDatabase(Path.Combine(Path.GetDirectoryName(ShopFile), "Data.sqlite"), true))
+            using (var reader = database.ExecuteReadonlyReader(sql))
+                while (reader.Read()) yield return string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue));
+        }
+
+        [Fact]
+        public void RowsAddedAndDeletedInTheTableEditorAreSaved() => Isolated.Run(() =>
+        {
+            RowsGrid grid = null;
+            InShop<RowsGrid>("Data.items", "items", (window, g) => Enter(grid = g, 0, 1, "apple"),
+                When(() => grid.RowCount == 2, () => Enter(grid, 1, 1, "pear")),
+                When(() => grid.RowCount == 3, () =>
+                {
+                    Assert.Equal(new[] { "1|apple", "2|pear", "|" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value + "|" + r.Cells[1].Value));
+                    grid.Rows[0].Selected = true;
+                    Key(grid, Keys.Delete);
+                    Menu((Form)grid.TopLevelControl, "File", "Save");
+                    Assert.Equal(new[] { "2|pear" }, SavedRows("select * from items"));
+                }));
+        });
+    }
+}
