@@ -40,6 +40,13 @@ namespace CefSharpScraper.UnitTests
             }.Concat(more).ToArray());
         }
 
+        /// <summary>Clicks the item of the node's menu in the explorer.</summary>
+        static void Press(Form window, string node, string button)
+        {
+            var info = ((WinForms.Nodes.EditableNode)Ui.Nodes(Explorer(window).Nodes).First(n => n.Text == node).Tag).NodeInfo;
+            info.GetButtons().First(b => b.Text == button).Click(info);
+        }
+
         static IEnumerable<string> SavedRows(string sql)
         {
             using (var database = new SqliteDatabase(Path.Combine(Path.GetDirectoryName(ShopFile), "Data.sqlite"), true))
@@ -60,6 +67,26 @@ namespace CefSharpScraper.UnitTests
                     Key(grid, Keys.Delete);
                     Menu((Form)grid.TopLevelControl, "File", "Save");
                     Assert.Equal(new[] { "2|pear" }, SavedRows("select * from items"));
+                }));
+        });
+    
+        [Fact]
+        public void CreateScriptOpensItsEditorWithTheDefaultCodeAndSaveKeepsIt() => Isolated.Run(() =>
+        {
+            var window = ShopWindow();
+            Drive(window,
+                When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
+                When(() => window.Project != null, () => Press(window, "Scripts", "Create Script")),
+                On<EnterNameForm>(form =>
+                {
+                    All<TextBox>(form).Single().Text = "Tidy";
+                    Click(form, "OK");
+                }),
+                When(() => All<MetaScriptEditor>(window).Any(e => e.Visible), () =>
+                {
+                    Assert.Equal("return [element];", All<TextBox>(All<MetaScriptEditor>(window).Single()).Single().Text.Trim());
+                    Menu(window, "File", "Save");
+                    Assert.Contains("return [element];", File.ReadAllText(ShopFile));
                 }));
         });
     }
