@@ -89,5 +89,36 @@ namespace CefSharpScraper.UnitTests
                     Assert.Contains("return [element];", File.ReadAllText(ShopFile));
                 }));
         });
+    
+        [Fact]
+        public void TextStepsAreSetTriedOnSamplesAppliedAndSaved() => Isolated.Run(() =>
+            InShop<TextManipulationControl>("Text", "Upper", (window, editor) =>
+            {
+                var grid = All<DataGridView>(editor).Single();
+                var steps = All<ListBox>(editor).Single();
+                var (sample, result) = (All<TextBox>(editor).Single(t => !t.ReadOnly), All<TextBox>(editor).Single(t => t.ReadOnly));
+                string[] Try(params string[] texts) => texts.Select(text => { sample.Text = text; return result.Text; }).ToArray();
+                void Step(string type, params string[] values)
+                {
+                    if (steps.Items.Count > 0) Click(editor, "Remove Step");
+                    Click(editor, "Add " + type);
+                    steps.SelectedIndex = 0;
+                    for (var i = 0; i < values.Length; i++) Enter(grid, i, 1, values[i]);
+                }
+                Step("Replace", "a", "o");
+                Assert.Equal(new[] { "bonono", "cot" }, Try("banana", "cat"));
+                Step("Slice", "1", "-1");
+                Assert.Equal(new[] { "x", "abc" }, Try("[x]", "(abc)"));
+                Step("RegexManipulation", @"(\d+)-(\d+)", "$2-$1");
+                Assert.Equal(new[] { "2-1", "20-10" }, Try("1-2", "10-20"));
+                Enter(grid, 0, 1, "(");
+                Assert.Equal(Record.Exception(() => new System.Text.RegularExpressions.Regex("(")).Message, result.Text);
+                Step("DateTimeConversion", "dd/MM/yyyy", "yyyy-MM-dd");
+                Assert.Equal(new[] { "2024-12-31", "2023-02-01" }, Try("31/12/2024", "01/02/2023"));
+                Click(editor, "Apply");
+                Assert.Equal(new object[] { "dd/MM/yyyy", "yyyy-MM-dd" }, window.Project.TextGatherers.Single().Steps.Single().Serialize());
+                Menu(window, "File", "Save");
+                Assert.Contains("<anyType xsi:type=\"xsd:string\">dd/MM/yyyy</anyType>", File.ReadAllText(ShopFile));
+            }));
     }
 }

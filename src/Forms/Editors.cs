@@ -231,7 +231,7 @@ namespace CefSharpScraper.Forms
         private static readonly Type[] StepTypes = { typeof(Slice), typeof(Replace), typeof(RegexManipulation), typeof(DateTimeConversion) };
         private readonly ComboBox SourceBox = new ComboBox { Dock = DockStyle.Top };
         private readonly ListBox StepList = new ListBox { Dock = DockStyle.Left, Width = 150 };
-        private readonly PropertyGrid StepGrid = new PropertyGrid { Dock = DockStyle.Fill };
+        private readonly DataGridView StepGrid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false };
         private readonly TextBox SampleBox = new TextBox { Dock = DockStyle.Bottom };
         private readonly TextBox ResultBox = new TextBox { Dock = DockStyle.Bottom, ReadOnly = true };
         private TextGatherer Original, Working;
@@ -257,8 +257,8 @@ namespace CefSharpScraper.Forms
             Controls.Add(buttons);
             Controls.Add(ResultBox);
             Controls.Add(SampleBox);
-            StepList.SelectedIndexChanged += (s, e) => StepGrid.SelectedObject = StepList.SelectedItem;
-            StepGrid.PropertyValueChanged += (s, e) => ShowResult();
+            StepList.SelectedIndexChanged += (s, e) => StepGrid.DataSource = StepList.SelectedItem is Step step ? new BindingList<IGenericValue>(step.Parameters.ToList()) : null;
+            StepGrid.CellValueChanged += (s, e) => ShowResult();
             SampleBox.TextChanged += (s, e) => ShowResult();
         }
 
