@@ -120,5 +120,35 @@ namespace CefSharpScraper.UnitTests
                 Menu(window, "File", "Save");
                 Assert.Contains("<anyType xsi:type=\"xsd:string\">dd/MM/yyyy</anyType>", File.ReadAllText(ShopFile));
             }));
+    
+        [Fact]
+        public void JsonParserSchemaIsInferredFromAPastedSample() => Isolated.Run(() =>
+        {
+            (ScraperForm window, JsonSchemaEditor editor) shop = (null, null);
+            InShop<JsonSchemaEditor>("JSON Parsers", "Feed", (window, editor) =>
+            {
+                shop = (window, editor);
+                All<JSON.JsonEditor>(editor).Single().Text = "[{\"title\": \"A\", ";
+                Click(editor, "Schema from Sample");
+            },
+                OnMessageBox("Unexpected end of content", "OK"),
+                Then(() =>
+                {
+                    var text = All<JSON.JsonEditor>(shop.editor).Single();
+                    text.Text = "[{\"title\": \"A\", \"price\": 2.5, \"tags\": [], \"note\": null}]";
+                    Click(shop.editor, "Schema from Sample");
+                    Assert.Equal("{\"type\":\"array\",\"items\":{\"type\":\"object\",\"properties\":{\"title\":{\"type\":\"string\"},\"price\":{\"type\":\"number\"}," +
+                        "\"tags\":{\"type\":\"array\",\"items\":{\"type\":\"null\"}},\"note\":{\"type\":\"null\"}}}}", Newtonsoft.Json.Linq.JToken.Parse(text.Text).ToString(Newtonsoft.Json.Formatting.None));
+                    Click(shop.editor, "Apply");
+                }),
+                Then(() =>
+                {
+                    // An error from Apply is closed, so that the check below fails instead of the run waiting.
+                    if (OpenMessageBox() is Form box) box.Invoke(new Action(() => Click(box, "OK")));
+                    var feed = shop.window.Project.JsonReaders.Single(r => r.Name == "Feed");
+                    Assert.Equal("[{title: STRING, price: NUMBER, tags: [STRING], note: STRING}]", feed.UniversalType.ResultType.ToString());
+                    Menu(shop.window, "File", "Save");
+                }));
+        });
     }
 }

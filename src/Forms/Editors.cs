@@ -27,16 +27,19 @@ namespace CefSharpScraper.Forms
     /// </summary>
     public abstract class TextItemEditor : UserControl, IEditor
     {
-        protected readonly TextBox TextBox = new TextBox
-        {
-            Multiline = true, AcceptsReturn = true, AcceptsTab = true, WordWrap = false,
-            ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9)
-        };
+        protected readonly TextBoxBase TextBox;
         private readonly FlowLayoutPanel Buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
         protected object Element { get; private set; }
 
-        protected TextItemEditor()
+        protected TextItemEditor() : this(new TextBox
         {
+            Multiline = true, AcceptsReturn = true, AcceptsTab = true, WordWrap = false,
+            ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9)
+        }) { }
+
+        protected TextItemEditor(TextBoxBase textBox)
+        {
+            TextBox = textBox;
             Controls.Add(TextBox);
             Controls.Add(Buttons);
             AddButton("Apply", () => Element = Apply(Element, TextBox.Text));
@@ -116,11 +119,18 @@ namespace CefSharpScraper.Forms
         public MetaScriptEditor(ScriptDatabase scripts, MainBrowser browser, DatabaseLog log) : base(scripts, script => script.Code, (script, code) => new Script(script.Name, code)) { }
     }
 
-    /// <summary>Edits the schema of a JSON or Ajax reader; the window closes once the reader is replaced.</summary>
+    /// <summary>
+    /// Edits the schema of a JSON or Ajax reader; the window closes once the reader is replaced. A
+    /// JSON sample pasted in the editor can be turned into its schema.
+    /// </summary>
     public class JsonSchemaEditor : TextItemEditor
     {
         private readonly Action<(object, string, string)> Replace;
-        public JsonSchemaEditor(Action<(object, string, string)> replace) { Replace = replace; }
+        public JsonSchemaEditor(Action<(object, string, string)> replace) : base(new JSON.JsonEditor { WordWrap = false, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9) })
+        {
+            Replace = replace;
+            AddButton("Schema from Sample", () => TextBox.Text = Utils.JsonSchemaInference.InferSchema(TextBox.Text, new Utils.JsonSchemaInferenceSettings()).ToString());
+        }
         protected override string GetText(object element) => ((IJsonSchemaItem)element).Schema;
         protected override object Apply(object element, string text)
         {

@@ -49,6 +49,7 @@ namespace TreeLanguage.Core.Cache
             var name = type is Newtonsoft.Json.Linq.JArray types ? types.Select(t => (string)t).FirstOrDefault(t => t != "null") : (string)type;
             switch (name)
             {
+                case "null":
                 case "string": return UniversalSimpleType.String;
                 case "number":
                 case "integer": return UniversalSimpleType.Number;
