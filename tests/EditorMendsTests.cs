@@ -150,5 +150,30 @@ namespace CefSharpScraper.UnitTests
                     Menu(shop.window, "File", "Save");
                 }));
         });
+    
+        [Fact]
+        public void QueryParametersAreDeclaredInTheEditorRunWithTheirValuesAndSaved() => Isolated.Run(() =>
+            InShop<QueryEditor>("Queries", "All", (window, editor) =>
+            {
+                All<TextBox>(editor).Single().Text = "select @who as who, @lim * 2 as twice";
+                var grid = All<DataGridView>(editor).Single();
+                foreach (var (row, name, value) in new[] { (0, "lim", "3"), (1, "x", "Ada"), (2, "extra", "") })
+                {
+                    Enter(grid, row, 0, name);
+                    Enter(grid, row, 2, value);
+                }
+                grid[1, 0].Value = "NUMBER";
+                Enter(grid, 1, 0, "who");
+                grid.ClearSelection();
+                grid.Rows[2].Selected = true;
+                Key(grid, Keys.Delete);
+                Click(editor, "Apply");
+                Click(editor, "Show Results");
+                var results = All<DataGridView>(All<SqlControl>(window).Single()).Single();
+                Assert.Equal("Ada|6", string.Join("|", results.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value)));
+                Menu(window, "File", "Save");
+                Assert.Equal(new[] { "lim NUMBER 3", "who STRING Ada" }, window.Project.Queries.Single().Query.Arguments.Select(a => $"{a.Name} {a.Type} {a.UserText}"));
+                Assert.Contains("<Name>who</Name>", File.ReadAllText(ShopFile));
+            }));
     }
 }

@@ -15,6 +15,7 @@ using LambdaGUI.Forms;
 using LambdaGUI.Lambda;
 using LambdaGUI.Utils;
 using TreeLanguage.Core;
+using TreeLanguage.Core.Cache;
 using TreeLanguage.Parsing;
 using TreeLanguage.Utils;
 using Utilities;
@@ -180,23 +181,37 @@ namespace CefSharpScraper.Forms
         protected override object Apply(object element, string text) => throw new NotSupportedException("Premade globals are changed through their wizard.");
     }
 
-    /// <summary>Edits the SQL of a query.</summary>
+    /// <summary>Edits the SQL of a query and its parameters (@name in the SQL), each with a type and a sample value.</summary>
     public class QueryEditor : TextItemEditor
     {
+        private readonly DataGridView ParametersGrid = new DataGridView { Dock = DockStyle.Bottom, Height = 120 };
         public IMainForm MainForm { get; set; }
         public ISpecificDatabase Database { get; set; }
         public FunctionDatabase<QueryInputItem> QueryDatabase { get; set; }
 
         public QueryEditor()
         {
+            ParametersGrid.Columns.Add("Name", "Parameter");
+            ParametersGrid.Columns.Add(new DataGridViewComboBoxColumn { Name = "Type", HeaderText = "Type", DataSource = Enum.GetNames(typeof(UniversalSimpleTypeKind)) });
+            ParametersGrid.Columns.Add("Value", "Value");
+            Controls.Add(ParametersGrid);
             AddButton("Show Results", () => MainForm.ShowQuery(((QueryInputItem)Element).Query.ProduceQuery(Database)));
         }
 
-        protected override string GetText(object element) => ((QueryInputItem)element).Query.Template;
+        protected override string GetText(object element)
+        {
+            var query = ((QueryInputItem)element).Query;
+            ParametersGrid.Rows.Clear();
+            foreach (var argument in query.Arguments) ParametersGrid.Rows.Add(argument.Name, argument.Type.ToString(), argument.UserText);
+            return query.Template;
+        }
+
         protected override object Apply(object element, string text)
         {
             var query = (QueryInputItem)element;
-            var changed = QueryInputItem.Create(query.Name, Database, new SampleParameterizedQuery(text, query.Query.Arguments));
+            var arguments = ParametersGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => QueryArgument.Compile((string)row.Cells[0].Value,
+                (UniversalSimpleTypeKind)Enum.Parse(typeof(UniversalSimpleTypeKind), (string)row.Cells[1].Value ?? nameof(UniversalSimpleTypeKind.STRING)), (string)row.Cells[2].Value ?? "")).ToCountable();
+            var changed = QueryInputItem.Create(query.Name, Database, new SampleParameterizedQuery(text, arguments));
             QueryDatabase.Replace(query, changed);
             return changed;
         }
