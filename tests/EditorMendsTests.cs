@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using CefSharpScraper.Data;
 using CefSharpScraper.Forms;
+using TreeLanguage.Core.Cache;
+using Utilities;
 using Xunit;
 using static CefSharpScraper.UnitTests.MainWindowTests;
 using static CefSharpScraper.UnitTests.Ui;
@@ -175,5 +177,31 @@ namespace CefSharpScraper.UnitTests
                 Assert.Equal(new[] { "lim NUMBER 3", "who STRING Ada" }, window.Project.Queries.Single().Query.Arguments.Select(a => $"{a.Name} {a.Type} {a.UserText}"));
                 Assert.Contains("<Name>who</Name>", File.ReadAllText(ShopFile));
             }));
+    
+        [Fact]
+        public void CreateQueryJoinsTheChosenColumnsOfTwoTables() => Isolated.Run(() =>
+        {
+            var window = ShopWindow();
+            UniversalObjectType Row(params string[] names) => new UniversalObjectType(names.Select(n => new UniversalObjectMember(n, UniversalSimpleType.String)).ToCountable());
+            Drive(window,
+                When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
+                When(() => window.Project != null, () => window.Project.Database.Add("orders",
+                    new UniversalListType(new UniversalObjectType(Row("buyer").Members.Concat(new[] { new UniversalObjectMember("lines", new UniversalListType(Row("product", "note"))) }).ToCountable())))),
+                When(() => Ui.Nodes(Explorer(window).Nodes).Any(n => n.Text == "Data.orders"), () => Press(window, "Data.orders", "Create Query")),
+                On<JoinMaker>(maker =>
+                {
+                    Assert.NotEqual(System.Drawing.Point.Empty, maker.Location);
+                    var grid = All<DataGridView>(maker).Single();
+                    Assert.Equal(new[] { "orders buyer", "orders.lines product", "orders.lines note" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Table"].Value + " " + r.Cells["ColumnName"].Value));
+                    grid.CurrentCell = grid["Include", 2];
+                    typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.CurrentCell.ColumnIndex, 2) });
+                    Key(grid, Keys.Enter);
+                    Click(maker, "Create");
+                }),
+                When(() => window.Project.Queries.Any(q => q.Name == "Query"), () => Assert.Equal(
+                    "select\r\n\t`orders`.`buyer`,\r\n\t`orders.lines`.`product`\r\nfrom `orders`\r\n\tleft join `orders.lines` on `orders`.`id` = `orders.lines`.`orders`",
+                    window.Project.Queries.Single(q => q.Name == "Query").Query.Template.Replace(Environment.NewLine, "\r\n"))),
+                Then(() => Menu(window, "File", "Save")));
+        });
     }
 }

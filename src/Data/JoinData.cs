@@ -10,8 +10,8 @@ namespace CefSharpScraper.Data
     {
         public class Column
         {
-            public readonly string Table;
-            public readonly string ColumnName;
+            public string Table { get; }
+            public string ColumnName { get; }
             public string Alias { get; set; }
             /// <summary>
             /// The SQL type the column is cast to; blank for none.
@@ -32,6 +32,7 @@ namespace CefSharpScraper.Data
                 Required = required;
             }
 
+            [System.ComponentModel.Browsable(false)]
             public string SafeName => "`" + Table.Replace("`", "``") + "`.`" + ColumnName.Replace("`", "``") + "`";
         }
 

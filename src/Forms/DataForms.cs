@@ -96,9 +96,11 @@ namespace CefSharpScraper.Forms
             JoinData = joinData;
             EditorManager = editorManager;
             Text = "Create Query";
-            StartPosition = FormStartPosition.CenterParent;
+            // Shown with no owner, which Mono places at the screen's top-left.
+            StartPosition = FormStartPosition.CenterScreen;
             Size = new Size(500, 350);
-            var grid = new DataGridView { Dock = DockStyle.Fill, AutoGenerateColumns = true, DataSource = joinData.Columns.ToList() };
+            // Mono's grid edits only the rows of a binding list.
+            var grid = new DataGridView { Dock = DockStyle.Fill, AutoGenerateColumns = true, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, DataSource = new System.ComponentModel.BindingList<JoinData.Column>(joinData.Columns.ToList()) };
             DistinctBox.Checked = joinData.Distinct;
             var ok = new Button { Text = "Create", Dock = DockStyle.Bottom };
             ok.Click += Ok_Click;
