@@ -47,7 +47,7 @@ namespace LambdaGUI.LambdaTokens.LambdaToken
 {
     public class LambdaToken
     {
-        /// <summary>The whole text of the element.</summary>
+        /// <summary>The text of the element's value (of a global, what follows its "Name =").</summary>
         public readonly string HiddenText;
         public LambdaToken(string hiddenText) { HiddenText = hiddenText; }
     }
@@ -56,7 +56,7 @@ namespace LambdaGUI.LambdaTokens.LambdaToken
     public class LambdaTokenRoot
     {
         public readonly LambdaToken Token;
-        public LambdaTokenRoot(EnvironmentManager.Page<ICodedTopElement> page, ICodedTopElement element) { Token = new LambdaToken(element.Code); }
+        public LambdaTokenRoot(EnvironmentManager.Page<ICodedTopElement> page, ICodedTopElement element) { Token = new LambdaToken(element is IAssignmentElement assignment ? assignment.Value.Code : element.Code); }
     }
 }
 
