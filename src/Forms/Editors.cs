@@ -238,7 +238,6 @@ namespace CefSharpScraper.Forms
             {
                 Working.TextSource = SourceBox.Text;
                 Project.TextGatherers.Replace(Original, Working);
-                Edit(Working);
             });
             Controls.Add(StepGrid);
             Controls.Add(StepList);

@@ -1,6 +1,7 @@
 // Stand-in for the maker's LambdaGUI library (not available): the editor-manager plumbing of the
 // program's docked editors, for real: each project collection has a container that makes its editor
 // window when one of its elements is first edited, and the manager finds the container of an element.
+// An open window follows its element when the collection replaces it and closes when it is removed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +17,7 @@ namespace LambdaGUI
     {
         private readonly Func<object, IEditorForm> Create;
         private readonly bool OnePerElement;
+        /// <summary>The open windows, by the element each edits.</summary>
         private readonly Dictionary<object, IEditorForm> Forms = new Dictionary<object, IEditorForm>();
 
         /// <summary>One window edits every element of the collection.</summary>
@@ -33,10 +35,28 @@ namespace LambdaGUI
 
         public void Edit(object element)
         {
-            var key = OnePerElement ? element : this;
-            if (!Forms.TryGetValue(key, out var form) || form.IsDisposed)
-                Forms[key] = form = Create(element);
+            var form = OnePerElement ? Forms.TryGetValue(element, out var own) ? own : null : Forms.Values.FirstOrDefault();
+            if (form == null || form.IsDisposed) form = Create(element);
+            if (!OnePerElement) Forms.Clear();
+            Forms[element] = form;
             form.Edit(element);
+        }
+
+        /// <summary>After a change of the collection: a window follows its replaced element, and closes when the collection no longer holds it.</summary>
+        public void Follow(IObservableSet<object> collection, ISetChangedEventArgs args)
+        {
+            foreach (var change in args.Changes.Where(c => c.Mode == SetChangedMode.Replace && c.OldItem != null && Forms.ContainsKey(c.OldItem)))
+            {
+                var form = Forms[change.OldItem];
+                Forms.Remove(change.OldItem);
+                Forms[change.NewItem] = form;
+                if (!form.IsDisposed) form.Follow(change.NewItem);
+            }
+            foreach (var gone in Forms.Where(f => !collection.Contains(f.Key)).ToList())
+            {
+                Forms.Remove(gone.Key);
+                if (!gone.Value.IsDisposed) gone.Value.Close();
+            }
         }
 
         public void Close()
@@ -57,14 +77,16 @@ namespace LambdaGUI.Utils
     /// <summary>Opens the editor of an element: the one registered for the collection that holds it.</summary>
     public class EditorManager : IEditorManager
     {
-        private readonly List<(IObservableSet<object> collection, EditorContainer container)> Containers = new List<(IObservableSet<object>, EditorContainer)>();
+        private readonly List<(IObservableSet<object> collection, EditorContainer container, SetChangedEventHandler follow)> Containers = new List<(IObservableSet<object>, EditorContainer, SetChangedEventHandler)>();
 
         public EditorContainer this[IObservableSet<object> collection]
         {
             set
             {
-                Containers.RemoveAll(c => c.collection == collection);
-                Containers.Add((collection, value));
+                Forget(c => c.collection == collection);
+                SetChangedEventHandler follow = (sender, args) => value.Follow(collection, args);
+                collection.SetChanged += follow;
+                Containers.Add((collection, value, follow));
             }
         }
 
@@ -79,7 +101,13 @@ namespace LambdaGUI.Utils
         public void Clear()
         {
             Containers.ForEach(c => c.container.Close());
-            Containers.Clear();
+            Forget(c => true);
+        }
+
+        private void Forget(Predicate<(IObservableSet<object> collection, EditorContainer container, SetChangedEventHandler follow)> match)
+        {
+            Containers.FindAll(match).ForEach(c => c.collection.SetChanged -= c.follow);
+            Containers.RemoveAll(match);
         }
     }
 
@@ -105,6 +133,8 @@ namespace LambdaGUI.Forms
     {
         bool IsDisposed { get; }
         void Edit(object element);
+        /// <summary>Edits the element from now on, without coming to the front.</summary>
+        void Follow(object element);
         void Close();
     }
 
@@ -133,10 +163,15 @@ namespace LambdaGUI.Forms
 
         public void Edit(object element)
         {
-            ((IEditor)Editor).Edit(element);
-            Text = element is INamed named ? named.Name : element.ToString();
+            Follow(element);
             if (DockPanel == null) Show(DockManager, DockState.Document);
             else Activate();
+        }
+
+        public void Follow(object element)
+        {
+            ((IEditor)Editor).Edit(element);
+            Text = element is INamed named ? named.Name : element.ToString();
         }
     }
 

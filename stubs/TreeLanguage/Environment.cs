@@ -167,7 +167,8 @@ namespace TreeLanguage.Core
 
     /// <summary>
     /// The environment of a project: the base environment with the elements of its pages. Changes
-    /// made inside a transaction are told when it commits, and undone when it is not committed.
+    /// made inside a transaction are told when it commits, before its commit handlers run, and
+    /// undone when it is not committed.
     /// </summary>
     public class EnvironmentManager : UnsafeEnvironmentManagerBase, ITransactionManager, IObservableSet<object>
     {
@@ -248,12 +249,12 @@ namespace TreeLanguage.Core
             Undo.Clear();
             if (commit)
             {
-                foreach (var h in handlers) h.OnCommitAction?.Invoke();
                 foreach (var (sender, args) in pending)
                 {
                     (sender as IPageEvents)?.Raise(args);
                     SetChanged?.Invoke(sender, args);
                 }
+                foreach (var h in handlers) h.OnCommitAction?.Invoke();
             }
             else
             {
