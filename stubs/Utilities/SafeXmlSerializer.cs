@@ -1,18 +1,23 @@
 // Stand-in for the maker's Utilities library (not available): XML serialization that never leaves
 // a half-written file behind.
 using System.IO;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace Utilities
 {
     public static class SafeXmlSerializer
     {
-        /// <summary>The root element is named after the value's own type, so it reads back as that type.</summary>
+        /// <summary>
+        /// The root element is named after the value's own type, so it reads back as that type;
+        /// line breaks in values are written as character references, so they read back the same.
+        /// </summary>
         public static string Serialize<T>(T value)
         {
             using (var writer = new StringWriter())
             {
-                new XmlSerializer(value.GetType()).Serialize(writer, value);
+                using (var xml = XmlWriter.Create(writer, new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
+                    new XmlSerializer(value.GetType()).Serialize(xml, value);
                 return writer.ToString();
             }
         }
