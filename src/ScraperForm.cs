@@ -70,6 +70,8 @@ namespace CefSharpScraper
             bool databaseWasNew = false;
             await SwitchProject(() =>
             {
+                // The open project holds its file, so reopening it closes it first.
+                if (Project != null && Path.GetFullPath(Project.ProjectFilePath) == Path.GetFullPath(path)) SyncInvoke(() => Project = null);
                 return Task.Run(() =>
                 {
                     return ScraperProject.Load(
