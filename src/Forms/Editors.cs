@@ -274,7 +274,6 @@ namespace CefSharpScraper.Forms
             {
                 Working.TextSource = SourceBox.Text;
                 Project.TextGatherers.Replace(Original, Working);
-                Edit(Working);
             });
             Controls.Add(StepGrid);
             Controls.Add(StepList);
