@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Immutable;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,7 @@ using System.Windows.Forms;
 using CefSharpScraper.Data;
 using CefSharpScraper.Forms;
 using CefSharpScraper.Forms.Licensing;
+using CefSharpScraper.Forms.Persistence;
 using CefSharpScraper.Lambda;
 using CefSharpScraper.Licensing;
 using CefSharpScraper.Project;
@@ -29,7 +31,8 @@ namespace CefSharpScraper
         private ScraperStatusStrip statusStrip;
         private MenuStrip menuStrip;
         private ToolStripMenuItem recentFilesToolStripMenuItem, saveToolStripMenuItem, saveAsToolStripMenuItem,
-            projectSettingsToolStripMenuItem, dynamicInjectToolStripMenuItem, blockedURLsToolStripMenuItem;
+            projectSettingsToolStripMenuItem, dynamicInjectToolStripMenuItem, blockedURLsToolStripMenuItem,
+            undoToolStripMenuItem, redoToolStripMenuItem;
 
         private ProjectExplorer ProjectExplorer;
         private DockContent ExplorerForm, BrowserForm;
@@ -42,6 +45,7 @@ namespace CefSharpScraper
         private ToolForm<BlockedListControl> BlockedListForm;
         private ToolForm<LogControl> LogForm;
         private MRUManager _MRUManager;
+        private MetaProjectHistoryManager HistoryManager;
 
         private readonly EditorManager ProjectEditorManager = new EditorManager();
         private readonly DisposableSet ProjectDisposables = new DisposableSet();
@@ -70,6 +74,11 @@ namespace CefSharpScraper
             InitializeComponent();
             SyncContext = new ControlSyncContext(this);
             SavedElements = new SavedState.SavedElements(SynchronizationContext.Current);
+            HistoryManager = new MetaProjectHistoryManager(this);
+            HistoryManager.HistoryChanged += (s, e) => SyncInvoke(UpdateUndoRedo);
+            UpdateUndoRedo();
+            ProxyManager.Proxies = ProxySettings.Current.Proxies.ToImmutableList();
+            ProxyManager.SetBrowsersProxy = (browserId, proxyInfo) => UpdateBrowserProxy(proxyInfo, browserId, CancellationToken.None);
             Task.Run(CreateEnvironmentLoadedCallback());
             OnProjectChanged(null);
         }
@@ -105,7 +114,18 @@ namespace CefSharpScraper
                 saveToolStripMenuItem = Item("&Save", SaveProject),
                 saveAsToolStripMenuItem = Item("Save &As...", saveAsToolStripMenuItem_Click),
                 new ToolStripSeparator(),
+                Item("Se&ttings...", ShowSettings),
+                Item("&Proxies...", (s, e) =>
+                {
+                    using (var form = new ProxyListForm()) form.ShowDialog(this);
+                }),
+                new ToolStripSeparator(),
                 Item("E&xit", (s, e) => Close())));
+            menuStrip.Items.Add(Menu("&Edit",
+                undoToolStripMenuItem = Item("&Undo", (s, e) => UndoOrRedo(() => HistoryManager.Undo())),
+                redoToolStripMenuItem = Item("&Redo", (s, e) => UndoOrRedo(() => HistoryManager.Redo()))));
+            undoToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.Z;
+            redoToolStripMenuItem.ShortcutKeys = Keys.Control | Keys.Y;
             menuStrip.Items.Add(Menu("&Project",
                 projectSettingsToolStripMenuItem = Item("Project &Settings...", ShowProjectSettings),
                 dynamicInjectToolStripMenuItem = Item("&Dynamic Inject", (s, e) => DynamicInjectForm.Show(dockPanel, DockState.DockBottom)),
@@ -184,6 +204,7 @@ namespace CefSharpScraper
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             TemporaryData.Dispose();
+            HistoryManager.Dispose();
             base.OnFormClosed(e);
         }
 
@@ -244,15 +265,43 @@ namespace CefSharpScraper
             Project?.Save();
         }
 
-        private void ShowProjectSettings(object sender, EventArgs e)
+        private void ShowProjectSettings(object sender, EventArgs e) => ShowPropertyGrid("Project Settings", Project.Settings);
+
+        /// <summary>The user's settings, saved when the window closes.</summary>
+        private void ShowSettings(object sender, EventArgs e)
         {
-            using (var form = new Form { Text = "Project Settings", Size = new System.Drawing.Size(450, 550), StartPosition = FormStartPosition.CenterParent })
+            ShowPropertyGrid("Settings", UserSettings.Current);
+            UserSettings.Current.Save();
+        }
+
+        private void ShowPropertyGrid(string title, object settings)
+        {
+            using (var form = new Form { Text = title, Size = new System.Drawing.Size(450, 550), StartPosition = FormStartPosition.CenterParent })
             {
                 var close = new Button { Text = "Close", Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel };
-                form.Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = Project.Settings });
+                form.Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = settings });
                 form.Controls.Add(close);
                 form.CancelButton = close;
                 form.ShowDialog(this);
+            }
+        }
+
+        private void UpdateUndoRedo()
+        {
+            undoToolStripMenuItem.Enabled = HistoryManager.CanUndo;
+            redoToolStripMenuItem.Enabled = HistoryManager.CanRedo;
+        }
+
+        /// <summary>A command that cannot be run again, such as the undo of a database change, says why and changes nothing.</summary>
+        private void UndoOrRedo(Func<bool> act)
+        {
+            try
+            {
+                act();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
             }
         }
 

@@ -86,7 +86,7 @@ namespace CefSharpScraper.UnitTests
                 When(() => window.Visible, () =>
                 {
                     Assert.True(Authenticator.CanContinue());
-                    Assert.Equal(new[] { "File", "Project", "View", "Help" }, window.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text.Replace("&", "")));
+                    Assert.Equal(new[] { "File", "Edit", "Project", "View", "Help" }, window.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text.Replace("&", "")));
                     Assert.NotNull(Explorer(window));
                 }));
         });

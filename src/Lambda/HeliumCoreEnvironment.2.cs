@@ -467,6 +467,29 @@ namespace CefSharpScraper.Lambda
                     "STRING:url",
                     "STRING",
                     StringDownload));
+            // The documentation built-ins write the documentation of the environment's globals;
+            // the process built-ins run a command line and start a process. All are actions.
+            _Builder.AddTopElements(
+                BuiltInMaker.LazyFunction("@Documentator.ProduceYaml",
+                    "NUM:spaces STRING:path",
+                    "<ACTION STRING>",
+                    ProduceYaml),
+                BuiltInMaker.LazyFunction("@Documentator.ProduceCopyYaml",
+                    "STRING:path",
+                    "<ACTION STRING>",
+                    ProduceCopyYaml),
+                BuiltInMaker.LazyFunction("@Documentator.ProduceFiles",
+                    "STRING:folder",
+                    "<ACTION STRING>",
+                    ProduceFiles),
+                BuiltInMaker.LazyFunction("@Process.Command",
+                    "STRING:workingDirectory STRING:command",
+                    "<ACTION NUM>",
+                    Command),
+                BuiltInMaker.LazyFunction("@Process.Start",
+                    "STRING:process",
+                    "<ACTION NUM>",
+                    StartProcess));
             // Adds the top elements supplied by Step, after the built-ins above and before the
             // bundled library file.
             _Builder.AddTopElements(Step.GetTopElements());

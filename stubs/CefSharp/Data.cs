@@ -76,8 +76,27 @@ namespace CefSharpShared
 
         public readonly bool SplitCache;
         private int Next;
+        private ProxyProjectSettings _ProjectSettings;
+        private IDisposable EnabledSubscription;
         public IGlobalLogger Log { get; set; }
-        public ProxyProjectSettings ProjectSettings { get; set; }
+
+        /// <summary>
+        /// The open project's proxy settings. While Enable Proxies is on, the browsers are on a proxy
+        /// of the list, otherwise on none; opening or closing a project or turning the setting on or
+        /// off moves them, once the caller has finished setting the manager up.
+        /// </summary>
+        public ProxyProjectSettings ProjectSettings
+        {
+            get => _ProjectSettings;
+            set
+            {
+                EnabledSubscription?.Dispose();
+                _ProjectSettings = value;
+                EnabledSubscription = value?.Enabled.Subscribe(_ => RotateLater());
+                if (value != null ? value.Enabled.Value : Current != null) RotateLater();
+            }
+        }
+
         public IImmutableList<ProxyInfo> Proxies { get; set; } = ImmutableList<ProxyInfo>.Empty;
         public Func<int, ProxyInfo, Task> SetBrowsersProxy { get; set; }
         public ProxyInfo Current { get; private set; }
@@ -93,8 +112,16 @@ namespace CefSharpShared
         {
             var proxies = Proxies ?? ImmutableList<ProxyInfo>.Empty;
             Current = Enabled && proxies.Count > 0 ? proxies[Interlocked.Increment(ref Next) % proxies.Count] : null;
+            Log?.GlobalLog(LogType.Info, "Proxy", Current == null ? "Browsers use no proxy." : "Browsers use the proxy " + Current + ".");
             if (SetBrowsersProxy != null) await SetBrowsersProxy(-1, Current);
             return new ProxyState(Current);
+        }
+
+        private async void RotateLater()
+        {
+            await Task.Yield();
+            try { await RotateProxy(CancellationToken.None); }
+            catch (Exception ex) { Log?.GlobalLog(LogType.Error, "Proxy", ex.Message); }
         }
 
         /// <summary>The proxy for requests made outside the browsers: the current one when the scope takes them in.</summary>

@@ -133,10 +133,18 @@ namespace CefSharpShared
         public static void RegisterCustomPath(string name, string folder) => CustomPaths[name] = folder;
     }
 
-    /// <summary>The proxies the user has set up, kept while the program runs.</summary>
+    /// <summary>The proxies the user has set up, kept in a file of the user's application data.</summary>
     public class ProxySettings
     {
-        public static ProxySettings Current { get; } = new ProxySettings();
+        private static string FilePath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CefSharpScraper", "ProxySettings.xml");
+        private static ProxySettings _Current;
+        public static ProxySettings Current => _Current ?? (_Current = System.IO.File.Exists(FilePath) ? SafeXmlSerializer.Deserialize<ProxySettings>(FilePath) : new ProxySettings());
         public List<ProxyInfo> Proxies { get; set; } = new List<ProxyInfo>();
+
+        public void Save()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
+            SafeXmlSerializer.Serialize(this, FilePath);
+        }
     }
 }

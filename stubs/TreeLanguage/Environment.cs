@@ -167,7 +167,8 @@ namespace TreeLanguage.Core
 
     /// <summary>
     /// The environment of a project: the base environment with the elements of its pages. Changes
-    /// made inside a transaction are told when it commits, and undone when it is not committed.
+    /// made inside a transaction are told when it commits (each page its own, then the manager all
+    /// of them in one batch), and undone when it is not committed.
     /// </summary>
     public class EnvironmentManager : UnsafeEnvironmentManagerBase, ITransactionManager, IObservableSet<object>
     {
@@ -248,12 +249,11 @@ namespace TreeLanguage.Core
             Undo.Clear();
             if (commit)
             {
+                foreach (var (sender, args) in pending) (sender as IPageEvents)?.Raise(args);
                 foreach (var h in handlers) h.OnCommitAction?.Invoke();
-                foreach (var (sender, args) in pending)
-                {
-                    (sender as IPageEvents)?.Raise(args);
-                    SetChanged?.Invoke(sender, args);
-                }
+                if (pending.Count > 0)
+                    SetChanged?.Invoke(this, new SetChangedEventArgs<object>(pending.SelectMany(p => p.args.Changes)
+                        .Select(c => (ISetChangeInfo<object>)new SetChangeInfo<object>(c.Mode, c.OldItem, c.NewItem)).ToList()));
             }
             else
             {
@@ -269,17 +269,14 @@ namespace TreeLanguage.Core
             void Raise(ISetChangedEventArgs args);
         }
 
+        /// <summary>A change made outside a transaction is a transaction of its own.</summary>
         private void Changed(object sender, ISetChangedEventArgs args, Action undo)
         {
-            if (Depth > 0)
+            using (var transaction = CreateTransaction())
             {
                 Pending.Add((sender, args));
                 Undo.Add(undo);
-            }
-            else
-            {
-                (sender as IPageEvents)?.Raise(args);
-                SetChanged?.Invoke(sender, args);
+                transaction.Commit();
             }
         }
 
