@@ -115,6 +115,7 @@ namespace CefSharpScraper.UnitTests
                 project.Kinds.Replace(project.Kinds.Single(), new NamedKind("D", "{}"));
                 project.Assignments.ReplaceGlobals("A", "D", false);
             });
+            Assert.Contains(project.AssignmentElements, a => a.Code == "Use = D");
             Assert.True(history.Undo());
             Assert.Equal("A", project.Kinds.Single().Name);
             Assert.Contains(project.AssignmentElements, a => a.Code == "Use = A");
