@@ -211,17 +211,22 @@ namespace CefSharpScraper
 
         }
 
-        static void InitializeFromParentService(string serviceId)
+        static void InitializeFromParentService(string serviceId) => InitializeFromParentService(new ParentServiceProxy(serviceId));
+
+        /// <summary>
+        /// The parent that started the program gives the arguments and the working directory.
+        /// </summary>
+        internal static void InitializeFromParentService(IParentService parentService)
         {
-            ParentService = new ParentServiceProxy(serviceId);
+            ParentService = parentService;
             var (args, workingDirectory) = ParentService.Initialize(System.Diagnostics.Process.GetCurrentProcess().Id);
             InitializeCommands(args, workingDirectory);
         }
 
         /// <summary>
         /// Entry point. A value starting with ":" is a service id for a parent process, which then
-        /// supplies the real arguments and working directory over a pipe. Any other value is
-        /// treated as a file path or link.
+        /// supplies the real arguments and working directory over a pipe. A value starting with
+        /// "--" is a verb. Any other value is treated as a file path or link.
         /// </summary>
         public static void Initialize(string[] args)
         {
@@ -234,6 +239,10 @@ namespace CefSharpScraper
                     if (arg.StartsWith(":"))
                     {
                         InitializeFromParentService(arg.Substring(1));
+                    }
+                    else if (arg.StartsWith("--"))
+                    {
+                        InitializeCommands(args, Environment.CurrentDirectory);
                     }
                     else
                     {

@@ -8,6 +8,8 @@ using CefSharpShared;
 using Newtonsoft.Json.Schema;
 using License = Newtonsoft.Json.Schema.License;
 using System.Diagnostics;
+using System.Linq;
+using CefSharp;
 
 namespace CefSharpScraper
 {
@@ -23,6 +25,8 @@ namespace CefSharpScraper
             SimpleLog.SetLogFile(System.IO.Path.Combine(Globals.HeliumFolder, "Logs"));
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             Application.ThreadException += Application_ThreadException;
+
+            if (AnswerCommandLine()) return;
 
             ScrapingBrowser.InitializeCef(LoadCefInitSettings());
             // The split-cache flag from the command line reaches the proxy manager directly, while
@@ -54,6 +58,81 @@ namespace CefSharpScraper
                 if (Authenticator.CanContinue())
                     Server.Main.Run().Wait();
             }
+        }
+
+        /// <summary>
+        /// A verb is answered, and a bad argument told, instead of starting: to the parent that
+        /// started the program, or in a message box. Otherwise the proxies that the command line
+        /// gives are taken, and a file of them that cannot be read is a bad argument.
+        /// </summary>
+        private static bool AnswerCommandLine()
+        {
+            var (status, answer) = (GlobalResultStatus.Completed, (string)null);
+            try
+            {
+                if (CmdArguments.ParseError != null) throw CmdArguments.ParseError;
+                if (CmdArguments.Verb != null) answer = GetVerbAnswer(CmdArguments.Verb);
+                else SetCommandLineProxies();
+            }
+            catch (Exception ex)
+            {
+                (status, answer) = (GlobalResultStatus.Failed, ex.Message);
+            }
+            if (answer == null) return false;
+            if (CmdArguments.ParentService != null) CmdArguments.ParentService.TrySetResult(status, answer);
+            else MessageBox.Show(answer);
+            return true;
+        }
+
+        private static string GetVerbAnswer(string verb)
+        {
+            var version = typeof(Program).Assembly.GetName().Version.ToString();
+            switch (verb)
+            {
+                case Verbs.Help: return Usage;
+                case Verbs.Version: return $"{version}{Environment.NewLine}CefSharp {Cef.CefSharpVersion}{Environment.NewLine}CEF {Cef.CefVersion}{Environment.NewLine}Chromium {Cef.ChromiumVersion}";
+                case Verbs.CefVersion: return Cef.CefVersion;
+                case Verbs.CefSharpVersion: return Cef.CefSharpVersion;
+                case Verbs.ChromiumVersion: return Cef.ChromiumVersion;
+                case Verbs.HeliumVersion: return version;
+                default: throw new Exception($"Unknown verb \"{verb}\". Type \"hsc --help\" for usage.");
+            }
+        }
+
+        private static string Usage => string.Join(Environment.NewLine,
+            "Usage: <project>.hss[?--switch=value&name=value...]",
+            "       <project name>  (the project of that name in the projects folder)",
+            "       " + string.Join(" | ", Verbs.Help, Verbs.Version, Verbs.CefVersion, Verbs.CefSharpVersion, Verbs.ChromiumVersion, Verbs.HeliumVersion),
+            "A link with a query, or a parent's arguments <project>.hss [--switch[=value]...] [name=value...], runs a global:",
+            "  --global=<name>: the global to run (Main)",
+            "  --edit: open the project without running",
+            "  --hidden: keep the main window hidden while the global runs",
+            "  --open-unsafe-project: open a project that comes from another location without asking",
+            "  --browsers=<count>: the number of browsers, in place of the user's setting",
+            "  --proxies=<file>: proxies, one a line: address:port or address:port:user:password",
+            "  --proxy=<proxy>: one more proxy",
+            "  --log-severity=<Trace|Info|Warn|Error|Fatal|Output>: the least severity of the log lines a parent gets (Info)",
+            "  --incognito, --split-cache: how the browser engine keeps its data",
+            "  --service-id=<id>: run as a node service instead of opening the main window",
+            "Any other name=value is an argument of the project's code (Core.GetArgument).");
+
+        /// <summary>
+        /// The proxies of the --proxies file and of --proxy take the place of the user's list while
+        /// the program runs.
+        /// </summary>
+        private static void SetCommandLineProxies()
+        {
+            var lines = (CmdArguments.Proxies.Value == null ? new string[0] : System.IO.File.ReadAllLines(CmdArguments.Proxies.Value))
+                .Concat(new[] { CmdArguments.Proxy.Value }).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
+            if (lines.Count > 0) ProxySettings.Current.Proxies = lines.Select(ParseProxy).ToList();
+        }
+
+        private static ProxyInfo ParseProxy(string line)
+        {
+            var parts = line.Trim().Split(':');
+            if (parts.Length != 2 && parts.Length != 4 || !int.TryParse(parts[1], out _))
+                throw new FormatException($"\"{line}\" is not a proxy: address:port or address:port:user:password.");
+            return ProxyInfo.Parse(parts[0], parts[1], parts.ElementAtOrDefault(2), parts.ElementAtOrDefault(3));
         }
 
         private static long MeasureExecutionTime(Action action)

@@ -170,6 +170,7 @@ namespace CefSharpScraper
             }
             TrialManager.SaveLastUsed();
             base.OnLoad(e);
+            StartFromCommandLine().Forget();
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

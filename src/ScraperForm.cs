@@ -459,7 +459,7 @@ namespace CefSharpScraper
 
                 SetRuntimeSettings(new BrowserRuntimeSettings
                 {
-                    LogInfo = new LogInfo(project.Log)
+                    LogInfo = new LogInfo(RunLog)
                 });
 
                 DynamicInjectForm.Control.Project = project;

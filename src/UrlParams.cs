@@ -25,7 +25,7 @@ namespace CefSharpScraper
 
         /// <summary>
         /// The query string's values by name; a later duplicate wins, and a name without "=" has
-        /// an empty value.
+        /// the value "true", as a bare switch on the command line has.
         /// </summary>
         public static IReadOnlyDictionary<string, string> GetParams(string link)
         {
@@ -35,7 +35,7 @@ namespace CefSharpScraper
             foreach (var part in link.Substring(index + 1).Split('&').Where(p => p.Length > 0))
             {
                 var pair = part.Split(new[] { '=' }, 2);
-                result[Uri.UnescapeDataString(pair[0].Replace('+', ' '))] = pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "";
+                result[Uri.UnescapeDataString(pair[0].Replace('+', ' '))] = pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "true";
             }
             return result;
         }

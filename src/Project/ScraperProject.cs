@@ -487,7 +487,7 @@ namespace CefSharpScraper.Project
 		}
 
 		/// <summary>The number of browsers the project runs at once.</summary>
-		public int Parallel => Math.Min(Settings.MaxBrowsers, UserSettings.Current.BrowserCount);
+		public int Parallel => Math.Min(Settings.MaxBrowsers, CmdArguments.Browsers.Value > 0 ? CmdArguments.Browsers.Value : UserSettings.Current.BrowserCount);
 
 		/// <summary>The text of the file of that name in the project's folder; null when there is none.</summary>
 		public string GetResource(string name)

@@ -85,9 +85,9 @@ namespace CefSharpScraper.Server
 			ScraperProject project,
 			IGlobalLogger secondaryLog = null)
 		{
-			// The browser count is the smaller of the project limit and the user setting. For
-			// example, limits of 4 and 2 give 2 browsers.
-			var recorders = await CreateRecorders(Enumerable.Range(0, Math.Min(project.Settings.MaxBrowsers, UserSettings.Current.BrowserCount))
+			// The browser count is the smaller of the project limit and the user setting, or the
+			// command line's --browsers when given. For example, limits of 4 and 2 give 2 browsers.
+			var recorders = await CreateRecorders(Enumerable.Range(0, Math.Min(project.Settings.MaxBrowsers, CmdArguments.Browsers.Value > 0 ? CmdArguments.Browsers.Value : UserSettings.Current.BrowserCount))
 				.Select(i => new OffscreenBrowser(DummyBrowserContext.Instance)).ToCountable());
 			await Task.WhenAll(recorders.Select(async rec =>
 			{
@@ -166,7 +166,7 @@ namespace CefSharpScraper.Server
 			string serviceName = "Service";
 			
 			using (CancellationTokenSource cts = new CancellationTokenSource())
-			using (var node = await CreateNodeService(cts.Token))
+			using (var node = await CreateNodeService(cts.Token, CmdArguments.OpenUnsafeProject.Value))
 			using (ServiceHost host = new ServiceHost(node, new Uri(serviceAddress)))
 			{
 				var binding = new NetNamedPipeBinding();

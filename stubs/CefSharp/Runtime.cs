@@ -1,6 +1,7 @@
 // Stand-in for CefSharp and the maker's browser layer CefSharpShared (not available): the settings a
-// browser runs with, and the plain stand-ins of the browser engine's start, its off-screen browser
-// and its custom schemes. Settings hold their values for real; no engine is started.
+// browser runs with, and the plain stand-ins of the browser engine's start and versions, its
+// off-screen browser and its custom schemes. Settings hold their values for real; no engine is
+// started, and it has no versions.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -8,6 +9,18 @@ using System.Threading.Tasks;
 using CefSharpShared.Info;
 using CefSharpShared.Utils;
 using Utilities;
+
+namespace CefSharp
+{
+    /// <summary>The versions of the browser engine: this build has none.</summary>
+    public static class Cef
+    {
+        private const string None = "none (this build has no browser engine)";
+        public static string CefVersion => None;
+        public static string CefSharpVersion => None;
+        public static string ChromiumVersion => None;
+    }
+}
 
 namespace CefSharp.OffScreen
 {
