@@ -103,7 +103,7 @@ namespace CefSharpScraper
             "Usage: <project>.hss[?--switch=value&name=value...]",
             "       <project name>  (the project of that name in the projects folder)",
             "       " + string.Join(" | ", Verbs.Help, Verbs.Version, Verbs.CefVersion, Verbs.CefSharpVersion, Verbs.ChromiumVersion, Verbs.HeliumVersion),
-            "A link with a query, or a parent's arguments <project>.hss [--switch[=value]...] [name=value...], runs a global:",
+            "Switches (a link with a query, or a parent's arguments <project>.hss [--switch[=value]...] [name=value...], run a global):",
             "  --global=<name>: the global to run (Main)",
             "  --edit: open the project without running",
             "  --hidden: keep the main window hidden while the global runs",
