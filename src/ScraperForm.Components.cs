@@ -190,6 +190,7 @@ namespace CefSharpScraper
             }
             TrialManager.SaveLastUsed();
             base.OnLoad(e);
+            StartFromCommandLine().Forget();
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
