@@ -2,11 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CefSharpScraper.Data;
 using CefSharpScraper.DataBinding;
+using CefSharpScraper.Forms.Wizard;
 using CefSharpScraper.Lambda;
 using CefSharpScraper.Project;
 using CefSharpScraper.Project.Inputs;
@@ -33,7 +35,7 @@ namespace CefSharpScraper.Forms
             ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9)
         };
         private readonly FlowLayoutPanel Buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
-        protected object Element { get; private set; }
+        protected object Element { get; set; }
 
         protected TextItemEditor()
         {
@@ -130,9 +132,16 @@ namespace CefSharpScraper.Forms
         }
     }
 
-    /// <summary>Edits a global's code; Run runs it in a new context.</summary>
+    /// <summary>
+    /// Edits a global's code; Run runs it in a new context. A wizard of the wizard menu, or the one of
+    /// the wizard region double-clicked, is shown in place of the code; its Done adds its code to the
+    /// global (in place of the region), as plain code or as a region as the user settings say.
+    /// </summary>
     public class AssignmentEditor : TextItemEditor
     {
+        /// <summary>A hole of a do-block, as in { ? }: the first one is where a wizard's code goes.</summary>
+        private static readonly Regex Hole = new Regex(@"(?<=[{;]\s*)\?(?=\s*[;}])");
+
         public IMainForm MainForm { get; set; }
         public IEditorManager EditorManager { get; set; }
         public MainBrowser MainBrowser { get; set; }
@@ -140,9 +149,33 @@ namespace CefSharpScraper.Forms
         public UILambdaRunner Runner { get; set; }
         public string[] ExcludedNamespaces { get; set; }
         public Func<bool, Task<ScraperContext>> CreateContext { get; set; }
+        public ToolStripDropDownButton WizardMenu { get; } = new ToolStripDropDownButton("Wizards") { Name = "wizardMenu" };
+        public IWizard CurrentWizard { get; private set; }
 
         public AssignmentEditor()
         {
+            foreach (var factory in WizardFactory.All)
+                WizardMenu.DropDownItems.Add(new ToolStripMenuItem(factory.Name, null, (s, e) => ShowWizard(factory.Create(Project, MainBrowser), null)) { Name = factory.Name });
+            var strip = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
+            strip.Items.Add(WizardMenu);
+            Controls.Add(strip);
+            TextBox.DoubleClick += (s, e) =>
+            {
+                var caret = TextBox.SelectionStart;
+                try
+                {
+                    var found = DoBlockRegion.Find(TextBox.Text).FirstOrDefault(r => caret >= r.Start && caret <= r.Start + r.Length);
+                    if (found.Region == null) return;
+                    var wizard = (WizardFactory.All.FirstOrDefault(f => f.Name == found.Region.Name) ?? throw new InvalidOperationException($"There is no wizard named {found.Region.Name}."))
+                        .Create(Project, MainBrowser);
+                    wizard.Parse(found.Region);
+                    ShowWizard(wizard, (found.Start, found.Length));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            };
             AddButton("Run", async () =>
             {
                 var context = await CreateContext(false);
@@ -158,6 +191,52 @@ namespace CefSharpScraper.Forms
             var changed = LambdaCompiler.CompileAssignment(Project.Assignments.Generator, text);
             Project.Assignments.Replace((IAssignmentElement)element, changed);
             return changed;
+        }
+
+        /// <summary>Shows the wizard in place of the code until it is cancelled or done; done, its code replaces the span given, or goes in the global's do-block.</summary>
+        private void ShowWizard(IWizard wizard, (int Start, int Length)? replaced)
+        {
+            var control = (Control)wizard;
+            CurrentWizard = wizard;
+            foreach (Control child in Controls) child.Visible = false;
+            control.Dock = DockStyle.Fill;
+            Controls.Add(control);
+            void Close()
+            {
+                CurrentWizard = null;
+                Controls.Remove(control);
+                wizard.Dispose();
+                foreach (Control child in Controls) child.Visible = true;
+            }
+            wizard.Navigator.CancelClicked += (s, e) => Close();
+            wizard.Navigator.DoneClicked += async (s, e) =>
+            {
+                try
+                {
+                    var region = await wizard.CreateRegion();
+                    var mode = UserSettings.Current.WizardGenerationMode;
+                    var code = mode == WizardGenerationMode.Unlocked ? region.ItemsCode : region.WithCollapsed(mode == WizardGenerationMode.Collapsed).Code;
+                    var text = TextBox.Text;
+                    var hole = Hole.Match(text);
+                    var end = text.LastIndexOf('}');
+                    var before = end < 0 ? "" : text.Substring(0, end).TrimEnd();
+                    if (replaced is (int start, int length))
+                        text = text.Remove(start, length).Insert(start, code);
+                    else if (hole.Success)
+                        text = text.Remove(hole.Index, 1).Insert(hole.Index, code);
+                    else if (end >= 0)
+                        text = before + (before.EndsWith("{") ? " " : "; ") + code + " " + text.Substring(end);
+                    else
+                        throw new InvalidOperationException("The global's code is not a do-block { ... }.");
+                    Element = Apply(Element, text);
+                    TextBox.Text = text;
+                    Close();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            };
         }
     }
 

@@ -33,12 +33,12 @@ namespace TreeLanguage.Core
         IMaybe<GlobalVariableName> FullName { get; }
     }
 
-    /// <summary>A global's name: "Module.Member", or a member without module ("@Name").</summary>
+    /// <summary>A global's name: "Module.SubName", or a sub-name without module ("@Name").</summary>
     public class GlobalVariableName
     {
         public readonly IMaybe<string> Module;
-        public readonly string Member;
-        public GlobalVariableName(IMaybe<string> module, string member) { Module = module; Member = member; }
+        public readonly string SubName;
+        public GlobalVariableName(IMaybe<string> module, string subName) { Module = module; SubName = subName; }
 
         public static GlobalVariableName Parse(string name)
         {
@@ -102,6 +102,7 @@ namespace TreeLanguage.Core
         IApplicationTerm App(ILambdaTerm function, params ILambdaTerm[] arguments);
         ILambdaTerm Abs(string parameter, ILambdaTerm body);
         ILiteralTerm<T> CreateLiteral<T>(T value);
+        IArrayTerm CreateArray(params ILambdaTerm[] items);
         IDoBlockItem CreateDoBlockItem(ILambdaTerm term);
         IDoBlockTerm CreateDoBlock(params IDoBlockItem[] items);
         ParameterElement CreateParameter(string name);
@@ -158,6 +159,7 @@ namespace TreeLanguage.Core
         public IApplicationTerm App(ILambdaTerm function, params ILambdaTerm[] arguments) => new ApplicationTerm(function, arguments);
         public ILambdaTerm Abs(string parameter, ILambdaTerm body) => new AbstractionTerm(parameter, body);
         public ILiteralTerm<T> CreateLiteral<T>(T value) => new LiteralTerm<T>(value);
+        public IArrayTerm CreateArray(params ILambdaTerm[] items) => new ArrayTerm(items.ToCountable());
         public IDoBlockItem CreateDoBlockItem(ILambdaTerm term) => new TermDoBlockItem(term);
         public IDoBlockTerm CreateDoBlock(params IDoBlockItem[] items) => new DoBlockTerm(items);
         public ParameterElement CreateParameter(string name) => new ParameterElement(name);
@@ -185,9 +187,9 @@ namespace TreeLanguage.Core
 
     public class ParameterElement : CodedElement
     {
-        public readonly string Name;
-        public ParameterElement(string name) { Name = name; }
-        public override string Code => Name;
+        public readonly IMaybe<string> Name;
+        public ParameterElement(string name) { Name = Maybe.Just(name); }
+        public override string Code => Name.Value;
     }
 
     public class ApplicationTerm : CodedElement, IApplicationTerm
@@ -216,6 +218,15 @@ namespace TreeLanguage.Core
         public LiteralTerm(T value) { Value = value; }
         public override string Code => Value is IFormattable f && !(Value is DateTime) ? f.ToString(null, CultureInfo.InvariantCulture)
             : Value is bool b ? (b ? "true" : "false") : JsonConvert.ToString(Convert.ToString(Value, CultureInfo.InvariantCulture));
+    }
+
+    public class ArrayTerm : CodedElement, IArrayTerm
+    {
+        public ICountable<ILambdaTerm> Items { get; }
+        public ArrayTerm(ICountable<ILambdaTerm> items) { Items = items; }
+        public override IReadOnlyList<ICodedElement> Children => Items;
+        public override ICodedElement WithChildren(IReadOnlyList<ICodedElement> children) => new ArrayTerm(children.Cast<ILambdaTerm>().ToCountable());
+        public override string Code => "[" + string.Join(", ", Items.Select(i => i.Code)) + "]";
     }
 
     public class TermDoBlockItem : CodedElement, ITermDoBlockItem
