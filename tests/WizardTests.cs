@@ -157,5 +157,61 @@ namespace CefSharpScraper.UnitTests
                 }),
                 When(() => !All<PremadesWizard>(window).Any(), () => { }));
         });
+
+        [Fact]
+        public void SelectorWizardsActOnAChosenSelectorAndOpenAgainWithTheirValues() => Isolated.Run(() =>
+        {
+            var window = ShopWindow();
+            AssignmentEditor editor = null;
+            InMainEditor(window,
+                Then(() =>
+                {
+                    editor = Editor(window);
+                    Assert.Equal(new[] { "Load Page", "Navigate URLs", "Fill Form", "Turn Pages", "Click", "Delay", "Extract to Variable", "Relative Element", "Script", "Premades" },
+                        editor.WizardMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).Where(t => t != "Extract"));
+                    UserSettings.Current.WizardGenerationMode = WizardGenerationMode.Expanded;
+                    Choose(editor, "Click");
+                    Assert.Equal("Price", Field<ComboBox>(editor.CurrentWizard, "kindComboBox").SelectedItem);
+                    var button = (WinForms.ButtonEx)Field<KindSelector>(editor.CurrentWizard, "kindSelector").Controls["newKindButton"];
+                    Assert.Equal("Create Selector from Samples", button.Text);
+                    button.PerformClick();
+                }),
+                OnMessageBox(CefSharpShared.NoBrowserEngineException.Text, "OK"),
+                Then(() =>
+                {
+                    Assert.IsType<ClickWizard>(editor.CurrentWizard);
+                    Assert.Equal(new[] { "Price" }, window.Project.Kinds.Select(k => k.Name));
+                    Press(editor.CurrentWizard, "doneButton");
+                    Choose(editor, "Fill Form");
+                    Field<TextBox>(editor.CurrentWizard, "textTextBox").Text = "size \"M\"";
+                    Press(editor.CurrentWizard, "doneButton");
+                    foreach (var wizard in new[] { "Turn Pages", "Relative Element" })
+                    {
+                        Choose(editor, wizard);
+                        Press(editor.CurrentWizard, "doneButton");
+                    }
+                    Choose(editor, "Extract to Variable");
+                    Field<ComboBox>(editor.CurrentWizard, "gathererComboBox").SelectedItem = "Upper";
+                    Field<TextBox>(editor.CurrentWizard, "variableTextBox").Text = "Unit cost";
+                    Press(editor.CurrentWizard, "doneButton");
+                    const string price = "(@Browser.ValidateByKindName @Browser.Current \"Price\")";
+                    Assert.Equal("Main = { #region \"Click\" { (@Browser.Click " + price + ") }; #region \"Fill Form\" { (@Browser.TypeText " + price + " \"size \\\"M\\\"\") }; " +
+                        "#region \"Turn Pages\" { (@Browser.AdvanceAll (@Browser.Click " + price + ")) }; #region \"Relative Element\" { Select.Price }; " +
+                        "#region \"Extract to Variable\" { (unitCost: (@Browser.Extract " + price + " \"Upper\")) } }", Main(window));
+
+                    window.Project.Kinds.Add(new NamedKind("Another", "{}"));
+                    foreach (var wizard in new[] { "\"Click\"", "\"Fill Form\"", "\"Turn Pages\"", "\"Relative Element\"", "\"Extract to Variable\"" })
+                    {
+                        DoubleClickCode(editor, wizard);
+                        Assert.Equal("Price", Field<KindSelector>(editor.CurrentWizard, "kindSelector").SelectedKind);
+                        if (editor.CurrentWizard is FillFormWizard)
+                            Assert.Equal("size \"M\"", Field<TextBox>(editor.CurrentWizard, "textTextBox").Text);
+                        if (editor.CurrentWizard is ExtractToVariableWizard)
+                            Assert.Equal("Upper unitCost", Field<ComboBox>(editor.CurrentWizard, "gathererComboBox").SelectedItem + " " + Field<TextBox>(editor.CurrentWizard, "variableTextBox").Text);
+                        Press(editor.CurrentWizard, "cancelButton");
+                    }
+                    Menu(window, "File", "Save");
+                }));
+        });
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the maker's WinForms control library (not available): the flat tool strip look and the
-// clipboard helpers that retry when another program holds the clipboard.
+// Stand-in for the maker's WinForms control library (not available): the flat tool strip look, the
+// wizards' button (ButtonEx) and the clipboard helpers that retry when another program holds the
+// clipboard.
 using System;
 using System.Threading;
 using System.Windows.Forms;
@@ -11,6 +12,11 @@ namespace WinForms
         public static readonly FlatToolStripRenderer Instance = new FlatToolStripRenderer();
         private FlatToolStripRenderer() { RoundedEdges = false; }
         protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e) { }
+    }
+
+    /// <summary>The wizards' button: a plain Button.</summary>
+    public class ButtonEx : Button
+    {
     }
 }
 

@@ -25,7 +25,12 @@ namespace CefSharpScraper.Forms.Wizard
         {
             LoadPageWizard.FactoryInstance,
             NavigateURLsWizard.FactoryInstance,
+            FillFormWizard.FactoryInstance,
+            TurnPagesWizard.FactoryInstance,
+            ClickWizard.FactoryInstance,
             DelayWizard.FactoryInstance,
+            ExtractToVariableWizard.FactoryInstance,
+            RelativeElementWizard.FactoryInstance,
             ScriptWizard.FactoryInstance,
             PremadesWizard.FactoryInstance
         };
