@@ -14,7 +14,7 @@ namespace CefSharpScraper.Forms.Wizard.Web
 
         public RelativeElementWizard(ScraperProject project, MainBrowser browser) : base(FactoryInstance, project, browser)
         {
-            AddPage("Selector of the elements the following actions work from:");
+            AddPage("Selector of the elements to work from:");
         }
 
         public override Task<DoBlockRegion> CreateRegion() =>
