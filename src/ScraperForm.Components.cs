@@ -177,13 +177,19 @@ namespace CefSharpScraper
 
         private static ToolStripMenuItem Item(string text, EventHandler click) => new ToolStripMenuItem(text, null, click);
 
+        /// <summary>Shows the licensing form while the licence or the trial does not allow the program to run.</summary>
+        internal static bool LicenceAllows()
+        {
+            if (!Authenticator.CanContinue())
+                using (var form = new LicensingForm()) form.ShowDialog();
+            return Authenticator.CanContinue();
+        }
+
         /// <summary>The main window opens only while the licence or the trial allows it.</summary>
         protected override void OnLoad(EventArgs e)
         {
             SplashScreen.CloseSplash();
-            if (!Authenticator.CanContinue())
-                using (var form = new LicensingForm()) form.ShowDialog();
-            if (!Authenticator.CanContinue())
+            if (!LicenceAllows())
             {
                 Close();
                 return;

@@ -141,11 +141,12 @@ namespace CefSharpScraper.UnitTests
         [Fact]
         public void VerbsAreAnsweredAndABadArgumentIsShownInsteadOfTheWindow()
         {
-            Isolated.Run(() => Start(new[] { "--help" }, OnMessageBox("--global=<name>", "OK")));
-            Isolated.Run(() => Start(new[] { "--version" }, OnMessageBox("1.0.0.0", "OK")));
-            Isolated.Run(() => Start(new[] { "--chromium-version" }, OnMessageBox("no browser engine", "OK")));
+            Isolated.Run(() => Start(new[] { "--help" }, On<LicensingForm>(form => Click(form, "Start Trial")), OnMessageBox("--global=<name>", "OK")));
+            Isolated.Run(() => { TrialManager.StartTrial(); Start(new[] { "--version" }, OnMessageBox("1.0.0.0", "OK")); });
+            Isolated.Run(() => { TrialManager.StartTrial(); Start(new[] { "--chromium-version" }, OnMessageBox("no browser engine", "OK")); });
             Isolated.Run(() =>
             {
+                TrialManager.StartTrial();
                 string shown = null;
                 Start(new[] { ":7" }, () => OpenMessageBox() is Form box ? () =>
                 {
@@ -155,7 +156,7 @@ namespace CefSharpScraper.UnitTests
                 Assert.Equal(CmdArguments.ParseError.Message, shown);
                 Assert.Null(Window);
             });
-            Isolated.Run(() => Start(new[] { ShopFile + "?--proxy=10.0.0.2" }, OnMessageBox("\"10.0.0.2\" is not a proxy", "OK")));
+            Isolated.Run(() => { TrialManager.StartTrial(); Start(new[] { ShopFile + "?--proxy=10.0.0.2" }, OnMessageBox("\"10.0.0.2\" is not a proxy", "OK")); });
         }
 
         [Fact]
