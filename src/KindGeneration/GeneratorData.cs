@@ -108,6 +108,7 @@ namespace CefSharpScraper.KindGeneration
         public async static Task<List<GeneratorResult>> GenerateFromSelection(IReadOnlyBrowser browser, int timeout)
         {
             var result = await browser.EvaluateReadOnlyScript(-1, "___generator.resolve(___selection.getElements().map(e => ___$JSON.parse(___generator.getElements(e))))", timeout);
+            if (!result.Success) throw new Exception(result.Message);
             return JsonConvert.DeserializeObject<List<GeneratorResult>>((string)result.Result);
         }
 

@@ -26,6 +26,7 @@ namespace CefSharpScraper.Forms.Wizard
             LoadPageWizard.FactoryInstance,
             NavigateURLsWizard.FactoryInstance,
             DelayWizard.FactoryInstance,
+            ExtractWizard.FactoryInstance,
             ScriptWizard.FactoryInstance,
             PremadesWizard.FactoryInstance
         };

@@ -42,6 +42,8 @@ namespace CefSharpScraper.Forms.Wizard
                 skipButton.Available = value.HasFlag(WizardNavigatorButton.Skip);
                 nextButton.Available = value.HasFlag(WizardNavigatorButton.Next);
                 doneButton.Enabled = value.HasFlag(WizardNavigatorButton.Finish);
+                // Under Mono an item made available again on a shown strip stays hidden until the strip lays out.
+                toolStrip1.PerformLayout();
             }
         }
     }
