@@ -29,6 +29,7 @@ namespace CefSharpScraper.Forms.Wizard
             TurnPagesWizard.FactoryInstance,
             ClickWizard.FactoryInstance,
             DelayWizard.FactoryInstance,
+            ExtractWizard.FactoryInstance,
             ExtractToVariableWizard.FactoryInstance,
             RelativeElementWizard.FactoryInstance,
             ScriptWizard.FactoryInstance,
