@@ -46,8 +46,8 @@ namespace CefSharpScraper.UnitTests
             InMainEditor(window, Then(() =>
             {
                 var editor = Editor(window);
-                var written = new[] { "Load Page", "Navigate URLs", "Delay", "Script", "Premades" };
-                Assert.Equal(written, editor.WizardMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).Where(written.Contains));
+                Assert.Equal(new[] { "Load Page", "Navigate URLs", "Fill Form", "Turn Pages", "Click", "Delay", "Extract", "Extract to Variable", "Relative Element", "Script", "Premades" },
+                    editor.WizardMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
                 var browser = All<MainBrowser>(window).Single();
                 All<TextBox>(browser).Single().Text = "https://shop.example/list";
                 Click(browser, "Go");
@@ -167,8 +167,6 @@ namespace CefSharpScraper.UnitTests
                 Then(() =>
                 {
                     editor = Editor(window);
-                    Assert.Equal(new[] { "Load Page", "Navigate URLs", "Fill Form", "Turn Pages", "Click", "Delay", "Extract to Variable", "Relative Element", "Script", "Premades" },
-                        editor.WizardMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).Where(t => t != "Extract"));
                     UserSettings.Current.WizardGenerationMode = WizardGenerationMode.Expanded;
                     Choose(editor, "Click");
                     Assert.Equal("Price", Field<ComboBox>(editor.CurrentWizard, "kindComboBox").SelectedItem);
