@@ -49,6 +49,8 @@ namespace CefSharpScraper.UnitTests
                 {
                     Assert.Equal("Pasted = \"hello world\"", window.Project.Assignments.Single(a => a.Name == "Pasted").Code);
                     Menu(window, "File", "Save");
+                    // Mono's clipboard would stay owned by this domain's window, and later tests would wait on it.
+                    Clipboard.Clear();
                 }));
         });
 

@@ -33,7 +33,8 @@ namespace CefSharpScraper.UnitTests
             {
                 try
                 {
-                    if (DateTime.Now > deadline) throw new TimeoutException("The window did not get to step " + (steps.Length - pending.Count + 1) + ".");
+                    if (DateTime.Now > deadline) throw new TimeoutException("The window did not get to step " + (steps.Length - pending.Count + 1) + " (open: "
+                        + string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.GetType().Name + " '" + f.Text + "'")) + ").");
                     var act = pending.Count > 0 ? pending.Peek()() : null;
                     if (act != null)
                     {
