@@ -11,6 +11,7 @@ using CefSharpScraper.Data;
 using CefSharpScraper.Forms;
 using CefSharpScraper.Forms.Licensing;
 using CefSharpScraper.Forms.Persistence;
+using CefSharpScraper.Forms.Tutorials;
 using CefSharpScraper.Lambda;
 using CefSharpScraper.Licensing;
 using CefSharpScraper.Project;
@@ -37,13 +38,14 @@ namespace CefSharpScraper
         private ProjectExplorer ProjectExplorer;
         private DockContent ExplorerForm, BrowserForm;
         private BrowserTabControl BrowserTabControl;
-        private MainBrowser MainBrowser;
+        internal MainBrowser MainBrowser;
         private CodeEditorForm CodeEditor;
         private ConsoleForm Console;
         private ToolForm<SqlControl> SqlForm;
         private ToolForm<DynamicInjectControl> DynamicInjectForm;
         private ToolForm<BlockedListControl> BlockedListForm;
         private ToolForm<LogControl> LogForm;
+        private ToolForm<BrowsersDisplay> BrowsersForm;
         private MRUManager _MRUManager;
         private MetaProjectHistoryManager HistoryManager;
 
@@ -104,7 +106,7 @@ namespace CefSharpScraper
             Size = new System.Drawing.Size(1200, 800);
             dockPanel = new DockPanel { Dock = DockStyle.Fill, Theme = new PlainTheme(), DocumentStyle = DocumentStyle.DockingWindow };
             statusStrip = new ScraperStatusStrip();
-            menuStrip = new MenuStrip();
+            menuStrip = new MenuStrip { Name = "menuStrip1" };
 
             menuStrip.Items.Add(Menu("&File",
                 Item("&New...", NewProject),
@@ -136,12 +138,14 @@ namespace CefSharpScraper
                 Item("&Code", (s, e) => CodeEditor.Show(dockPanel, DockState.Document)),
                 Item("C&onsole", (s, e) => Console.Show(dockPanel, DockState.DockBottom)),
                 Item("&SQL", (s, e) => SqlForm.Show(dockPanel, DockState.DockBottom)),
-                Item("&Log", (s, e) => ShowLog(true))));
+                Item("&Log", (s, e) => ShowLog(true)),
+                Item("&Offscreen Browsers", (s, e) => BrowsersForm.Show(dockPanel, DockState.DockBottom))));
             menuStrip.Items.Add(Menu("&Help",
                 Item("&Licence...", (s, e) =>
                 {
                     using (var form = new LicensingForm()) form.ShowDialog(this);
-                })));
+                }),
+                Menu("&Tutorials", Item("&List Tutorial", (s, e) => new ListTutorial(this).Start()))));
             _MRUManager = new MRUManager(recentFilesToolStripMenuItem, this);
 
             Controls.Add(dockPanel);
@@ -163,6 +167,7 @@ namespace CefSharpScraper
             DynamicInjectForm = new ToolForm<DynamicInjectControl>("Dynamic Inject");
             BlockedListForm = new ToolForm<BlockedListControl>("Blocked URLs");
             LogForm = new ToolForm<LogControl>("Log");
+            BrowsersForm = new ToolForm<BrowsersDisplay>("Offscreen Browsers");
 
             BrowserForm.Show(dockPanel, DockState.Document);
             ExplorerForm.Show(dockPanel, DockState.DockLeft);
@@ -170,12 +175,19 @@ namespace CefSharpScraper
 
         private static ToolStripMenuItem Menu(string text, params ToolStripItem[] items)
         {
-            var menu = new ToolStripMenuItem(text);
+            var menu = new ToolStripMenuItem(text) { Name = ItemName(text) };
             menu.DropDownItems.AddRange(items);
             return menu;
         }
 
-        private static ToolStripMenuItem Item(string text, EventHandler click) => new ToolStripMenuItem(text, null, click);
+        private static ToolStripMenuItem Item(string text, EventHandler click) => new ToolStripMenuItem(text, null, click, ItemName(text));
+
+        /// <summary>An item's name as its field is named: "Save &amp;As..." is saveAsToolStripMenuItem.</summary>
+        private static string ItemName(string text)
+        {
+            var words = text.Replace("&", "").Replace(".", "").Replace(" ", "");
+            return char.ToLower(words[0]) + words.Substring(1) + "ToolStripMenuItem";
+        }
 
         /// <summary>Shows the licensing form while the licence or the trial does not allow the program to run.</summary>
         internal static bool LicenceAllows()

@@ -50,7 +50,7 @@ namespace CefSharpScraper.UnitTests
                     editor.WizardMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
                 var browser = All<MainBrowser>(window).Single();
                 All<TextBox>(browser).Single().Text = "https://shop.example/list";
-                Click(browser, "Go");
+                All<ToolStrip>(browser).Single().Items["goButton"].PerformClick();
                 var code = Code(editor).Text;
                 Choose(editor, "Load Page");
                 var wizard = Assert.IsType<LoadPageWizard>(editor.CurrentWizard);

@@ -152,6 +152,8 @@ namespace CefSharpScraper.Forms
     {
         /// <summary>A hole of a do-block, as in { ? }: the first one is where a wizard's code goes.</summary>
         private static readonly Regex Hole = new Regex(@"(?<=[{;]\s*)\?(?=\s*[;}])");
+        /// <summary>A selector's name in the code, as in Select.Next.</summary>
+        private static readonly Regex SelectorToken = new Regex(KindDatabase.MODULE_NAME + @"\.(\w+)");
 
         public IMainForm MainForm { get; set; }
         public IEditorManager EditorManager { get; set; }
@@ -162,13 +164,17 @@ namespace CefSharpScraper.Forms
         public Func<bool, Task<ScraperContext>> CreateContext { get; set; }
         public ToolStripDropDownButton WizardMenu { get; } = new ToolStripDropDownButton("Wizards") { Name = "wizardMenu" };
         public IWizard CurrentWizard { get; private set; }
+        /// <summary>The menu of the selector right-clicked in the code.</summary>
+        public ContextMenuStrip TokenContextMenu { get; } = new ContextMenuStrip();
+        private NamedKind TokenKind;
 
         public AssignmentEditor()
         {
             foreach (var factory in WizardFactory.All)
                 WizardMenu.DropDownItems.Add(new ToolStripMenuItem(factory.Name, null, (s, e) => ShowWizard(factory.Create(Project, MainBrowser), null)) { Name = factory.Name });
-            var strip = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
+            var strip = new ToolStrip { Name = "toolStrip1", Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
             strip.Items.Add(WizardMenu);
+            strip.Items.Add(new ToolStripButton("Run", null, (s, e) => Run(), "playPauseResumeButton"));
             Controls.Add(strip);
             TextBox.DoubleClick += (s, e) =>
             {
@@ -187,13 +193,45 @@ namespace CefSharpScraper.Forms
                     MessageBox.Show(ex.Message);
                 }
             };
-            AddButton("Run", async () =>
+            TokenContextMenu.Items.Add("Preview Selector in Browser", null, (s, e) => OnToken(() => MainBrowser.SelectKind(TokenKind.Json, false)));
+            TokenContextMenu.Items.Add("Add Samples to Selector", null, (s, e) => OnToken(async () =>
+                Project.Kinds.Replace(TokenKind, new NamedKind(TokenKind.Name, await MainBrowser.AddSelectionToKind(TokenKind.Json)))));
+            TextBox.MouseUp += (s, e) =>
+            {
+                if (e.Button != MouseButtons.Right) return;
+                var index = TextBox.GetCharIndexFromPosition(e.Location);
+                var token = SelectorToken.Matches(TextBox.Text).Cast<Match>().FirstOrDefault(m => index >= m.Index && index <= m.Index + m.Length);
+                TokenKind = token == null ? null : Project.Kinds.FirstOrDefault(k => k.Name == token.Groups[1].Value);
+                if (TokenKind != null) TokenContextMenu.Show(TextBox, e.Location);
+            };
+        }
+
+        private async void Run()
+        {
+            if (Element == null) return;
+            try
             {
                 var context = await CreateContext(false);
                 var run = TypeEnvironment.PrepareToRun(context.Environment, ((IAssignmentElement)Element).Value, true);
                 var result = await StackMonad.RunWithAsyncSupport(run.Thunk, context, Runner.CancellationToken);
                 MessageBox.Show(result.HasValue ? "Done." : result.Error?.Message ?? "Stopped.");
-            });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+        }
+
+        private async void OnToken(Func<Task> action)
+        {
+            try
+            {
+                await action();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         protected override string GetText(object element) => ((IAssignmentElement)element).Code;

@@ -13,6 +13,7 @@ namespace CefSharpScraper.Forms
     public class ProjectNodeInfo : INodeInfo
     {
         public string Text { get; }
+        public string Name => Text;
         public int ImageIndex { get; }
         public object DataSource { get; }
         public ISourceSet<INodeInfo> Children { get; }

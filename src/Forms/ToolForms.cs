@@ -178,6 +178,8 @@ namespace CefSharpScraper.Forms
 
         public StatusLabel LeftStatus { get; } = new StatusLabel();
         public StatusLabel RightStatus { get; } = new StatusLabel();
+        /// <summary>A button the browser shows beside the status when the user can act on what it found (with no browser engine, never).</summary>
+        public ToolStripButton RightButton { get; } = new ToolStripButton { Visible = false };
 
         public ScraperStatusStrip()
         {
@@ -186,6 +188,19 @@ namespace CefSharpScraper.Forms
             LeftStatus.Item.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             Items.Add(LeftStatus.Item);
             Items.Add(RightStatus.Item);
+            Items.Add(RightButton);
+        }
+    }
+
+    /// <summary>
+    /// Where the offscreen browsers that run a project's code show their pages. The main window runs
+    /// the code in its own browser, so it has none to show.
+    /// </summary>
+    public class BrowsersDisplay : UserControl
+    {
+        public BrowsersDisplay()
+        {
+            Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "No offscreen browsers: this window runs the project's code in its main browser." });
         }
     }
 

@@ -75,7 +75,7 @@ namespace CefSharpShared
     }
 
     /// <summary>The values a page gives without a script, by name.</summary>
-    public enum BuiltInExtractorNames { Text, Html, Url, Link, Src, Value }
+    public enum BuiltInExtractorNames { Text, Html, Url, Link, Src, Value, Outer }
 
     public static class ReadOnlyBrowserExtensions
     {

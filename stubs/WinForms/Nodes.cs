@@ -15,6 +15,8 @@ namespace WinForms.Nodes
     public interface INodeInfo
     {
         string Text { get; }
+        /// <summary>The name of the item or category the node stands for.</summary>
+        string Name { get; }
         int ImageIndex { get; }
         object DataSource { get; }
         /// <summary>Null for a node that has no children.</summary>
@@ -34,7 +36,7 @@ namespace WinForms.Nodes
     public class EditableNode
     {
         public INodeInfo NodeInfo { get; }
-        internal readonly TreeNode TreeNode;
+        public readonly TreeNode TreeNode;
         internal EditableNode(INodeInfo nodeInfo, TreeNode treeNode) { NodeInfo = nodeInfo; TreeNode = treeNode; }
     }
 
@@ -46,9 +48,16 @@ namespace WinForms.Nodes
 
     public delegate void NodeEventHandler(object sender, NodeEventArgs e);
 
+    /// <summary>The tree of the nodes; its menu is the one of the node last right-clicked.</summary>
+    public class EditableNodeView : TreeView
+    {
+        /// <summary>Shown by the editor for a node (WinForms does not show it on a right-click anywhere in the tree).</summary>
+        public new ContextMenuStrip ContextMenuStrip { get; } = new ContextMenuStrip();
+    }
+
     public class EditableNodeEditor : UserControl
     {
-        private readonly TreeView Tree = new TreeView { Dock = DockStyle.Fill, HideSelection = false };
+        private readonly EditableNodeView Tree = new EditableNodeView { Dock = DockStyle.Fill, HideSelection = false };
         private readonly List<IDisposable> Subscriptions = new List<IDisposable>();
         private ISourceSet<INodeInfo> _NodeSource;
 
@@ -144,7 +153,8 @@ namespace WinForms.Nodes
 
         private void ShowMenu(INodeInfo info, Point location)
         {
-            var menu = new ContextMenuStrip();
+            var menu = Tree.ContextMenuStrip;
+            menu.Items.Clear();
             foreach (var button in info.GetButtons())
             {
                 if (string.IsNullOrEmpty(button.Text))

@@ -1,3 +1,7 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
 namespace CefSharpScraper.Forms.Tutorials
 {
     /// <summary>
@@ -76,5 +80,34 @@ namespace CefSharpScraper.Forms.Tutorials
         Corner = 0,
         ArrowTip = 1,
         Middle = 2
+    }
+    /// <summary>Where the arrow that points at a rectangle of the screen goes.</summary>
+    public static class ArrowPoint
+    {
+        /// <summary>
+        /// On the side of the rectangle that faces the middle of the screen, near its top in the upper
+        /// half and its bottom in the lower half (so an item of a menu is pointed at from beside the menu).
+        /// </summary>
+        public static ArrowLocation For(Rectangle target, Rectangle screen)
+        {
+            var upper = target.Top + target.Height / 2 < screen.Top + screen.Height / 2;
+            var left = target.Left + target.Width / 2 < screen.Left + screen.Width / 2;
+            return left ? (upper ? ArrowLocation.RightTop : ArrowLocation.RightBottom) : (upper ? ArrowLocation.LeftTop : ArrowLocation.LeftBottom);
+        }
+
+        /// <summary>The arrow's tip, on the side of the rectangle the location names and near the end its position names, and the way it points.</summary>
+        public static (Point Tip, ArrowDirection Direction) Tip(Rectangle target, ArrowLocation location)
+        {
+            var side = (ArrowSide)((int)location & (int)ArrowSide.Mask);
+            var position = (ArrowPosition)((int)location & (int)ArrowPosition.Mask);
+            int Inset(int length) => Math.Min(length / 2, 16);
+            var x = position == ArrowPosition.Left ? target.Left + Inset(target.Width) : position == ArrowPosition.Right ? target.Right - Inset(target.Width)
+                : side == ArrowSide.Left ? target.Left : target.Right;
+            var y = position == ArrowPosition.Top ? target.Top + Inset(target.Height) : position == ArrowPosition.Bottom ? target.Bottom - Inset(target.Height)
+                : side == ArrowSide.Top ? target.Top : target.Bottom;
+            var direction = side == ArrowSide.Top ? ArrowDirection.Down : side == ArrowSide.Bottom ? ArrowDirection.Up
+                : side == ArrowSide.Left ? ArrowDirection.Right : ArrowDirection.Left;
+            return (new Point(x, y), direction);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CefSharpScraper.Forms.Wizard;
+using CefSharpScraper.Forms.Wizard.Web;
 using CefSharpScraper.Project;
 using LambdaGUI;
 using WinForms.Arrows;

@@ -9,6 +9,7 @@ using System.IO;
 using Microsoft.Win32;
 using CefSharpScraper.Forms.Tutorials.Cards;
 using CefSharpScraper.Forms.Wizard;
+using CefSharpScraper.Forms.Wizard.Web;
 using CefSharpServer;
 using CefSharpShared;
 using CefSharpScraper.Forms.Persistence;
