@@ -10,27 +10,23 @@ using TreeLanguage.Core.Cache;
 using Xunit;
 using static CefSharpScraper.UnitTests.MainWindowTests;
 using static CefSharpScraper.UnitTests.Ui;
+using static CefSharpScraper.UnitTests.WizardTests;
 
 namespace CefSharpScraper.UnitTests
 {
     /// <summary>The Extract wizard of a global's editor: columns of selectors and gatherers extracted into a table.</summary>
     public class ExtractWizardTests
     {
-        /// <summary>Opens the Main global of the Shop project (with a second selector, Name) in its editor and chooses Extract.</summary>
-        static void InExtractWizard(ScraperForm window, params Func<Action>[] steps) => Drive(window, new[]
+        /// <summary>Opens the Main global of the Shop project in its editor, adds a second selector, Name, and chooses Extract.</summary>
+        static void InExtractWizard(ScraperForm window, params Func<Action>[] steps) => InMainEditor(window, new[]
         {
-            When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
-            When(() => window.Project != null, () =>
+            Then(() =>
             {
                 window.Project.Kinds.Add(new NamedKind("Name", "{\"css\":\"h2\"}"));
-                DoubleClick(Ui.Nodes(Explorer(window).Nodes).Single(n => n.Parent?.Text == "Globals" && n.Text == "Main"));
-                Editor(window).WizardMenu.DropDownItems["Extract"].PerformClick();
+                Choose(Editor(window), "Extract");
             })
         }.Concat(steps).ToArray());
 
-        static AssignmentEditor Editor(Form window) => All<AssignmentEditor>(window).Single();
-        static void Press(IWizard wizard, string name) => ((ToolStrip)wizard.Navigator.Controls["toolStrip1"]).Items[name].PerformClick();
-        static T Field<T>(IWizard wizard, string name) where T : Control => (T)((Control)wizard).Controls.Find(name, true).Single();
         static DataGridView Grid(IWizard wizard) => Field<ExtractColumns>(wizard, "extractColumns").Controls.OfType<DataGridView>().Single();
         static string[] Rows(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Where(c => !(c is DataGridViewButtonCell)).Select(c => c.Value))).ToArray();
 

@@ -17,19 +17,19 @@ namespace CefSharpScraper.UnitTests
     public class WizardTests
     {
         /// <summary>Opens the Shop project and the editor of its Main global, then takes the steps.</summary>
-        static void InMainEditor(ScraperForm window, params Func<Action>[] steps) => Drive(window, new[]
+        internal static void InMainEditor(ScraperForm window, params Func<Action>[] steps) => Drive(window, new[]
         {
             When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
             When(() => window.Project != null, () => DoubleClick(Ui.Nodes(Explorer(window).Nodes).Single(n => n.Parent?.Text == "Globals" && n.Text == "Main")))
         }.Concat(steps).ToArray());
 
-        static AssignmentEditor Editor(Form window) => All<AssignmentEditor>(window).Single();
-        static TextBox Code(AssignmentEditor editor) => editor.Controls.OfType<TextBox>().Single();
-        static string Main(ScraperForm window) => window.Project.AssignmentElements.Single(a => a.Name == "Main").Code;
-        static void Choose(AssignmentEditor editor, string wizard) => editor.WizardMenu.DropDownItems[wizard].PerformClick();
-        static ToolStripItem Button(IWizard wizard, string name) => ((ToolStrip)wizard.Navigator.Controls["toolStrip1"]).Items[name];
-        static void Press(IWizard wizard, string name) => Button(wizard, name).PerformClick();
-        static T Field<T>(IWizard wizard, string name) where T : Control => (T)((Control)wizard).Controls.Find(name, true).Single();
+        internal static AssignmentEditor Editor(Form window) => All<AssignmentEditor>(window).Single();
+        internal static TextBox Code(AssignmentEditor editor) => editor.Controls.OfType<TextBox>().Single();
+        internal static string Main(ScraperForm window) => window.Project.AssignmentElements.Single(a => a.Name == "Main").Code;
+        internal static void Choose(AssignmentEditor editor, string wizard) => editor.WizardMenu.DropDownItems[wizard].PerformClick();
+        internal static ToolStripItem Button(IWizard wizard, string name) => ((ToolStrip)wizard.Navigator.Controls["toolStrip1"]).Items[name];
+        internal static void Press(IWizard wizard, string name) => Button(wizard, name).PerformClick();
+        internal static T Field<T>(IWizard wizard, string name) where T : Control => (T)((Control)wizard).Controls.Find(name, true).Single();
 
         /// <summary>Double-clicks the code where the text starts.</summary>
         static void DoubleClickCode(AssignmentEditor editor, string text)
