@@ -131,7 +131,8 @@ namespace CefSharpScraper
             if (lines.Count > 0) ProxySettings.Current.Proxies = lines.Select(ParseProxy).ToList();
         }
 
-        private static ProxyInfo ParseProxy(string line)
+        /// <summary>A proxy of the user's list or the command line: address:port or address:port:user:password.</summary>
+        internal static ProxyInfo ParseProxy(string line)
         {
             var parts = line.Trim().Split(':');
             if (parts.Length != 2 && parts.Length != 4 || !int.TryParse(parts[1], out _))

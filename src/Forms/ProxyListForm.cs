@@ -35,7 +35,7 @@ namespace CefSharpScraper.Forms
         {
             try
             {
-                ProxySettings.Current.Proxies = ListBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).Select(Parse).ToList();
+                ProxySettings.Current.Proxies = ListBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).Select(Program.ParseProxy).ToList();
                 ProxySettings.Current.Save();
                 ProxyManager.Instance.Proxies = ProxySettings.Current.Proxies.ToImmutableList();
                 DialogResult = DialogResult.OK;
@@ -44,14 +44,6 @@ namespace CefSharpScraper.Forms
             {
                 MessageBox.Show(ex.Message);
             }
-        }
-
-        private static ProxyInfo Parse(string line)
-        {
-            var parts = line.Split(':');
-            if ((parts.Length != 2 && parts.Length != 4) || !int.TryParse(parts[1], out _))
-                throw new FormatException($"'{line}' is not address:port or address:port:user:password.");
-            return ProxyInfo.Parse(parts[0], parts[1], parts.ElementAtOrDefault(2), parts.ElementAtOrDefault(3));
         }
     }
 }
