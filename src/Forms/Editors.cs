@@ -57,18 +57,21 @@ namespace CefSharpScraper.Forms
         protected void AddButton(string text, Func<Task> action)
         {
             var button = new Button { Text = text, AutoSize = true };
-            button.Click += async (s, e) =>
-            {
-                try
-                {
-                    if (Element != null) await action();
-                }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(ex.Message);
-                }
-            };
+            button.Click += (s, e) => Act(action);
             Buttons.Controls.Add(button);
+        }
+
+        /// <summary>Acts on the element edited, if any; a failure is shown.</summary>
+        protected async void Act(Func<Task> action)
+        {
+            try
+            {
+                if (Element != null) await action();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         public void Edit(object element)
@@ -174,7 +177,7 @@ namespace CefSharpScraper.Forms
                 WizardMenu.DropDownItems.Add(new ToolStripMenuItem(factory.Name, null, (s, e) => ShowWizard(factory.Create(Project, MainBrowser), null)) { Name = factory.Name });
             var strip = new ToolStrip { Name = "toolStrip1", Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
             strip.Items.Add(WizardMenu);
-            strip.Items.Add(new ToolStripButton("Run", null, (s, e) => Run(), "playPauseResumeButton"));
+            strip.Items.Add(new ToolStripButton("Run", null, (s, e) => Act(Run), "playPauseResumeButton"));
             Controls.Add(strip);
             TextBox.DoubleClick += (s, e) =>
             {
@@ -193,8 +196,8 @@ namespace CefSharpScraper.Forms
                     MessageBox.Show(ex.Message);
                 }
             };
-            TokenContextMenu.Items.Add("Preview Selector in Browser", null, (s, e) => OnToken(() => MainBrowser.SelectKind(TokenKind.Json, false)));
-            TokenContextMenu.Items.Add("Add Samples to Selector", null, (s, e) => OnToken(async () =>
+            TokenContextMenu.Items.Add("Preview Selector in Browser", null, (s, e) => Act(() => MainBrowser.SelectKind(TokenKind.Json, false)));
+            TokenContextMenu.Items.Add("Add Samples to Selector", null, (s, e) => Act(async () =>
                 Project.Kinds.Replace(TokenKind, new NamedKind(TokenKind.Name, await MainBrowser.AddSelectionToKind(TokenKind.Json)))));
             TextBox.MouseUp += (s, e) =>
             {
@@ -206,32 +209,12 @@ namespace CefSharpScraper.Forms
             };
         }
 
-        private async void Run()
+        private async Task Run()
         {
-            if (Element == null) return;
-            try
-            {
-                var context = await CreateContext(false);
-                var run = TypeEnvironment.PrepareToRun(context.Environment, ((IAssignmentElement)Element).Value, true);
-                var result = await StackMonad.RunWithAsyncSupport(run.Thunk, context, Runner.CancellationToken);
-                MessageBox.Show(result.HasValue ? "Done." : result.Error?.Message ?? "Stopped.");
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message);
-            }
-        }
-
-        private async void OnToken(Func<Task> action)
-        {
-            try
-            {
-                await action();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message);
-            }
+            var context = await CreateContext(false);
+            var run = TypeEnvironment.PrepareToRun(context.Environment, ((IAssignmentElement)Element).Value, true);
+            var result = await StackMonad.RunWithAsyncSupport(run.Thunk, context, Runner.CancellationToken);
+            MessageBox.Show(result.HasValue ? "Done." : result.Error?.Message ?? "Stopped.");
         }
 
         protected override string GetText(object element) => ((IAssignmentElement)element).Code;

@@ -48,7 +48,7 @@ namespace CefSharpScraper.Forms
             {
                 if (e.KeyCode == Keys.Return) await Navigate();
             };
-            urlTextBox.Text = Recorder.ScrapingBrowser.Address;
+            urlTextBox.Text = Address;
             // Under Mono the window's start hangs now and then, as the box scrolls to its caret, unless it has a width before it is shown.
             urlTextBox.TextBox.Width = 300;
             expandButton.CheckedChanged += (s, e) => dataGridView.Visible = expandButton.Checked;

@@ -14,7 +14,7 @@ namespace CefSharpScraper.Forms.Wizard.Web
 
         public LoadPageWizard(ScraperProject project, MainBrowser browser) : base(FactoryInstance, project, browser)
         {
-            urlTextBox.Text = browser.Recorder.ScrapingBrowser.Address;
+            urlTextBox.Text = browser.Address;
             AddPage(Page(new Label { Text = "URL of the page to load:", AutoSize = true }, urlTextBox), WizardNavigatorButton.Finish);
         }
 
