@@ -11,7 +11,7 @@ namespace CefSharpScraper
         private const string FolderName = "CefSharpScraper";
 
         /// <summary>
-        /// Program data of the current user (licence, trial, credentials, settings).
+        /// Program data of the current user (license, trial, credentials, settings).
         /// </summary>
         public static string AppDataDir => CreateFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), FolderName));
 

@@ -61,7 +61,7 @@ namespace CefSharpScraper
         }
 
         /// <summary>
-        /// A verb is answered once the licence allows, and a bad argument told, instead of starting: to the parent that
+        /// A verb is answered once the license allows, and a bad argument told, instead of starting: to the parent that
         /// started the program, or in a message box. Otherwise the proxies that the command line
         /// gives are taken, and a file of them that cannot be read is a bad argument.
         /// </summary>
@@ -73,7 +73,7 @@ namespace CefSharpScraper
                 if (CmdArguments.ParseError != null) throw CmdArguments.ParseError;
                 if (CmdArguments.Verb != null)
                 {
-                    if (!ScraperForm.LicenceAllows()) return true;
+                    if (!ScraperForm.LicenseAllows()) return true;
                     answer = GetVerbAnswer(CmdArguments.Verb);
                 }
                 else SetCommandLineProxies();

@@ -141,7 +141,7 @@ namespace CefSharpScraper
                 Item("&Log", (s, e) => ShowLog(true)),
                 Item("&Offscreen Browsers", (s, e) => BrowsersForm.Show(dockPanel, DockState.DockBottom))));
             menuStrip.Items.Add(Menu("&Help",
-                Item("&Licence...", (s, e) =>
+                Item("&License...", (s, e) =>
                 {
                     using (var form = new LicensingForm()) form.ShowDialog(this);
                 }),
@@ -189,19 +189,19 @@ namespace CefSharpScraper
             return char.ToLower(words[0]) + words.Substring(1) + "ToolStripMenuItem";
         }
 
-        /// <summary>Shows the licensing form while the licence or the trial does not allow the program to run.</summary>
-        internal static bool LicenceAllows()
+        /// <summary>Shows the licensing form while the license or the trial does not allow the program to run.</summary>
+        internal static bool LicenseAllows()
         {
             if (!Authenticator.CanContinue())
                 using (var form = new LicensingForm()) form.ShowDialog();
             return Authenticator.CanContinue();
         }
 
-        /// <summary>The main window opens only while the licence or the trial allows it.</summary>
+        /// <summary>The main window opens only while the license or the trial allows it.</summary>
         protected override void OnLoad(EventArgs e)
         {
             SplashScreen.CloseSplash();
-            if (!LicenceAllows())
+            if (!LicenseAllows())
             {
                 Close();
                 return;

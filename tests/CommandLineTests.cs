@@ -82,7 +82,7 @@ namespace CefSharpScraper.UnitTests
         }
 
         [Fact]
-        public void ProjectPathOpensTheProjectAfterTheLicenceCheck()
+        public void ProjectPathOpensTheProjectAfterTheLicenseCheck()
         {
             Isolated.Run(() =>
             {

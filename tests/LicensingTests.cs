@@ -60,8 +60,8 @@ namespace CefSharpScraper.UnitTests
         {
             Isolated.Run(() =>
             {
-                var server = LicenceServer.Program.Start(Globals.ActivatorURL);
-                server.BeginGetContext(r => LicenceServer.Program.Answer(server.EndGetContext(r)), null);
+                var server = LicenseServer.Program.Start(Globals.ActivatorURL);
+                server.BeginGetContext(r => LicenseServer.Program.Answer(server.EndGetContext(r)), null);
                 try
                 {
                     Assert.Null(Activator.TryToActivate("ABC-123"));
@@ -85,7 +85,7 @@ namespace CefSharpScraper.UnitTests
         }
 
         [Fact]
-        public void LicenseFileThatDoesNotMatchThisSystemIsNotALicence()
+        public void LicenseFileThatDoesNotMatchThisSystemIsNotALicense()
         {
             Isolated.Run(() =>
             {

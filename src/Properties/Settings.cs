@@ -10,7 +10,7 @@ namespace CefSharpScraper.Properties
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
         /// <summary>
-        /// The activation server; the shipped value is the licence-server stand-in on this machine.
+        /// The activation server; the shipped value is the license-server stand-in on this machine.
         /// </summary>
         [ApplicationScopedSetting]
         [DefaultSettingValue("http://127.0.0.1:8765/activate/")]

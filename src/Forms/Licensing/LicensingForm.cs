@@ -7,7 +7,7 @@ using Activator = CefSharpScraper.Licensing.Activator;
 namespace CefSharpScraper.Forms.Licensing
 {
     /// <summary>
-    /// Shows the licence or trial status, starts the trial and sends activation codes. Continue is
+    /// Shows the license or trial status, starts the trial and sends activation codes. Continue is
     /// enabled only while <see cref="Authenticator.CanContinue"/> holds.
     /// </summary>
     public class LicensingForm : Form
@@ -21,7 +21,7 @@ namespace CefSharpScraper.Forms.Licensing
 
         public LicensingForm()
         {
-            Text = "Licence";
+            Text = "License";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MinimizeBox = MaximizeBox = false;
@@ -55,7 +55,7 @@ namespace CefSharpScraper.Forms.Licensing
         private void ActivateButton_Click(object sender, EventArgs e)
         {
             var mode = Activator.TryToActivate(CodeBox.Text.Trim());
-            MessageBox.Show(this, mode == null ? Activator.ErrorMsg : mode == ActivationMode.Extend ? "The licence has been extended." : "The licence has been activated.");
+            MessageBox.Show(this, mode == null ? Activator.ErrorMsg : mode == ActivationMode.Extend ? "The license has been extended." : "The license has been activated.");
             UpdateStatus();
         }
     }

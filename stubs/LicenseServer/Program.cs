@@ -1,4 +1,4 @@
-// Stand-in for the activation (licence) server, which cannot be had: a small HTTP program that
+// Stand-in for the activation (license) server, which cannot be had: a small HTTP program that
 // answers every activation request with a refusal, in the XML shape the program reads.
 using System;
 using System.IO;
@@ -6,7 +6,7 @@ using System.Net;
 using System.Security;
 using System.Text;
 
-namespace LicenceServer
+namespace LicenseServer
 {
     public static class Program
     {
