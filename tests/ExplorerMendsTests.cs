@@ -88,6 +88,25 @@ namespace CefSharpScraper.UnitTests
                 }));
         });
 
+        [Fact]
+        public void RenameToANameInUseIsRefusedAndTheSavedProjectOpensAgain() => Isolated.Run(() =>
+        {
+            var window = ShopWindow();
+            Drive(window,
+                WhenOpened(window),
+                When(() => window.Project != null, () =>
+                {
+                    window.Project.Assignments.Add(LambdaCompiler.CompileAssignment(window.Project.Assignments.Generator, "Zed = 1"));
+                    Press(Node(window, "Globals", "Zed"), "Rename Global");
+                }),
+                OnName("Main"),
+                OnMessageBox("An element named 'Main' already exists.", "OK"),
+                On<EnterNameForm>(form => Click(form, "Cancel")),
+                Then(() => Menu(window, "File", "Save")));
+            using (var project = CefSharpScraper.Project.ScraperProject.Load(ShopFile, false, () => true, _ => { }, out _))
+                Assert.Equal(new[] { "Main", "Zed" }, project.Assignments.Select(a => a.Name).OrderBy(n => n));
+        });
+
         // A step that finds a dialog open answers it, so that the next step checks in the window's own loop.
         [Fact]
         public void ProjectWithNewGathererAndFilterReopensWithoutWarning() => Isolated.Run(() =>

@@ -315,10 +315,16 @@ namespace TreeLanguage.Core
 
             private void Change(ISetChangeInfo<T> change, Action undo) => EnvManager.Changed(this, new SetChangedEventArgs<T>(new[] { change }), undo);
 
+            /// <summary>Two elements of a page never have one name.</summary>
+            private void CheckName(T item, T replaced = null)
+            {
+                if (item is ITopElement named && Items.OfType<ITopElement>().Any(e => !ReferenceEquals(e, replaced) && e.Name == named.Name))
+                    throw new ArgumentException($"An element named '{named.Name}' already exists.");
+            }
+
             public void Add(T item)
             {
-                if (item is ITopElement named && Items.OfType<ITopElement>().Any(e => e.Name == named.Name))
-                    throw new ArgumentException($"An element named '{named.Name}' already exists.");
+                CheckName(item);
                 Items.Add(item);
                 Change(SetChangeInfo.Add(item), () => Items.Remove(item));
             }
@@ -335,6 +341,7 @@ namespace TreeLanguage.Core
             {
                 var index = Items.IndexOf(oldItem);
                 if (index < 0) throw new ArgumentException("The element is not in the page.");
+                CheckName(newItem, oldItem);
                 Items[index] = newItem;
                 Change(SetChangeInfo.Replace(oldItem, newItem), () => Items[index] = oldItem);
             }
