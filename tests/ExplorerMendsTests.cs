@@ -107,6 +107,29 @@ namespace CefSharpScraper.UnitTests
                 Assert.Equal(new[] { "Main", "Zed" }, project.Assignments.Select(a => a.Name).OrderBy(n => n));
         });
 
+        [Fact]
+        public void CancelOnTheSaveQuestionKeepsTheProjectAndSaysSo() => Isolated.Run(() =>
+        {
+            var window = ShopWindow();
+            CefSharpScraper.Project.ScraperProject first = null;
+            Drive(window,
+                WhenOpened(window),
+                When(() => window.Project != null, () =>
+                {
+                    first = window.Project;
+                    first.Kinds.Add(new CefSharpScraper.Project.NamedKind("Name", "{}"));
+                    Menu(window, "File", "Recent Files", ShopFile);
+                }),
+                OnMessageBox("Save changes to Shop?", "Cancel"),
+                OnMessageBox("User aborted.", "OK"),
+                Then(() =>
+                {
+                    Assert.Same(first, window.Project);
+                    Assert.Contains(first.Kinds, k => k.Name == "Name");
+                    Menu(window, "File", "Save");
+                }));
+        });
+
         // A step that finds a dialog open answers it, so that the next step checks in the window's own loop.
         [Fact]
         public void ProjectWithNewGathererAndFilterReopensWithoutWarning() => Isolated.Run(() =>

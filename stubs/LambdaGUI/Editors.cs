@@ -116,7 +116,17 @@ namespace LambdaGUI.Utils
     {
         private readonly Control Control;
         public ControlSyncContext(Control control) { Control = control; }
-        public T InvokeIfRequired<T>(Func<T> func) => Control.InvokeRequired ? (T)Control.Invoke(func) : func();
+        public T InvokeIfRequired<T>(Func<T> func)
+        {
+            if (!Control.InvokeRequired) return func();
+            // Mono's Invoke wraps what the work throws; the caller gets the work's own exception.
+            try { return (T)Control.Invoke(func); }
+            catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
+        }
         public void InvokeIfRequired(Action action) => InvokeIfRequired(() => { action(); return true; });
     }
 }
