@@ -37,8 +37,8 @@ namespace CefSharpScraper.UnitTests
             {
                 try
                 {
-                    if (DateTime.Now > deadline) throw new TimeoutException("The program did not get to step " + (steps.Length - pending.Count + 1) + ".");
-                    var act = pending.Count > 0 ? pending.Peek()() : null;
+                    if (failure == null && DateTime.Now > deadline) throw new TimeoutException("The program did not get to step " + (steps.Length - pending.Count + 1) + ".");
+                    var act = failure == null && pending.Count > 0 ? pending.Peek()() : null;
                     if (act != null)
                     {
                         pending.Dequeue();
@@ -48,6 +48,8 @@ namespace CefSharpScraper.UnitTests
                             catch (Exception ex) { failure = failure ?? ex; }
                         }, null);
                     }
+                    // After a failure the dialogs close first, innermost first, as in Ui.Drive.
+                    else if (failure != null && Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is Form dialog) dialog.Close();
                     else if (pending.Count == 0 || failure != null)
                     {
                         timer.Stop();
@@ -61,8 +63,6 @@ namespace CefSharpScraper.UnitTests
                 catch (Exception ex)
                 {
                     failure = failure ?? ex;
-                    timer.Stop();
-                    Application.ExitThread();
                 }
             };
             typeof(ScraperForm).Assembly.EntryPoint.Invoke(null, new object[] { args });

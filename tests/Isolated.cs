@@ -27,8 +27,9 @@ namespace CefSharpScraper.UnitTests
             try
             {
                 if (fresh) domain.DoCallBack(ClearRegistry);
-                domain.DoCallBack(new CrossAppDomainDelegate(body));
+                domain.DoCallBack(new Body { Action = body }.Run);
                 domain.DoCallBack(() => System.Windows.Forms.Application.UserAppDataRegistry.Flush());
+                if (domain.GetData("failure") is string failure) throw new Exception(failure);
             }
             finally
             {
@@ -39,6 +40,19 @@ namespace CefSharpScraper.UnitTests
                 unload.Join(TimeSpan.FromSeconds(20));
                 Environment.SetEnvironmentVariable("HOME", saved.Item1);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved.Item2);
+            }
+        }
+
+        /// <summary>Passes out what the body throws as text: Mono cannot carry every exception type between domains.</summary>
+        [Serializable]
+        class Body
+        {
+            public Action Action;
+
+            public void Run()
+            {
+                try { Action(); }
+                catch (Exception ex) { AppDomain.CurrentDomain.SetData("failure", ex.ToString()); }
             }
         }
 

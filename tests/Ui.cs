@@ -23,16 +23,19 @@ namespace CefSharpScraper.UnitTests
             var queue = System.Threading.SynchronizationContext.Current;
             Exception failure = null;
             var timer = new Timer { Interval = 50 };
-            void Fail(Exception ex)
-            {
-                failure = failure ?? ex;
-                timer.Stop();
-                Application.ExitThread();
-            }
+            void Fail(Exception ex) => failure = failure ?? ex;
             timer.Tick += (s, e) =>
             {
                 try
                 {
+                    // A dialog's loop ends when the dialog closes (under Mono ExitThread would leave it running), the window's
+                    // when the thread exits: each tick ends the innermost.
+                    if (failure != null)
+                    {
+                        if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is Form dialog) dialog.Close();
+                        else Application.ExitThread();
+                        return;
+                    }
                     if (DateTime.Now > deadline) throw new TimeoutException("The window did not get to step " + (steps.Length - pending.Count + 1) + " (open: "
                         + string.Join(", ", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.GetType().Name + " '" + f.Text + "'")) + ").");
                     var act = pending.Count > 0 ? pending.Peek()() : null;

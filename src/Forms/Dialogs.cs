@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Utilities;
 
@@ -167,34 +166,33 @@ namespace CefSharpScraper.Forms
 
 namespace CefSharpScraper
 {
-    /// <summary>The window shown while the program starts; it closes when the main window is shown.</summary>
+    /// <summary>
+    /// The window shown while the program starts; it closes when the main window is shown. It is
+    /// made on the program's thread: under Mono, windows drawn from two threads at once corrupt the
+    /// drawing library's memory.
+    /// </summary>
     public static class SplashScreen
     {
-        private static volatile bool Done;
+        private static Form Splash;
 
         public static void ShowSplash()
         {
-            // Mono marshals every window's posted work to the thread that first made a control, so
-            // that thread must be this one and not the splash's.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var thread = new Thread(() =>
+            Splash = new Form
             {
-                var splash = new Form
-                {
-                    FormBorderStyle = FormBorderStyle.None,
-                    StartPosition = FormStartPosition.CenterScreen,
-                    Size = new Size(320, 120),
-                    ShowInTaskbar = false
-                };
-                splash.Controls.Add(new Label { Text = "Helium Scraper", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font(FontFamily.GenericSansSerif, 16) });
-                var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
-                timer.Tick += (s, e) => { if (Done) splash.Close(); };
-                Application.Run(splash);
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+                FormBorderStyle = FormBorderStyle.None,
+                StartPosition = FormStartPosition.CenterScreen,
+                Size = new Size(320, 120),
+                ShowInTaskbar = false
+            };
+            Splash.Controls.Add(new Label { Text = "Helium Scraper", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font(FontFamily.GenericSansSerif, 16) });
+            Splash.Show();
+            Splash.Refresh();
         }
 
-        public static void CloseSplash() => Done = true;
+        public static void CloseSplash()
+        {
+            Splash?.Close();
+            Splash = null;
+        }
     }
 }
