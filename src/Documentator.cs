@@ -192,13 +192,14 @@ namespace CefSharpScraper
             /// Recursive descent over indentation levels. A line at the current level becomes an
             /// item whose children are the lines that follow one level deeper. A shallower line
             /// ends this level and leaves index on it for the caller. A jump of two or more levels
-            /// throws.
+            /// throws. Blank lines are skipped.
             /// </summary>
             private static ICountable<YamlItem> ReadChildren(int tabs, ref int index, ICountable<string> lines)
             {
                 var items = new List<YamlItem>();
                 while (index < lines.Count)
                 {
+                    if (string.IsNullOrWhiteSpace(lines[index])) { index++; continue; }
                     var line = ReadLine(lines[index]);
                     if (line.tabs == tabs)
                     {

@@ -256,10 +256,11 @@ namespace CefSharpScraper
                             RunIfNoEdit = arg.IndexOf('?') != -1;
 
                             // Query parameters follow the same split as command-line switches:
-                            // "--" keys are built-in and the rest are user parameters.
+                            // "--" keys are built-in and the rest are user parameters. A link
+                            // cannot turn on the unsafe switches.
                             var ps = UrlParams.GetParams(arg);
 
-                            foreach (var k in ps.Keys.Where(k => k.StartsWith("--")))
+                            foreach (var k in ps.Keys.Where(k => k.StartsWith("--") && k != OpenUnsafeProject.Key && k != UnsafeHeaderParsing.Key))
                             {
                                 BuiltInArguments[k] = ps[k];
                             }

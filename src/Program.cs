@@ -111,7 +111,7 @@ namespace CefSharpScraper
             "  --global=<name>: the global to run (Main)",
             "  --edit: open the project without running",
             "  --hidden: keep the main window hidden while the global runs",
-            "  --open-unsafe-project: open a project that comes from another location without asking",
+            "  --open-unsafe-project: open a project that comes from another location without asking (not from a link)",
             "  --browsers=<count>: the number of browsers, in place of the user's setting",
             "  --proxies=<file>: proxies, one a line: address:port or address:port:user:password",
             "  --proxy=<proxy>: one more proxy",

@@ -443,8 +443,8 @@ namespace CefSharpScraper
                 SetBlockedList(project.BlockListProperty.Value);
 
                 // The first argument makes the handler run immediately with the current size as
-                // well as on later changes.
-                BrowserSizeManager.BrowserSizeProperty.InvokeAndSubscribe(true,
+                // well as on later changes; the subscription goes with the project.
+                ProjectDisposables.Add(BrowserSizeManager.BrowserSizeProperty.InvokeAndSubscribe(true,
                     (_, size) =>
                     {
                         BrowserTabControl.TabsWidth = size.TabSize.Width;
@@ -454,7 +454,7 @@ namespace CefSharpScraper
                             BrowserTabControl.ResizeTabs();
                         else BrowserTabControl.LayoutTabs();
                     }
-                );
+                ));
 
 
                 SetDynamicInject(viewers.Value);
@@ -515,8 +515,9 @@ namespace CefSharpScraper
         private async Task<ScraperContext> CreateEvaluationContext(ScraperProject project, bool debug)
         {
             // An existing BrowserContext is reused, in which case the debug flag is not applied;
-            // references are reloaded either way so the context sees current project data.
-            var scraperContext = BrowserContext ?? new ScraperContext(
+            // a new one is kept as the BrowserContext. References are reloaded either way so the
+            // context sees current project data.
+            var scraperContext = BrowserContext = BrowserContext ?? new ScraperContext(
                            converter: HeliumConverter.Instance,
                            project: project,
                            mainForm: this,

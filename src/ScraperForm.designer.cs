@@ -57,12 +57,11 @@ namespace CefSharpScraper {
                 results = await Documentator.RunCommand(environmentLogger, Project.FolderPath, sb.ToString(), CancellationToken.None, windowless);
                 if (results == 0) {
                     Utilities.Logger.GlobalLog(this.CurrentLogProperty.Value, Utilities.LogType.Success, "Source directory created", true);
+                    Process.Start(srcFolderPath);
                 }
                 else {
                     statusStrip.LeftStatus.Post("Source directory creation failed", 6000);
                 }
-
-                Process.Start(srcFolderPath);
             }
             else {
                 // Create a random guid and make a a file with that guid

@@ -126,7 +126,9 @@ namespace CefSharpScraper.UnitTests
             File.WriteAllText(Path.Combine(Globals.AppDataDir, "InstallationID"), "another installation");
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(ShopFile), "proxies.txt"), "10.0.0.1:8080\n\nproxy.example:3128:ada:secret\n");
             var opened = DateTime.MaxValue;
+            // A link cannot skip the question about a project from another location.
             Start(new[] { ShopFile + "?--edit&--open-unsafe-project&--browsers=2&--incognito&--split-cache&--proxies=proxies.txt&--proxy=10.0.0.2:9000" },
+                OnTip("seems to come from another location", "Yes"),
                 When(() => Window?.Project != null, () =>
                 {
                     opened = DateTime.Now;
@@ -164,7 +166,8 @@ namespace CefSharpScraper.UnitTests
         {
             TrialManager.StartTrial();
             MakeShop();
-            var parent = new Parent("Shop.hss", "--hidden", "--log-severity=Error", "city=Oslo");
+            File.WriteAllText(Path.Combine(Globals.AppDataDir, "InstallationID"), "another installation");
+            var parent = new Parent("Shop.hss", "--hidden", "--open-unsafe-project", "--log-severity=Error", "city=Oslo");
             CmdArguments.InitializeFromParentService(parent);
             Start(new string[0],
                 When(() => OpenMessageBox() != null, () =>

@@ -75,21 +75,31 @@ namespace CefSharpScraper.UnitTests
         [Fact]
         public void CreateScriptOpensItsEditorWithTheDefaultCodeAndSaveKeepsIt() => Isolated.Run(() =>
         {
-            var window = ShopWindow();
-            Drive(window,
-                When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
-                When(() => window.Project != null, () => Press(window, "Scripts", "Create Script")),
-                On<EnterNameForm>(form =>
-                {
-                    All<TextBox>(form).Single().Text = "Tidy";
-                    Click(form, "OK");
-                }),
-                When(() => All<MetaScriptEditor>(window).Any(e => e.Visible), () =>
-                {
-                    Assert.Equal("return [element];", All<TextBox>(All<MetaScriptEditor>(window).Single()).Single().Text.Trim());
-                    Menu(window, "File", "Save");
-                    Assert.Contains("return [element];", File.ReadAllText(ShopFile));
-                }));
+            // The program's files are found from another working directory too.
+            var workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Isolated.NewHome();
+            try
+            {
+                var window = ShopWindow();
+                Drive(window,
+                    When(() => window.Visible, () => window.OpenMRUFile(ShopFile)),
+                    When(() => window.Project != null, () => Press(window, "Scripts", "Create Script")),
+                    On<EnterNameForm>(form =>
+                    {
+                        All<TextBox>(form).Single().Text = "Tidy";
+                        Click(form, "OK");
+                    }),
+                    When(() => All<MetaScriptEditor>(window).Any(e => e.Visible), () =>
+                    {
+                        Assert.Equal("return [element];", All<TextBox>(All<MetaScriptEditor>(window).Single()).Single().Text.Trim());
+                        Menu(window, "File", "Save");
+                        Assert.Contains("return [element];", File.ReadAllText(ShopFile));
+                    }));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
         });
     
         [Fact]

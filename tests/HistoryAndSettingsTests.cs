@@ -141,7 +141,8 @@ namespace CefSharpScraper.UnitTests
             window.Project.AssignmentElements.Remove(window.Project.AssignmentElements.Single());
             string Entry<T>(History<T> h, HistoryEntry<T> entry) => JsonConvert.SerializeObject(h.Type.EntryType.SerializeCommand(entry), Formatting.Indented);
 
-            var read = MetaProjectHistoryManager.DeserializeHistory(MetaProjectHistoryManager.SerializeHistory(history.History), false);
+            var json = MetaProjectHistoryManager.SerializeHistory(history.History);
+            var read = MetaProjectHistoryManager.DeserializeHistory(json, false);
             Assert.Equal(history.History.Entries.Select(e => Entry(history.History, e)), read.Entries.Select(e => Entry(read, e)));
             Assert.Equal(4, read.NextIndex);
             // The commands read back run on another project.
@@ -149,6 +150,9 @@ namespace CefSharpScraper.UnitTests
             foreach (var entry in read.Entries.Skip(1)) history.Do(entry.Command);
             Assert.Equal(("A", "G"), (window.Project.Kinds.Single().Name, window.Project.Extractors.Single(g => g.Name == "G").Name));
             Assert.Empty(window.Project.AssignmentElements);
+            // Read reversed, its commands undo them, the last first.
+            foreach (var entry in MetaProjectHistoryManager.DeserializeHistory(json, true).Entries.Take(3)) history.Do(entry.Command);
+            Assert.Equal((0, 0, "Main"), (window.Project.Kinds.Count, window.Project.Extractors.Count(g => g.Name == "G"), window.Project.AssignmentElements.Single().Name));
             history.SendAnnotation("done", EntryAttributes.None);
             Assert.Equal("done", history.History.Entries.Single().Command.Notes);
             history.Dispose();
@@ -230,6 +234,12 @@ namespace CefSharpScraper.UnitTests
             Assert.Equal("  - Functions:", yaml[0]);
             Assert.Contains("          - Replace: functions/transform/replace.md", yaml);
             Assert.False(Call(context, "@Documentator.ProduceYaml", Value(2), Value(path)).HasValue);
+            // A navigation file with blank lines between its sections is copied with its entries' children.
+            var docs = Path.GetDirectoryName(path);
+            File.WriteAllText(Path.Combine(docs, "mkdocs.yml"), "site_name: Shop\n\nnav:\n    - Home: index.md\n    \n    - Functions:\n        - Transform:\n"
+                + "            - Replace: functions/transform/replace.md\n                - summary: Replaces text.\n");
+            Assert.Equal("Done", ((ILiteralValue<string>)Call(context, "@Documentator.ProduceCopyYaml", Value(docs)).Value).Value);
+            Assert.Contains("                - summary: Replaces text.", File.ReadAllLines(Path.Combine(docs, "mkdocs (2).yml")));
         });
     }
 }

@@ -175,7 +175,7 @@ namespace CefSharpScraper.UnitTests
             watcher.Restore();
             Is(TutorialMetaState.Running, 1, false);
 
-            // Undo goes back before a restore point of a step already passed; two points cancel.
+            // Undo goes back before every restore point of a step already passed.
             project.Kinds.Add(new NamedKind("A", "{}"));
             watcher.FlagRestorePoint(1);
             Is(TutorialMetaState.Running, 2, true);
@@ -186,7 +186,10 @@ namespace CefSharpScraper.UnitTests
             project.Kinds.Add(new NamedKind("B", "{}"));
             Is(TutorialMetaState.Completed, 3, true);
             watcher.FlagRestorePoint(2);
-            Is(TutorialMetaState.Completed, 3, false);
+            Is(TutorialMetaState.Completed, 3, true);
+            watcher.Restore();
+            Is(TutorialMetaState.Running, 1, false);
+            Assert.Empty(project.Kinds);
 
             // Unloading the project leaves nothing to compare; opening one cannot be undone.
             project.Save();

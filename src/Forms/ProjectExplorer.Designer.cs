@@ -13,10 +13,10 @@ namespace CefSharpScraper.Forms
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
-            if (disposing && (components != null))
+            if (disposing)
             {
                 DoDispose();
-                components.Dispose();
+                components?.Dispose();
             }
             base.Dispose(disposing);
         }

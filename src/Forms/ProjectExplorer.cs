@@ -724,10 +724,9 @@ namespace CefSharpScraper.Forms
                             {
                                 EnterNameForm.PromptMonad("", ParentForm, LambdaCompiler.FixNamespaceMember).Then((name) =>
                                 {
-                                    // The default script is read from a path relative to the
-                                    // working directory, so a missing file makes this button
-                                    // throw.
-                                    var s = new Script(name, File.ReadAllText("Forms/defaultScript.js"));
+                                    // The default script is read from the program's folder, so a
+                                    // missing file makes this button throw.
+                                    var s = new Script(name, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms/defaultScript.js")));
                                     Project.Scripts.Add(s);
                                     EditorManager.Edit(s);
                                 });

@@ -419,10 +419,10 @@ namespace CefSharpScraper.Project
 
 		private static IReadOnlyDictionary<string, string> ReadBuiltInExtractors(string folder)
 		{
-			// In the designer no files are read. Otherwise the folder is relative to the working
-			// directory, and each file name without .js becomes the key.
+			// In the designer no files are read. Otherwise the folder is in the program's folder,
+			// and each file name without .js becomes the key.
 			if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
-				return Directory.EnumerateFiles("Project/" + folder, "*.js", SearchOption.TopDirectoryOnly).ToDictionary(name => Path.GetFileNameWithoutExtension(name), name => File.ReadAllText(name));
+				return Directory.EnumerateFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Project/" + folder), "*.js", SearchOption.TopDirectoryOnly).ToDictionary(name => Path.GetFileNameWithoutExtension(name), name => File.ReadAllText(name));
 			else
 				return new Dictionary<string, string>();
 		}
@@ -459,7 +459,7 @@ namespace CefSharpScraper.Project
 			foreach (var pair in ReadBuiltInExtractors("Filters"))
 				this.KindGatherers.Add(new Gatherer(pair.Key, pair.Value, false, true));
 
-			this.BlockList = UrlPattern.Parse(File.ReadAllText("Project/DefaultBlockList.txt"));
+			this.BlockList = UrlPattern.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Project/DefaultBlockList.txt")));
 
 			// Every new project starts with one empty assignment named Main.
 			this.Assignments.Add(CreateDefaultAssignment("Main"));

@@ -35,12 +35,11 @@ namespace CefSharpScraper.Forms.Persistence
                 list => new List<T>(((IEnumerable)list).Cast<object>().Select(commandType.DeserializeCommand)));
 
         /// <summary>
-        /// Unlike Nest, only the order is reversed here; the individual items are not passed
-        /// through ReverseCommand.
+        /// As Nest, each item is reversed and the order is then flipped, into an immutable list.
         /// </summary>
         public static ICommandType<ImmutableList<T>> ImmutableNest<T>(
             this ICommandType<T, T> commandType) => Create<ImmutableList<T>>(
-                imm => imm.Reverse(),
+                imm => imm.Select(commandType.ReverseCommand).Reverse().ToImmutableList(),
                 imm => imm.Select(commandType.SerializeCommand).ToList(),
                 obj => ((List<object>)obj).Select(commandType.DeserializeCommand).ToImmutableList());
 

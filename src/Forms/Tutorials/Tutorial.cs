@@ -54,7 +54,7 @@ namespace CefSharpScraper.Forms.Tutorials {
 		/// The second argument is passed as false to the deserializer.
 		/// </summary>
 		protected static History<MetaProjectCommand> LoadHistory(string path) =>
-			MetaProjectHistoryManager.DeserializeHistory(File.ReadAllText(path), false);
+			MetaProjectHistoryManager.DeserializeHistory(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path)), false);
 
 		#region helpers
 

@@ -121,9 +121,8 @@ namespace CefSharpScraper.Forms.Tutorials {
 			public static TutorialState DeduceState(History<MetaProjectCommand> actualHistory, ImmutableList<string> expectedStrings, IReadOnlyList<bool> restorePoints) {
 				var actualStrings = ToStrings(actualHistory);
 				int diffIndex = DiffIndex(expectedStrings, actualStrings);
-				// XOR fold over the flags before diffIndex: two set flags cancel, so
-				// [true,false,true] gives false.
-				bool hasRestorePoint = restorePoints.Take(diffIndex).Aggregate(false, (acc, src) => acc != src);
+				// A restore point lies before diffIndex when any flag before it is set.
+				bool hasRestorePoint = restorePoints.Take(diffIndex).Any(flag => flag);
 				return new TutorialState(DeduceMetaState(actualHistory, expectedStrings, diffIndex), diffIndex, hasRestorePoint);
 			}
 		}

@@ -157,7 +157,8 @@ namespace CefSharpScraper.Forms.Wizard
             DataGridViewCellEventArgs e
         )
         {
-            if (e.ColumnIndex == this.Index)
+            // A click on the header cell (row -1) is no click of a row's button.
+            if (e.ColumnIndex == this.Index && e.RowIndex >= 0)
             {
                 if (DataGridView != null)
                 {
