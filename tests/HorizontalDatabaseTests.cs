@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CefSharpScraper.Data;
@@ -37,7 +38,11 @@ namespace CefSharpScraper.UnitTests
             {
                 var item = database.Add("shop", ShopType);
                 Assert.Equal(new[] { "shop", "shop.address", "shop.items" }, item.Select(t => t.Name).OrderBy(n => n));
-                using (var writer = item.CreateWriter()) UniversalJson.Write(writer, ShopType, Shops);
+                // Numbers are written the same under a culture with a decimal comma.
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try { using (var writer = item.CreateWriter()) UniversalJson.Write(writer, ShopType, Shops); }
+                finally { CultureInfo.CurrentCulture = culture; }
                 Assert.Equal(Shops.ToString(), UniversalJson.Read(item.CreateReader(), ShopType).ToString());
                 Assert.Equal(new object[] { 1L }, database.Database.GetColumn("shop.items", "shop", NamedPair.Create("sku", "'a2'")).ToArray());
                 database.Save();

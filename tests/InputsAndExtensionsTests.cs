@@ -57,6 +57,12 @@ namespace CefSharpScraper.UnitTests
                 new SampleParameterizedQuery("select name, age from people where age > @min order by age", Countable.Unit(QueryArgument.Compile("min", UniversalSimpleTypeKind.NUMBER, "30")))));
             var rows = SequenceValues(Apply(Project.Queries.Elements.Single(), NumberValue.Create(30)));
             Assert.Equal(new[] { "{Ada, 36}", "{Cy, 50}" }, rows.Select(LambdaValue.Stringify));
+            // One name may start another, and a value may hold a name: each placeholder is replaced once, whole.
+            Project.Queries.Add(QueryInputItem.Create("Between", Project.SpecificDatabase,
+                new SampleParameterizedQuery("select name, age from people where name <> @name and age > @age and age < @ageMax", Countable.Units(
+                    QueryArgument.Compile("name", UniversalSimpleTypeKind.STRING, "x"), QueryArgument.Compile("age", UniversalSimpleTypeKind.NUMBER, "0"), QueryArgument.Compile("ageMax", UniversalSimpleTypeKind.NUMBER, "1")))));
+            rows = SequenceValues(Apply(Project.Queries.Elements.Single(q => q.ItemName == "Between"), StringValue.Create("ann@agency.example"), NumberValue.Create(30), NumberValue.Create(45)));
+            Assert.Equal(new[] { "{Ada, 36}" }, rows.Select(LambdaValue.Stringify));
         }
 
         [Fact]

@@ -80,10 +80,11 @@ namespace CefSharpScraper.UnitTests
                 log.StatusChanged += (s, e) => statuses.Add(e.Status);
                 log.GlobalLog(LogType.Error, "Failed", "first line\r\nsecond line");
                 log.Log(LogType.Info, 2, null, "from browser");
+                log.GlobalLog(LogType.Info, "Started", null);
                 var rows = database.ExecuteReadonlyEnumerable("select id, parent, type, text from `^log` order by id",
                     r => $"{r.GetValue(0)}|{r.GetValue(1)}|{r.GetValue(2)}|{r.GetValue(3)}").ToList();
-                Assert.Equal(new[] { "1||5|first line", "2|1|5|second line", "3||1|2 | from browser" }, rows);
-                Assert.Equal(new[] { "Failed" }, statuses);
+                Assert.Equal(new[] { "1||5|first line", "2|1|5|second line", "3||1|2 | from browser", "4||1|" }, rows);
+                Assert.Equal(new[] { "Failed", "Started" }, statuses);
                 log.Clear();
                 Assert.Equal(0L, database.ExecuteReadonlyScalar("select count() from `^log`"));
             }

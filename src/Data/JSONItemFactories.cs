@@ -176,9 +176,8 @@ namespace CefSharpScraper.Data {
 			SetMemberValue(member, Database.EscapeAndQuote(value));
 		}
 		public override void WriteValue(JSONMember member, double value) {
-			// Uses the current culture, so the decimal separator depends on the machine's
-			// settings.
-			SetMemberValue(member, value.ToString());
+			// The invariant culture keeps '.' as the decimal separator of the SQL literal.
+			SetMemberValue(member, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 		}
 		public override void WriteValue(JSONMember member, bool value) {
 			SetMemberValue(member, value ? "1" : "0");

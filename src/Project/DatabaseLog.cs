@@ -92,7 +92,7 @@ namespace CefSharpScraper.Project
 					{
 						// A multi-line message is stored as a first row plus one child row per
 						// further line, each child pointing to the first row's id.
-						if (message.Contains('\n'))
+						if (message?.Contains('\n') == true)
 						{
 							var lines = message.Replace("\r", "").Split('\n');
 							long id = Database.Insert(TableName, new INamedPair<string>[]

@@ -85,7 +85,7 @@ namespace CefSharpScraper.Project
 
 			// The list is taken before any change, so CreateElement runs once per new item.
 			var itembs =
-				(from item in items
+				(from item in items.Distinct()
 				 where !Items.ContainsLeft(item)
 				 select (element: CreateElement(item), item)).ToList();
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using CefSharpScraper.Data;
 using TreeLanguage.Core.Cache;
 using TreeLanguage.Core.Runtime;
@@ -32,17 +33,12 @@ namespace CefSharpScraper.Project.Inputs
             if (this.Arguments.Count == 0) // No replacements needed.
                 return this.Template;
 
-            StringBuilder result = new StringBuilder(this.Template);
-
-            foreach (var arg in this.Arguments)
-            {
-                // This is plain text replacement, so when one name is a prefix of another, such as
-                // @id and @idx, the earlier argument also rewrites part of the later one. Order
-                // matters.
-                result.Replace("@" + arg.Name, arg.EscapeAndQuote(database));
-            }
-
-            return result.ToString();
+            // Each "@name" of the template is replaced once, by the argument of the longest name
+            // that matches there, so @id does not rewrite part of @idx and a value's text is never
+            // read as a placeholder.
+            var names = this.Arguments.OrderByDescending(arg => arg.Name.Length).Select(arg => Regex.Escape(arg.Name));
+            return Regex.Replace(this.Template, "@(" + string.Join("|", names) + ")",
+                match => this.Arguments.First(arg => arg.Name == match.Groups[1].Value).EscapeAndQuote(database));
         }
 
         public ParameterizedQuery ReplaceValues(ICountable<ILiteralValue> values)

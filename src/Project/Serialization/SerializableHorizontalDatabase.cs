@@ -33,10 +33,10 @@ namespace CefSharpScraper.Project.Serialization
             if (wasNew) ExceptionExtensions.LogException(() => sqlDb.SetupAutoCompress());
 
             var db = new HorizontalDatabase(sqlDb, true);
-            var schema = (UniversalObjectType)this.Schema.Deserialize();
 
             try
             {
+                var schema = (UniversalObjectType)this.Schema.Deserialize();
                 try
                 {
                     db.LoadItems(wasNew, schema);
