@@ -4,12 +4,20 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using CefSharp;
 using CefSharpScraper.Data;
 using CefSharpScraper.Forms;
 using CefSharpScraper.Forms.Licensing;
+using CefSharpScraper.Lambda;
+using CefSharpScraper.Library;
 using CefSharpScraper.Licensing;
+using CefSharpScraper.Project;
+using CefSharpScraper.Server;
 using CefSharpShared;
+using CefSharpShared.States;
+using Utilities;
 using TreeLanguage.Core;
 using TreeLanguage.Core.Runtime;
 using Xunit;
@@ -189,6 +197,52 @@ namespace CefSharpScraper.UnitTests
             Assert.Equal(5, CmdArguments.ServiceId.Value);
             using (var node = Server.Main.CreateNodeService(CancellationToken.None).Result)
                 Assert.Equal(3, node.GetBrowserCount());
+        });
+
+        [Fact]
+        public void AServiceScriptThatDoesNotRunEndsWithItsFailure()
+        {
+            var frame = new OffscreenBrowser(DummyBrowserContext.Instance).ChromeBrowser.GetMainFrame();
+            var run = new JavaScriptPromiseResolver("___resolver").RunScript(frame, "1 +", TimeSpan.FromSeconds(5));
+            Assert.Equal(NoBrowserEngineException.Text, Assert.Throws<AggregateException>(() => run.Wait(TimeSpan.FromSeconds(10))).InnerException.Message);
+        }
+
+        /// <summary>A page's callback, as the library bridge is handed it.</summary>
+        class Callback : IJavascriptCallback
+        {
+            public readonly List<object[]> Calls = new List<object[]>();
+            public Task<JavascriptResponse> ExecuteAsync(params object[] parameters)
+            {
+                lock (Calls) Calls.Add(parameters);
+                return Task.FromResult(new JavascriptResponse { Success = true });
+            }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void TheLibraryBridgeSettlesEveryPromise() => Isolated.Run(() =>
+        {
+            MakeShop();
+            var project = ScraperProject.Load(ShopFile, false, () => true, _ => { }, out _);
+            var library = new LibraryObject(() => new LibraryContext(HeliumConverter.Instance, project, new DummyTopElementEditor(),
+                Countable.Unit(new FullRecordingBrowser(new ScrapingBrowser())), 1, new SavedState.SavedElements(new SynchronizationContext()), new TemporaryDatabase()));
+            var (create, resolve) = (new Callback(), new Callback());
+            var context = library.createContext(new Callback(), create, resolve, false);
+            // A string that looks like a date stays a string, and the compiler may come without a context.
+            library.createLocalPromise(context, 1, new object[] { "\"2024-01-02T03:04:05Z\"" }, 7);
+            library.createLocalPromise("null", 1, new object[] { "\"1\"" }, 8);
+            Assert.True(SpinWait.SpinUntil(() => { lock (resolve.Calls) return resolve.Calls.Count == 2; }, 10000));
+            // A foreign result that cannot be read fails the call.
+            var serializer = HeliumLambdaToUniversalConverter.Serializer;
+            var libraryContext = (ILibraryContext)serializer.Deserialize(context);
+            using (libraryContext.SwitchLocked(true))
+            {
+                var call = serializer.CallForeignMethod(libraryContext, 3, new ILambdaValue[0]);
+                Assert.True(SpinWait.SpinUntil(() => { lock (create.Calls) return create.Calls.Count == 1; }, 10000));
+                library.resolveForeignPromise((long)create.Calls[0][3], true, "{");
+                Assert.Throws<AggregateException>(() => call.Wait(TimeSpan.FromSeconds(10)));
+            }
+            project.Dispose();
         });
 
         [Fact]

@@ -41,6 +41,8 @@ namespace CefSharpScraper.UnitTests
             Assert.True(Certificate.Verify("the project", signature, key));
             Assert.False(Certificate.Verify("the projects", signature, key));
             Assert.Throws<ArgumentException>(() => Certificate.Sign(" ", cert));
+            // The certificate signs again.
+            Assert.Equal(signature, Certificate.Sign("the project", cert));
         }
     }
 }

@@ -27,20 +27,18 @@ namespace CefSharpScraper.Cryptography
         public static X509Certificate2 LoadFromFile(string path, string password) => new X509Certificate2(path, password);
         public static string ExportPublicKey(this X509Certificate2 cert) => cert.PublicKey.Key.ToXmlString(false);
         /// <summary>
-        /// Signs a SHA-512 hash with PKCS#1 v1.5 padding. This needs a private key that casts to
-        /// RSACryptoServiceProvider.
+        /// Signs a SHA-512 hash with PKCS#1 v1.5 padding, with the certificate's RSA private key,
+        /// which need not be exportable.
         /// </summary>
         public static byte[] Sign(byte[] data, X509Certificate2 cert)
         {
-            using (cert.GetRSAPrivateKey()) { }
-            using var privKey = (RSACryptoServiceProvider)cert.PrivateKey;
+            // GetRSAPrivateKey gives a key object of the caller's own, so disposing it leaves the
+            // certificate able to sign again.
+            using var privKey = cert.GetRSAPrivateKey();
             if (privKey == null) throw new Exception("No valid cert was found");
-            using var csp = new RSACryptoServiceProvider();
-            // The private key parameters are copied into a fresh provider that does the signing.
-            csp.FromXmlString(privKey.ToXmlString(true));
             using var rsa = SHA512.Create();
             var hash = rsa.ComputeHash(data);
-            return csp.SignHash(hash, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+            return privKey.SignHash(hash, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
         }
         public static byte[] Sign(string text, X509Certificate2 cert)
         {

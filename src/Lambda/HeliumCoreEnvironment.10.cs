@@ -126,6 +126,10 @@ namespace CefSharpScraper.Lambda
                     // A cancelled run writes no file and yields an empty action rather than a
                     // failure, so cancellation is not reported as a write error.
                     if (ct.IsCancellationRequested) return TreeLanguage.Utils.StackMonad.Empty<string>();
+                    // Decoding happens before the target file is opened, so malformed base64
+                    // leaves an existing file as it was while the catch below turns the
+                    // FormatException into a failed action.
+                    var bytes = base64 ? Convert.FromBase64String(data) : null;
                     // The file is created under the project's output folder; whether an existing
                     // name is replaced or a new name is chosen is decided by CreateTargetFile from
                     // the overwrite flag.
@@ -137,10 +141,6 @@ namespace CefSharpScraper.Lambda
                             // the bytes before the name is read below.
                             using (var binaryWriter = new System.IO.BinaryWriter(fileStream))
                             {
-                                // Decoding happens after the target file is opened, so malformed
-                                // base64 still leaves a created file behind while the catch below
-                                // turns the FormatException into a failed action.
-                                var bytes = Convert.FromBase64String(data);
                                 binaryWriter.Write(bytes);
                             }
                         }

@@ -664,7 +664,7 @@ namespace CefSharpScraper.Lambda
             {
                 if (ct.IsCancellationRequested)
                 {
-                    return null;
+                    return StackMonad.Empty<ILiteralValue<string>>();
                 }
 
 

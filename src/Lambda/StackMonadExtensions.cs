@@ -117,6 +117,7 @@ namespace CefSharpScraper.Lambda
                     return;
                 }
 
+                var tailStarted = false;
                 try
                 {
                     // The sub-context is disposed when this item's evaluation finishes. A null
@@ -124,6 +125,7 @@ namespace CefSharpScraper.Lambda
                     using (var subContext = factory.WaitForSubcontext().ElseNull())
                     {
                         SetTaskResult(factory, tail, type, extraInfo, context, abortToken);
+                        tailStarted = true;
                         try
                         {
                             if (subContext != null && !abortToken.IsCancellationRequested)
@@ -143,8 +145,8 @@ namespace CefSharpScraper.Lambda
                 catch (Exception ex)
                 {
                     // Reached when getting or disposing the sub-context throws. The tail is
-                    // started again here, because that may not have happened before the throw.
-                    SetTaskResult(factory, tail, type, extraInfo, context, abortToken);
+                    // started here unless it was before the throw.
+                    if (!tailStarted) SetTaskResult(factory, tail, type, extraInfo, context, abortToken);
                     t.Source.TrySetException(ex);
                 }
             });

@@ -103,7 +103,8 @@ namespace CefSharpScraper.Library
 
         public ILambdaValue Deserialize(string json)
         {
-            return DeserializeValue(JsonConvert.DeserializeObject(json));
+            // Strings stay strings, even those that look like dates.
+            return DeserializeValue(JsonConvert.DeserializeObject(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }));
         }
 
         private string Serialize(ILambdaValue obj, bool allowLocalObjects, string notes = null)
@@ -174,8 +175,16 @@ namespace CefSharpScraper.Library
             var promise = ForeignPromises[promiseId];
             if (status)
             {
-                var result = Deserialize(json);
-                Task.Run(() => promise.SetResult(result));
+                // A result that cannot be read fails the promise rather than leaving it waiting.
+                try
+                {
+                    var result = Deserialize(json);
+                    Task.Run(() => promise.SetResult(result));
+                }
+                catch (Exception e)
+                {
+                    Task.Run(() => promise.SetException(e));
+                }
             }
             else
             {
@@ -190,7 +199,8 @@ namespace CefSharpScraper.Library
             var deserializedContext = Deserialize(context) as ILibraryContext;
             if (deserializedContext == null && id != 1)
                 throw new ArgumentException("Context is required.");
-            var lockedContext = deserializedContext.SwitchLocked(true, "Prom " + promiseId);
+            // The built-in compiler (id 1) may come without a context; then there is none to lock.
+            var lockedContext = deserializedContext?.SwitchLocked(true, "Prom " + promiseId);
             Task.Run(async () =>
             {
                 try
@@ -206,7 +216,7 @@ namespace CefSharpScraper.Library
                                 await this.ReleasedForeignObjects.WhileHoldingForeignObjects(async () =>
                                 {
                                     var serializedMaybe = Serialize(maybe.Value, allowLocalObjects: true);
-                                    lockedContext.Dispose();
+                                    lockedContext?.Dispose();
                                     await this.ResolveLocalPromise(promiseId, true, serializedMaybe);
                                 });
                             }
@@ -217,7 +227,7 @@ namespace CefSharpScraper.Library
                     }
                 } catch (Exception e)
                 {
-                    lockedContext.Dispose();
+                    lockedContext?.Dispose();
                     await this.ResolveLocalPromise(promiseId, false, e.Message);
                 }
             });

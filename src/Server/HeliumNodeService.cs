@@ -219,7 +219,10 @@ namespace CefSharpScraper.Server
 			// reject. A Seq result is dumped before serialising. A thrown string is kept as is;
 			// otherwise its message, or a fixed text, is used.
 			var code = $"(async function() {{ try {{ var seq = ({script});var result = JSON.stringify(seq && seq.constructor.name === 'Seq' ? (await seq.dump()) : seq); {Name}.accept(result); }} catch (e) {{ {Name}.reject(typeof e === 'string' ? e : (e.message || 'Unknown script error.')); }} }})();";
-			await frame.EvaluateScriptAsync(code, "about:blank", timeout: timeout);
+			var response = await frame.EvaluateScriptAsync(code, "about:blank", timeout: timeout);
+			// A script that does not run (a syntax error, no engine) never calls back, so its
+			// failure is the result.
+			if (!response.Success) TaskSource.TrySetException(new Exception(response.Message));
 			// Waits for the callback, not the evaluate call, because the wrapper returns before
 			// its promise settles.
 			return await TaskSource.Task;
