@@ -360,7 +360,7 @@ namespace CefSharpScraper
             }
             catch (CommunicationException)
             {
-                var edit = CmdArguments.Edit.Value;
+                _ = CmdArguments.Edit.Value;
             }
         }
 
@@ -372,7 +372,7 @@ namespace CefSharpScraper
             }
             catch (CommunicationException)
             {
-                var edit = CmdArguments.Edit.Value;
+                _ = CmdArguments.Edit.Value;
             }
         }
     }
