@@ -103,13 +103,13 @@ namespace CefSharpScraper.Forms.Tutorials
                     {
                         return CardInfoHelpers.At(Card(CardCat.Click, "Click the <b>Show Selection</b> button to be able to select" +
                                                                       " elements on the page."),
-                            (ToolStripItem)GetSelectingButton());
+                            GetSelectingButton());
                     }
 
                     return CardInfoHelpers.At(InfoCard("When selection mode is on, this button will have a blue border," +
                                                        " and you will be able to select elements, but not to interact" +
                                                        " with the page."),
-                        (ToolStripItem)GetSelectingButton());
+                        GetSelectingButton());
                 },
                 () =>
                 {
@@ -120,7 +120,7 @@ namespace CefSharpScraper.Forms.Tutorials
                     {
                         return CardInfoHelpers.At(Card(CardCat.Click, "Click the <b>Show Selection</b> button to be able to select" +
                                                                       " elements on the page."),
-                            (ToolStripItem)GetSelectingButton());
+                            GetSelectingButton());
                     }
 
                     // Requires exactly one element matching "next" to be selected before a
@@ -225,7 +225,7 @@ namespace CefSharpScraper.Forms.Tutorials
                                 if (!MainForm.MainBrowser.FullBrowser.Selecting)
                                 {
                                     return CardInfoHelpers.At(Card(CardCat.Action, "Turn on selection mode."),
-                                        (ToolStripItem)GetSelectingButton());
+                                        GetSelectingButton());
                                 }
 
                                 ToolStripItem item = GetMainBrowser().FullBrowser.FindToolStripItem("toolStrip",

@@ -139,7 +139,7 @@ namespace CefSharpScraper.Forms.Tutorials {
 					// Throws KeyNotFoundException if TWiz is not registered in WizardTypes.
 					string wizName = WizardTypes[typeof(TWiz)].Name;
 					if (!editor.WizardMenu.DropDown.Visible)
-						throw Card(CardCat.Click, "Click the wizard button.").At((ToolStripItem)editor.WizardMenu);
+						throw Card(CardCat.Click, "Click the wizard button.").At(editor.WizardMenu);
 					throw Card(CardCat.Click, "Click the <b>" + wizName + "</b> button.").At(HeliumControlHelpers.FindToolStripItem(editor.WizardMenu.DropDownItems, wizName));
 				} else {
 					throw new StuckTutorialException();
@@ -167,7 +167,7 @@ namespace CefSharpScraper.Forms.Tutorials {
 
 		public CardInfo ClickMenuItem(ToolStripMenuItem menu, string menuItemName, string clickMenuText, string clickItemText) {
 			if (!menu.DropDown.Visible)
-				return Card(CardCat.Click, clickMenuText).At((ToolStripItem)menu);
+				return Card(CardCat.Click, clickMenuText).At(menu);
 			return Card(CardCat.Click, clickItemText).At(HeliumControlHelpers.FindToolStripItem(menu.DropDownItems, menuItemName));
 		}
 
@@ -212,7 +212,7 @@ namespace CefSharpScraper.Forms.Tutorials {
 		/// </summary>
 		public CardInfo UsePage(string turnOffSelectionText, string pageActionText) {
 			if (MainForm.MainBrowser.FullBrowser.Selecting)
-				return Card(CardCat.Action, turnOffSelectionText).At((ToolStripItem)GetSelectingButton());
+				return Card(CardCat.Action, turnOffSelectionText).At(GetSelectingButton());
 			return Card(CardCat.Action, pageActionText);
 		}
 
