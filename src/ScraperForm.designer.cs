@@ -137,7 +137,7 @@ namespace CefSharpScraper {
         public async Task UpdateBrowserProxy(CefSharpShared.ProxyInfo proxyInfo, int browserId, CancellationToken ct) {
             var browsers = await GetAllBrowsers();
             IEnumerable<CefSharpShared.States.FullRecordingBrowser> targets = browserId != -1
-                ? Utilities.Maybe.AsEnumerable(Utilities.Maybe.WhenFirst<CefSharpShared.States.FullRecordingBrowser>(browsers, _ => ((CefSharpShared.IReadOnlyBrowser)_.ScrapingBrowser).Id == browserId))
+                ? Utilities.Maybe.AsEnumerable(Utilities.Maybe.WhenFirst<CefSharpShared.States.FullRecordingBrowser>(browsers, _ => _.ScrapingBrowser.Id == browserId))
                 : browsers;
 
             await Task.WhenAll(targets
