@@ -36,7 +36,7 @@ namespace CefSharpScraper.Forms.Persistence {
 			}
 		}
 
-		void Commandable_CommandPerformed(object semder, CommandPerformedEventArgs<T> args) {
+		void Commandable_CommandPerformed(object sender, CommandPerformedEventArgs<T> args) {
 			if (StopTracking.IsEmpty)
 				if (args.Undoable) this.History = this.History.AddCommand(args.HistoryEntry);
 				else this.History = this.History.Reset(args.HistoryEntry);
