@@ -307,8 +307,8 @@ namespace CefSharpScraper.Forms
                                 }, false, StandardProjectButtonType.Rename),
                                 new ProjectButton("Copy", true, ProjectButtonImages.Duplicate, () =>
                                 {
-                                    var envManager = new LambdaTokenRoot(Project.Assignments, ass);
-                                    string resultText = envManager.Token.HiddenText;
+                                    var tokenRoot = new LambdaTokenRoot(Project.Assignments, ass);
+                                    string resultText = tokenRoot.Token.HiddenText;
 
                                     // Fix line breaks to Windows'.
                                     resultText = resultText.Replace("\n", Environment.NewLine);
