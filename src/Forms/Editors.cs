@@ -90,17 +90,17 @@ namespace CefSharpScraper.Forms
     public abstract class SetItemEditor<T> : TextItemEditor where T : class
     {
         private readonly IEditableSet<T> Items;
-        private readonly Func<T, string> Text;
+        private readonly Func<T, string> ItemText;
         private readonly Func<T, string, T> Change;
 
-        protected SetItemEditor(IEditableSet<T> items, Func<T, string> text, Func<T, string, T> change)
+        protected SetItemEditor(IEditableSet<T> items, Func<T, string> itemText, Func<T, string, T> change)
         {
             Items = items;
-            Text = text;
+            ItemText = itemText;
             Change = change;
         }
 
-        protected override string GetText(object element) => Text((T)element);
+        protected override string GetText(object element) => ItemText((T)element);
         protected override object Apply(object element, string text)
         {
             var changed = Change((T)element, text);
