@@ -13,7 +13,7 @@ namespace CefSharpScraper.Forms
     /// </summary>
     public class ProxyListForm : Form
     {
-        private readonly TextBox ListBox = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Location = new Point(10, 30), Size = new Size(400, 200) };
+        private readonly TextBox ProxiesBox = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Location = new Point(10, 30), Size = new Size(400, 200) };
 
         public ProxyListForm()
         {
@@ -22,12 +22,12 @@ namespace CefSharpScraper.Forms
             StartPosition = FormStartPosition.CenterParent;
             MinimizeBox = MaximizeBox = false;
             ClientSize = new Size(420, 270);
-            ListBox.Text = string.Join(Environment.NewLine, ProxySettings.Current.Proxies.Select(p => p.User == null ? $"{p.Address}:{p.Port}" : $"{p.Address}:{p.Port}:{p.User}:{p.Password}"));
+            ProxiesBox.Text = string.Join(Environment.NewLine, ProxySettings.Current.Proxies.Select(p => p.User == null ? $"{p.Address}:{p.Port}" : $"{p.Address}:{p.Port}:{p.User}:{p.Password}"));
             var ok = new Button { Text = "OK", Location = new Point(250, 237) };
             var cancel = new Button { Text = "Cancel", Location = new Point(335, 237), DialogResult = DialogResult.Cancel };
             ok.Click += Ok_Click;
             Controls.AddRange(new Control[] { new Label { Text = "One proxy a line: address:port or address:port:user:password", Location = new Point(10, 8), AutoSize = true },
-                ListBox, ok, cancel });
+                ProxiesBox, ok, cancel });
             CancelButton = cancel;
         }
 
@@ -35,7 +35,7 @@ namespace CefSharpScraper.Forms
         {
             try
             {
-                ProxySettings.Current.Proxies = ListBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).Select(Program.ParseProxy).ToList();
+                ProxySettings.Current.Proxies = ProxiesBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).Select(Program.ParseProxy).ToList();
                 ProxySettings.Current.Save();
                 ProxyManager.Instance.Proxies = ProxySettings.Current.Proxies.ToImmutableList();
                 DialogResult = DialogResult.OK;
