@@ -14,7 +14,7 @@ namespace CefSharpScraper.Forms.Tutorials {
 		/// </summary>
 		public int Step { get; }
 		/// <summary>
-		/// True when an odd number of flagged restore points lie before Step.
+		/// True when a flagged restore point lies before Step.
 		/// </summary>
 		public bool HasRestorePoint { get; }
 
