@@ -334,7 +334,7 @@ namespace CefSharpScraper
                     // Assignments whose name has premade attributes JSON get the premade editor;
                     // every other element, including one that is not an IAssignmentElement, gets
                     // the general assignment editor.
-                    WeifenLuo.WinFormsUI.Docking.DockContent EvaluateAssignment(object _Source)
+                    WeifenLuo.WinFormsUI.Docking.DockContent CreateAssignmentEditor(object _Source)
                     {
                         WeifenLuo.WinFormsUI.Docking.DockContent dockContent;
                         if (_Source is IAssignmentElement assignmentElement &&
@@ -372,7 +372,7 @@ namespace CefSharpScraper
                         return dockContent;
                     }
 
-                    return (IEditorForm)EvaluateAssignment(source);
+                    return (IEditorForm)CreateAssignmentEditor(source);
                 });
 
                 // The produced table set is itself disposable and is added to ProjectDisposables
