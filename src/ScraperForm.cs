@@ -399,7 +399,7 @@ namespace CefSharpScraper
                 // Recomputes the injected script whenever gatherers, extractors, kinds, text
                 // transforms or the dynamic inject text change, so the browsers always get one
                 // combined script.
-                var viewers = project.KindGatherers.ToPropertySource()
+                var injectableCode = project.KindGatherers.ToPropertySource()
                     .Merge(project.Extractors.ToPropertySource(), project.Kinds.ToPropertySource(), project.DynamicInjectProperty, project.TextGatherers.ToPropertySource(),
                     (kg, ex, ks, dy, tg) => GenerateInjectableCode(kg, ex, ks, dy, tg));
 
@@ -412,7 +412,7 @@ namespace CefSharpScraper
 
 
 
-                    viewers.Subscribe(x => SetDynamicInject(x)),
+                    injectableCode.Subscribe(x => SetDynamicInject(x)),
 
                     project.Settings.AutoWaitProperty.Subscribe(time => SetRuntimeSettings(new BrowserRuntimeSettings { AutoWait = time })),
                     project.Settings.GlobalTimeoutProperty.Subscribe(timeout => SetRuntimeSettings(new BrowserRuntimeSettings { GlobalTimeout = timeout * 1000 })),
@@ -457,7 +457,7 @@ namespace CefSharpScraper
                 ));
 
 
-                SetDynamicInject(viewers.Value);
+                SetDynamicInject(injectableCode.Value);
 
                 SetRuntimeSettings(new BrowserRuntimeSettings
                 {
