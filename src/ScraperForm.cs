@@ -334,7 +334,7 @@ namespace CefSharpScraper
                     // Assignments whose name has premade attributes JSON get the premade editor;
                     // every other element, including one that is not an IAssignmentElement, gets
                     // the general assignment editor.
-                    WeifenLuo.WinFormsUI.Docking.DockContent EvaluateAssignment(object _Source)
+                    WeifenLuo.WinFormsUI.Docking.DockContent CreateAssignmentEditor(object _Source)
                     {
                         WeifenLuo.WinFormsUI.Docking.DockContent dockContent;
                         if (_Source is IAssignmentElement assignmentElement &&
@@ -372,7 +372,7 @@ namespace CefSharpScraper
                         return dockContent;
                     }
 
-                    return (IEditorForm)EvaluateAssignment(source);
+                    return (IEditorForm)CreateAssignmentEditor(source);
                 });
 
                 // The produced table set is itself disposable and is added to ProjectDisposables
@@ -399,7 +399,7 @@ namespace CefSharpScraper
                 // Recomputes the injected script whenever gatherers, extractors, kinds, text
                 // transforms or the dynamic inject text change, so the browsers always get one
                 // combined script.
-                var viewers = project.KindGatherers.ToPropertySource()
+                var injectableCode = project.KindGatherers.ToPropertySource()
                     .Merge(project.Extractors.ToPropertySource(), project.Kinds.ToPropertySource(), project.DynamicInjectProperty, project.TextGatherers.ToPropertySource(),
                     (kg, ex, ks, dy, tg) => GenerateInjectableCode(kg, ex, ks, dy, tg));
 
@@ -412,7 +412,7 @@ namespace CefSharpScraper
 
 
 
-                    viewers.Subscribe(x => SetDynamicInject(x)),
+                    injectableCode.Subscribe(x => SetDynamicInject(x)),
 
                     project.Settings.AutoWaitProperty.Subscribe(time => SetRuntimeSettings(new BrowserRuntimeSettings { AutoWait = time })),
                     project.Settings.GlobalTimeoutProperty.Subscribe(timeout => SetRuntimeSettings(new BrowserRuntimeSettings { GlobalTimeout = timeout * 1000 })),
@@ -457,7 +457,7 @@ namespace CefSharpScraper
                 ));
 
 
-                SetDynamicInject(viewers.Value);
+                SetDynamicInject(injectableCode.Value);
 
                 SetRuntimeSettings(new BrowserRuntimeSettings
                 {
