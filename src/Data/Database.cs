@@ -39,8 +39,8 @@ namespace CefSharpScraper.Data {
 			// created in the process.
 			TableNames = schema.Keys.Select(tn => new TableName(this, tn)).ToImmutableHashSet();
 		}
-		public THZ.IUniversalDataWriter CreateWriter() => new THZ.JSONItemWriter(new HorizontalJSONItemFactory2(Database, true), UniversalType, Name);
-		public THZ.IUniversalDataReader CreateReader() => new THZ.JSONItemReader(new HorizontalJSONItemFactory2(Database, false), UniversalType, Name);
+		public THZ.IUniversalDataWriter CreateWriter() => new THZ.JSONItemWriter(new HorizontalJSONItemFactory(Database, true), UniversalType, Name);
+		public THZ.IUniversalDataReader CreateReader() => new THZ.JSONItemReader(new HorizontalJSONItemFactory(Database, false), UniversalType, Name);
 		public bool Contains(object item) {
 			var tn = item as TableName;
 			return tn != null && TableNames.Contains(tn);

@@ -198,7 +198,7 @@ namespace CefSharpScraper.Data
 			// The writer turns the type into calls to InsertBlankRow and Update on this instance,
 			// which fill Tables; the type codes written below are the numbers ParseType reads
 			// back.
-			var writer = new JSONItemWriter(new HorizontalJSONItemFactory2(db, true), type, rootName);
+			var writer = new JSONItemWriter(new HorizontalJSONItemFactory(db, true), type, rootName);
 
 			db.Write(type, writer);
 

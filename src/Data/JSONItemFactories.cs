@@ -13,10 +13,10 @@ namespace CefSharpScraper.Data {
 	/// at creation and its collected values are flushed in EndObject; in read mode values are
 	/// fetched by table, row id and column.
 	/// </summary>
-	public class HorizontalJSONItemFactory2 : JSONItemFactory {
+	public class HorizontalJSONItemFactory : JSONItemFactory {
 		private readonly bool Write;
 		internal readonly ISpecificDatabase Database;
-		public HorizontalJSONItemFactory2(ISpecificDatabase database, bool write) {
+		public HorizontalJSONItemFactory(ISpecificDatabase database, bool write) {
 			Database = database;
 			Write = write;
 		}
@@ -210,31 +210,31 @@ namespace CefSharpScraper.Data {
 		/// Hides the base Factory with the concrete type so GetIDs and other internal members can
 		/// be reached.
 		/// </summary>
-		public new HorizontalJSONItemFactory2 Factory => (HorizontalJSONItemFactory2)base.Factory;
-		public HorizontalJSONObject(HorizontalJSONItemFactory2 factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
+		public new HorizontalJSONItemFactory Factory => (HorizontalJSONItemFactory)base.Factory;
+		public HorizontalJSONObject(HorizontalJSONItemFactory factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
 			: base(factory, type, parent) {
 			RowInfo = rowInfo;
 		}
 	}
 	public class HorizontalJSONObjectWriter : HorizontalJSONObject {
 		public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-		public HorizontalJSONObjectWriter(HorizontalJSONItemFactory2 factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
+		public HorizontalJSONObjectWriter(HorizontalJSONItemFactory factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
 			: base(factory, type, parent, rowInfo) { }
 	}
 	public class HorizontalJSONArrayReader : JSONArray {
-		public new HorizontalJSONItemFactory2 Factory => (HorizontalJSONItemFactory2)base.Factory;
+		public new HorizontalJSONItemFactory Factory => (HorizontalJSONItemFactory)base.Factory;
 		/// <summary>
 		/// Recomputed on every access, which queries the database each time.
 		/// </summary>
 		public override ILinkedList<JSONArrayMember> Members => GetMembers();
-		public HorizontalJSONArrayReader(HorizontalJSONItemFactory2 factory, THZ.UniversalListType type, JSONMember parent) : base(factory, type, parent) { }
+		public HorizontalJSONArrayReader(HorizontalJSONItemFactory factory, THZ.UniversalListType type, JSONMember parent) : base(factory, type, parent) { }
 		private ILinkedList<JSONArrayMember> GetMembers() {
 			return Factory.GetIDs(this).Select(id => new HorizontalJSONArrayMemberReader(Factory, Type.ItemType, this, id));
 		}
 	}
 	public class HorizontalJSONArrayMemberReader : JSONArrayMember {
 		public readonly long Id;
-		public HorizontalJSONArrayMemberReader(HorizontalJSONItemFactory2 factory, THZ.UniversalType type, JSONArray parent, long id) : base(factory, type, parent) {
+		public HorizontalJSONArrayMemberReader(HorizontalJSONItemFactory factory, THZ.UniversalType type, JSONArray parent, long id) : base(factory, type, parent) {
 			Id = id;
 		}
 	}
