@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Data.SQLite;
 using System.Linq;
-using THZ = TreeLanguage.Core.Cache;
+using TreeLanguage.Core.Cache;
 using Utilities;
 using System.Data.Common;
 using TreeLanguage;
@@ -22,15 +22,15 @@ namespace CefSharpScraper.Data {
 	/// <summary>
 	/// One top-level schema member together with the set of tables its type expands to.
 	/// </summary>
-	public class HorizontalDatabaseItem : THZ.IUniversalDatabaseItem, IObservableSet<TableName> {
+	public class HorizontalDatabaseItem : IUniversalDatabaseItem, IObservableSet<TableName> {
 		private readonly ImmutableHashSet<TableName> TableNames;
 		private readonly string _Name;
-		private readonly THZ.UniversalType _UniversalType;
+		private readonly UniversalType _UniversalType;
 		private readonly ISpecificDatabase _Database;
 		public string Name => _Name;
-		public THZ.UniversalType UniversalType => _UniversalType;
+		public UniversalType UniversalType => _UniversalType;
 		public ISpecificDatabase Database => _Database;
-		public HorizontalDatabaseItem(ISpecificDatabase database, bool createTables, string name, THZ.UniversalType universalType) {
+		public HorizontalDatabaseItem(ISpecificDatabase database, bool createTables, string name, UniversalType universalType) {
 			_Name = name;
 			_UniversalType = universalType;
 			_Database = database;
@@ -39,8 +39,8 @@ namespace CefSharpScraper.Data {
 			// created in the process.
 			TableNames = schema.Keys.Select(tn => new TableName(this, tn)).ToImmutableHashSet();
 		}
-		public THZ.IUniversalDataWriter CreateWriter() => new THZ.JSONItemWriter(new HorizontalJSONItemFactory(Database, true), UniversalType, Name);
-		public THZ.IUniversalDataReader CreateReader() => new THZ.JSONItemReader(new HorizontalJSONItemFactory(Database, false), UniversalType, Name);
+		public IUniversalDataWriter CreateWriter() => new JSONItemWriter(new HorizontalJSONItemFactory(Database, true), UniversalType, Name);
+		public IUniversalDataReader CreateReader() => new JSONItemReader(new HorizontalJSONItemFactory(Database, false), UniversalType, Name);
 		public bool Contains(object item) {
 			var tn = item as TableName;
 			return tn != null && TableNames.Contains(tn);
@@ -85,7 +85,7 @@ namespace CefSharpScraper.Data {
 				Parent.Database.ExecuteNonQuery(TableName, $"REPLACE INTO `{TableName}` (`id`, `schema`) VALUES (1, {Parent.Database.EscapeAndQuote(serialized)})");
 			}
 		}
-		public bool Matches(THZ.UniversalObjectType schema) {
+		public bool Matches(UniversalObjectType schema) {
 			try {
 				// Any failure here falls through to the catch, including a missing table, a
 				// missing row or bad XML.
@@ -103,13 +103,13 @@ namespace CefSharpScraper.Data {
 		public DatabaseSchemaException(string msg) : base(msg) { }
 		public DatabaseSchemaException(string msg, Exception innerException) : base(msg, innerException) { }
 	}
-	public class HorizontalDatabase : THZ.IUniversalDatabase<HorizontalDatabaseItem> {
+	public class HorizontalDatabase : IUniversalDatabase<HorizontalDatabaseItem> {
 		public readonly DatabaseSchemaTable StoredSchema;
 		public readonly ISpecificDatabase Database;
 		private readonly bool DisposeDatabase;
-		public THZ.UniversalObjectType Schema =>
-			new THZ.UniversalObjectType(this.Select(pair =>
-				new THZ.UniversalObjectMember(pair.Name, pair.Value.UniversalType)).OrderBy(p => p.Name).ToCountable());
+		public UniversalObjectType Schema =>
+			new UniversalObjectType(this.Select(pair =>
+				new UniversalObjectMember(pair.Name, pair.Value.UniversalType)).OrderBy(p => p.Name).ToCountable());
 		private readonly Dictionary<string, HorizontalDatabaseItem> Items = new Dictionary<string, HorizontalDatabaseItem>();
 		public HorizontalDatabaseItem this[string name] => Items[name];
 		public HorizontalDatabase(ISpecificDatabase database, bool disposeDatabase) {
@@ -117,14 +117,14 @@ namespace CefSharpScraper.Data {
 			this.DisposeDatabase = disposeDatabase;
 			StoredSchema = new DatabaseSchemaTable(this);
 		}
-		private HorizontalDatabaseItem CreateItem(bool createTables, string name, THZ.UniversalType type) {
+		private HorizontalDatabaseItem CreateItem(bool createTables, string name, UniversalType type) {
 			// Names are unique; Set removes an existing item before adding it again.
 			if (Items.ContainsKey(name)) throw new ArgumentException("An item with this name already exists.");
 			var item = new HorizontalDatabaseItem(Database, createTables, name, type);
 			Items[name] = item;
 			return item;
 		}
-		public void LoadItems(bool createTables, THZ.UniversalObjectType expectedType) {
+		public void LoadItems(bool createTables, UniversalObjectType expectedType) {
 			if (!createTables) {
 				// Only checked when loading existing tables; creating tables skips the comparison.
 				if (!StoredSchema.Matches(expectedType)) throw new DatabaseSchemaException("Database type does not match expected type.");
@@ -139,8 +139,8 @@ namespace CefSharpScraper.Data {
 			StoredSchema.Update();
 			Database.Save();
 		}
-		public HorizontalDatabaseItem Load(string name, THZ.UniversalType type) => CreateItem(false, name, type);
-		public HorizontalDatabaseItem Add(string name, THZ.UniversalType type) => CreateItem(true, name, type);
+		public HorizontalDatabaseItem Load(string name, UniversalType type) => CreateItem(false, name, type);
+		public HorizontalDatabaseItem Add(string name, UniversalType type) => CreateItem(true, name, type);
 		public bool Remove(string name) {
 			if (Items.TryGetValue(name, out var item)) {
 				// All of the item's tables are dropped in one transaction; the item leaves the
@@ -155,7 +155,7 @@ namespace CefSharpScraper.Data {
 			}
 			return false;
 		}
-		public HorizontalDatabaseItem Set(string name, THZ.UniversalType type) {
+		public HorizontalDatabaseItem Set(string name, UniversalType type) {
 			if (Items.ContainsKey(name)) Remove(name);
 			return Add(name, type);
 		}

@@ -4,7 +4,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Text;
-using THZ = TreeLanguage.Core.Cache;
+using TreeLanguage.Core.Cache;
 using Utilities;
 using TreeLanguage;
 namespace CefSharpScraper.Data {
@@ -24,7 +24,7 @@ namespace CefSharpScraper.Data {
 			var builder = new StringBuilder();
 			// A member named "children" inside a list-typed item adds no path segment, so those
 			// objects share the table of the enclosing path.
-			bool isDiscriminator = (namedMember.Name == "children" && ((JSONItem)namedMember.ParentContainer).Type.Kind == THZ.UniversalTypeKind.List);
+			bool isDiscriminator = (namedMember.Name == "children" && ((JSONItem)namedMember.ParentContainer).Type.Kind == UniversalTypeKind.List);
 			if (namedMember.Kind == JSONItemKind.ObjectMember) {
 				builder.Append(((HorizontalJSONObject)namedMember.ParentContainer).RowInfo.TableName);
 				if (!isDiscriminator) builder.Append(MemberSeparator);
@@ -42,23 +42,23 @@ namespace CefSharpScraper.Data {
 		/// Unwraps nested list item types until an object or tree type is found; yields nothing for
 		/// lists of plain values.
 		/// </summary>
-		private static IMaybe<THZ.UniversalType> ClosestObjectType(THZ.UniversalListType listType) {
+		private static IMaybe<UniversalType> ClosestObjectType(UniversalListType listType) {
 			return Maybe
 				.Just(listType.ItemType)
 				.Switch(
-				type => Maybe.WhenAs<THZ.UniversalObjectType>(type),
-				type => Maybe.WhenAs<THZ.UniversalTreeType>(type),
-				type => Maybe.WhenAs<THZ.UniversalListType>(type).And(ClosestObjectType)
+				type => Maybe.WhenAs<UniversalObjectType>(type),
+				type => Maybe.WhenAs<UniversalTreeType>(type),
+				type => Maybe.WhenAs<UniversalListType>(type).And(ClosestObjectType)
 				);
 		}
 		/// <summary>
 		/// Wraps the type in a list so a bare object type also passes, as does a list of such
 		/// objects.
 		/// </summary>
-		public static bool HasValidType(THZ.UniversalType type) {
-			return ClosestObjectType(new THZ.UniversalListType(type)).HasValue;
+		public static bool HasValidType(UniversalType type) {
+			return ClosestObjectType(new UniversalListType(type)).HasValue;
 		}
-		public override JSONObject CreateObject(THZ.UniversalObjectType type, JSONMember parent) {
+		public override JSONObject CreateObject(UniversalObjectType type, JSONMember parent) {
 			var namedParent = ClosestNamedMember(parent);
 			var path = GetPath(namedParent);
 			if (Write) {
@@ -108,7 +108,7 @@ namespace CefSharpScraper.Data {
 			}
 			return new HorizontalJSONObject(this, type, parent, new HorizontalRowInfo(path, resultId));
 		}
-		public override JSONArray CreateArray(THZ.UniversalListType type, JSONMember parent) {
+		public override JSONArray CreateArray(UniversalListType type, JSONMember parent) {
 			if (!Write) return new HorizontalJSONArrayReader(this, type, parent);
 			return base.CreateArray(type, parent);
 		}
@@ -120,27 +120,27 @@ namespace CefSharpScraper.Data {
 				if (obj.Values.Count > 0) Database.Update(obj.RowInfo.TableName, obj.RowInfo.Id, NamedPair.AsStringDictionary(obj.Values));
 			}
 		}
-		public override JSONRoot CreateRoot(THZ.UniversalType type, string name) {
+		public override JSONRoot CreateRoot(UniversalType type, string name) {
 			if (!HasValidType(type)) throw new InvalidOperationException("Root type must be a list that contains objects.");
 			return base.CreateRoot(type, name);
 		}
 		internal ILinkedList<long> GetIDs(HorizontalJSONArrayReader array) {
 			// Object and list items are separate rows selected by their link back to the parent
 			// row.
-			if (array.Type.ItemType.Kind == THZ.UniversalTypeKind.MemberObject || array.Type.ItemType.Kind == THZ.UniversalTypeKind.List) {
+			if (array.Type.ItemType.Kind == UniversalTypeKind.MemberObject || array.Type.ItemType.Kind == UniversalTypeKind.List) {
 				var named = ClosestNamedMember(((JSONContainer)array).ParentMember);
 				var path = GetPath(named);
 				var whereList = new List<INamedPair<string>>();
 				if (named.Kind == JSONItemKind.ObjectMember) {
 					var parentObject = (HorizontalJSONObject)((JSONObjectMember)named).ParentContainer;
 					whereList.Add(NamedPair.Create(parentObject.RowInfo.TableName, parentObject.RowInfo.Id.ToString()));
-				} else if (array.Type.ItemType.Kind == THZ.UniversalTypeKind.List) {
+				} else if (array.Type.ItemType.Kind == UniversalTypeKind.List) {
 					// Nested lists under the root match rows whose own path column is null,
 					// meaning top-level rows only.
 					whereList.Add(NamedPair.Create(path, null as string));
 				}
 				return Database.GetRowIDs(path, Countable.AsCountable(whereList)).AsLinkedList(0);
-			} else if (array.Type.ItemType.Kind == THZ.UniversalTypeKind.Tree) {
+			} else if (array.Type.ItemType.Kind == UniversalTypeKind.Tree) {
 				// A tree item yields one member with id -1, which stands for "no row of its own".
 				return LinkedList.Unit(-1L);
 			} else {
@@ -211,14 +211,14 @@ namespace CefSharpScraper.Data {
 		/// be reached.
 		/// </summary>
 		public new HorizontalJSONItemFactory Factory => (HorizontalJSONItemFactory)base.Factory;
-		public HorizontalJSONObject(HorizontalJSONItemFactory factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
+		public HorizontalJSONObject(HorizontalJSONItemFactory factory, UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
 			: base(factory, type, parent) {
 			RowInfo = rowInfo;
 		}
 	}
 	public class HorizontalJSONObjectWriter : HorizontalJSONObject {
 		public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-		public HorizontalJSONObjectWriter(HorizontalJSONItemFactory factory, THZ.UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
+		public HorizontalJSONObjectWriter(HorizontalJSONItemFactory factory, UniversalObjectType type, JSONMember parent, HorizontalRowInfo rowInfo)
 			: base(factory, type, parent, rowInfo) { }
 	}
 	public class HorizontalJSONArrayReader : JSONArray {
@@ -227,14 +227,14 @@ namespace CefSharpScraper.Data {
 		/// Recomputed on every access, which queries the database each time.
 		/// </summary>
 		public override ILinkedList<JSONArrayMember> Members => GetMembers();
-		public HorizontalJSONArrayReader(HorizontalJSONItemFactory factory, THZ.UniversalListType type, JSONMember parent) : base(factory, type, parent) { }
+		public HorizontalJSONArrayReader(HorizontalJSONItemFactory factory, UniversalListType type, JSONMember parent) : base(factory, type, parent) { }
 		private ILinkedList<JSONArrayMember> GetMembers() {
 			return Factory.GetIDs(this).Select(id => new HorizontalJSONArrayMemberReader(Factory, Type.ItemType, this, id));
 		}
 	}
 	public class HorizontalJSONArrayMemberReader : JSONArrayMember {
 		public readonly long Id;
-		public HorizontalJSONArrayMemberReader(HorizontalJSONItemFactory factory, THZ.UniversalType type, JSONArray parent, long id) : base(factory, type, parent) {
+		public HorizontalJSONArrayMemberReader(HorizontalJSONItemFactory factory, UniversalType type, JSONArray parent, long id) : base(factory, type, parent) {
 			Id = id;
 		}
 	}
