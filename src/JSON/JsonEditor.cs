@@ -42,8 +42,7 @@ namespace CefSharpScraper.JSON
 
 		public JsonEditor()
 		{
-			var dummyScanner = new Scanner();
-			Highlighter = new JsonHighlighter(this, new Parser(dummyScanner));
+			Highlighter = new JsonHighlighter(this, new Parser(new Scanner()));
 			AcceptsTab = true;
 			// Line endings are ignored when comparing, so changing CRLF to LF does not count as a
 			// change. A null text counts as empty.
