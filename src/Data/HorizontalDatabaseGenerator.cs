@@ -310,7 +310,7 @@ namespace CefSharpScraper.Data
 		{
 			string cr = Environment.NewLine;
 
-			var snders = Utilities.Strings.Join(joinData.Columns.Where(c => c.Include).Select(c => FormatSelectColumn(c)), "," + cr);
+			var selectList = Utilities.Strings.Join(joinData.Columns.Where(c => c.Include).Select(c => FormatSelectColumn(c)), "," + cr);
 
 			// With no joins, nothing follows the from clause except an optional where part.
 			string maybeJoins = joinData.Joins.Count > 0 ?
@@ -326,7 +326,7 @@ namespace CefSharpScraper.Data
 											  r.SafeName + " is not null and " + r.SafeName + " <> \"\""), " and ")
 										: "";
 			string sql =
-				$"select{distinct}{cr}{snders}{cr}from {QuoteName(joinData.RootName)}{maybeJoins}{wherePart}";
+				$"select{distinct}{cr}{selectList}{cr}from {QuoteName(joinData.RootName)}{maybeJoins}{wherePart}";
 			return sql;
 		}
 

@@ -349,8 +349,8 @@ namespace CefSharpScraper.Data
             return this.PerformSilentTransaction(true, t =>
             {
                 // LIMIT 0 fetches no rows but still yields the result's column names and types.
-                var sql2 = $"select * from ({sql}) limit 0";
-                using (var reader = this.ExecuteReader(sql2, t))
+                var limitedSql = $"select * from ({sql}) limit 0";
+                using (var reader = this.ExecuteReader(limitedSql, t))
                 {
                     return Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
                 }
@@ -361,8 +361,8 @@ namespace CefSharpScraper.Data
         {
             return this.PerformSilentTransaction(true, t =>
             {
-                var sql2 = $"select * from ({sql}) limit 0";
-                using (var reader = this.ExecuteReader(sql2, t))
+                var limitedSql = $"select * from ({sql}) limit 0";
+                using (var reader = this.ExecuteReader(limitedSql, t))
                 {
                     return Enumerable.Range(0, reader.FieldCount).Select(i => (reader.GetFieldType(i), reader.GetName(i))).ToList();
                 }

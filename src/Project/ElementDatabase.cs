@@ -42,14 +42,14 @@ namespace CefSharpScraper.Project
 			// Every initial element is added within one transaction on the page.
 			Page.PerformTransaction(() =>
 			{
-				var itembs = ImmutableDictionary.CreateBuilder<TItem, TElement>();
+				var itemsBuilder = ImmutableDictionary.CreateBuilder<TItem, TElement>();
 				foreach (var item in items)
 				{
 					var element = CreateElement(item);
-					itembs[item] = element;
+					itemsBuilder[item] = element;
 					Page.Add(element);
 				}
-				Items = itembs.ToImmutableBijection();
+				Items = itemsBuilder.ToImmutableBijection();
 			});
 		}
 
@@ -84,20 +84,20 @@ namespace CefSharpScraper.Project
 				"Cannot add item while page is in a transaction.");
 
 			// The list is taken before any change, so CreateElement runs once per new item.
-			var itembs =
+			var newPairs =
 				(from item in items.Distinct()
 				 where !Items.ContainsLeft(item)
 				 select (element: CreateElement(item), item)).ToList();
 
 			var originalItems = Items;
-			foreach (var pair in itembs)
+			foreach (var pair in newPairs)
 			{
 				Items = Items.SetRight(pair.item, pair.element);
 			}
 
 			try
 			{
-				Page.AddElements(from pair in itembs select pair.element);
+				Page.AddElements(from pair in newPairs select pair.element);
 			}
 			catch
 			{

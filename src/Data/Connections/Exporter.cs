@@ -64,8 +64,8 @@ namespace CefSharpScraper.Data.Connections
             foreach (var name in list)
             {
                 // Each table's target is disposed as soon as its rows are written.
-                using (var target2 = target.AddTable(name))
-                    ExportQueryResult(database, "select * from `" + name?.Replace("`", "``") + "`", addHeaders, target2, totalProgress);
+                using (var tableTarget = target.AddTable(name))
+                    ExportQueryResult(database, "select * from `" + name?.Replace("`", "``") + "`", addHeaders, tableTarget, totalProgress);
             }
         }
 
