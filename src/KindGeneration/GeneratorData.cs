@@ -186,7 +186,6 @@ namespace CefSharpScraper.KindGeneration
                         namePairs.Select(
                             member => gen.Term.CreateStructMember(
                                 TermGenerator.CreateParameter(gen.Term, member.MemberName),
-                                (ILambdaTerm)
                                 gen.Term.CreateDoBlock(
                                     TermGenerator.CreateDoBlockItem(
                                         gen.Term,
@@ -196,7 +195,7 @@ namespace CefSharpScraper.KindGeneration
                     (IAssignmentElement)
                     CodedElementGenerator.ReplaceChildren(
                         gen,
-                        (ICodedElement)assignment,
+                        assignment,
                         elem => Maybe.WhenAs<ILambdaTerm>(elem).If(ReplaceChild).Select(trm => extract));
                 // Kinds are added before the page replacement. This lets the new code's references
                 // resolve, and lets the catch undo them if the replacement throws.

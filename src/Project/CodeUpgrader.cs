@@ -225,8 +225,7 @@ namespace CefSharpScraper.Project
 			return elements;
 		}
 		public static ICodedElement Upgrade(int currentVersion, ICodedElementGenerator generator, ICodedElement element)
-			=> Upgrade(currentVersion, generator, (ICodedElement[])
-				new ICodedElement[] { element })[0];
+			=> Upgrade(currentVersion, generator, new ICodedElement[] { element })[0];
 		/// <summary>
 		/// Compiles assignment elements and updates them with a guarantee that they will run correctly on the
 		/// current language version.

@@ -160,7 +160,7 @@ namespace CefSharpScraper.Project
             // The script code is escaped into a string literal, so every script becomes an
             // assignment of its source text to Script.<Name>.
             string code = $"Script.{e.Name} = {StringValue.Escape(e.Code)}";
-            return (CompiledAssignmentElement)LambdaCompiler.CompileAssignment(InternalTermSource.Generator, code);
+            return LambdaCompiler.CompileAssignment(InternalTermSource.Generator, code);
         }
     }
 }

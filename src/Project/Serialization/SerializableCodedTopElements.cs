@@ -18,7 +18,7 @@ namespace CefSharpScraper.Project.Serialization
 
         public static SerializableCodedTopElements Serialize(IEnumerable<ICodedTopElement> elements) => new SerializableCodedTopElements
         {
-            Code = string.Join(System.Environment.NewLine, elements.Select(e => ((ICodedElement)e).Code))
+            Code = string.Join(System.Environment.NewLine, elements.Select(e => e.Code))
         };
 
         public static IReadOnlyCollection<ICodedTopElement> Deserialize(ICodedElementGenerator generator, SerializableCodedTopElements source) =>

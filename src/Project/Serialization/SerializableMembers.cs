@@ -41,7 +41,7 @@ namespace CefSharpScraper.Project.Serialization
 
         public static SerializableUniversalType Serialize(UniversalType source) =>
             source.Switch<SerializableUniversalType>(
-                (simple) => new SerializableSimpleType { Kind = ((UniversalType)simple).Kind },
+                (simple) => new SerializableSimpleType { Kind = simple.Kind },
                 (list) => new SerializableListType { ItemType = Serialize(list.ItemType) },
                 (obj) => new SerializableObjectType { Members = new List<SerializableObjectMember>(obj.Members.SelectLazy(m =>
                     new SerializableObjectMember { Name = m.Name, Type = Serialize(m.Type) })) },

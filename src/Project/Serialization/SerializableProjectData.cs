@@ -72,7 +72,7 @@ namespace CefSharpScraper.Project.Serialization
         {
             return SerializableCodedTopElements.Serialize(SerializableCodedTopElements.Deserialize(LambdaGUI.Lambda.UserTermSource.Generator, code).Select(ass =>
             {
-                return (ICodedTopElement)CodedElementGenerator.Replace(LambdaGUI.Lambda.UserTermSource.Generator, (ICodedElement)ass, replace.Invoke);
+                return (ICodedTopElement)CodedElementGenerator.Replace(LambdaGUI.Lambda.UserTermSource.Generator, ass, replace.Invoke);
             }));
         }
 
