@@ -24,7 +24,7 @@ namespace CefSharpScraper.Data {
 			var builder = new StringBuilder();
 			// A member named "children" inside a list-typed item adds no path segment, so those
 			// objects share the table of the enclosing path.
-			bool isDiscriminator = (namedMember.Name == "children" && ((JSONItem)namedMember.ParentContainer).Type.Kind == UniversalTypeKind.List);
+			bool isDiscriminator = (namedMember.Name == "children" && namedMember.ParentContainer.Type.Kind == UniversalTypeKind.List);
 			if (namedMember.Kind == JSONItemKind.ObjectMember) {
 				builder.Append(((HorizontalJSONObject)namedMember.ParentContainer).RowInfo.TableName);
 				if (!isDiscriminator) builder.Append(MemberSeparator);
@@ -128,7 +128,7 @@ namespace CefSharpScraper.Data {
 			// Object and list items are separate rows selected by their link back to the parent
 			// row.
 			if (array.Type.ItemType.Kind == UniversalTypeKind.MemberObject || array.Type.ItemType.Kind == UniversalTypeKind.List) {
-				var named = ClosestNamedMember(((JSONContainer)array).ParentMember);
+				var named = ClosestNamedMember(array.ParentMember);
 				var path = GetPath(named);
 				var whereList = new List<INamedPair<string>>();
 				if (named.Kind == JSONItemKind.ObjectMember) {
@@ -144,7 +144,7 @@ namespace CefSharpScraper.Data {
 				// A tree item yields one member with id -1, which stands for "no row of its own".
 				return LinkedList.Unit(-1L);
 			} else {
-				var namedParent = (JSONObjectMember)ClosestNamedMember(((JSONContainer)array).ParentMember);
+				var namedParent = (JSONObjectMember)ClosestNamedMember(array.ParentMember);
 				var parentObject = (HorizontalJSONObject)namedParent.ParentContainer;
 				var value = Database.Select(parentObject.RowInfo.TableName, parentObject.RowInfo.Id, namedParent.Name);
 				// A plain-value list counts as one member when the column holds a value, and as

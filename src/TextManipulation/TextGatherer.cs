@@ -124,7 +124,7 @@ namespace CefSharpScraper.TextManipulation
             // Recursion peels the head step and wraps it around the term built from the tail; an
             // empty list yields just the text variable, and wrapTerm is applied at every level,
             // including the bare variable.
-            return wrapTerm(steps.Read((h, t) => h.ProduceApplication(gen, ProduceApplications(gen, textVariable, t, wrapTerm), wrapTerm), (ILambdaTerm)textVariable));
+            return wrapTerm(steps.Read((h, t) => h.ProduceApplication(gen, ProduceApplications(gen, textVariable, t, wrapTerm), wrapTerm), textVariable));
         }
 
         public IAssignmentElement ProduceAssignment(ICodedElementGenerator gen)
