@@ -34,9 +34,8 @@ namespace CefSharpScraper.Project
 					// Nothing tells the caller to keep the element and keep walking into it.
 					return Maybe.Nothing<ICodedElement>();
 				}
-				IMaybe<ICodedElement> replacement = Maybe.Just(
+				return Maybe.Just(
 					TermGenerator.CreateVariable(UserTermSource.Generator.Term, newName));
-				return replacement;
 			});
 
 		static CodeUpgrader()
