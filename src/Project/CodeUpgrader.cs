@@ -34,9 +34,8 @@ namespace CefSharpScraper.Project
 					// Nothing tells the caller to keep the element and keep walking into it.
 					return Maybe.Nothing<ICodedElement>();
 				}
-				IMaybe<ICodedElement> replacement = Maybe.Just(
+				return Maybe.Just(
 					TermGenerator.CreateVariable(UserTermSource.Generator.Term, newName));
-				return replacement;
 			});
 
 		static CodeUpgrader()
@@ -225,8 +224,7 @@ namespace CefSharpScraper.Project
 			return elements;
 		}
 		public static ICodedElement Upgrade(int currentVersion, ICodedElementGenerator generator, ICodedElement element)
-			=> Upgrade(currentVersion, generator, (ICodedElement[])
-				new ICodedElement[] { element })[0];
+			=> Upgrade(currentVersion, generator, new ICodedElement[] { element })[0];
 		/// <summary>
 		/// Compiles assignment elements and updates them with a guarantee that they will run correctly on the
 		/// current language version.
