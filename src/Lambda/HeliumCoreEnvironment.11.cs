@@ -1,6 +1,0 @@
-namespace CefSharpScraper.Lambda
-{
-    public partial class HeliumCoreEnvironment
-    {
-    }
-}
