@@ -9,7 +9,7 @@ namespace CefSharpScraper.Lambda
         {
             return BrowserMethod((context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], arg =>
+                args[0], arg =>
             {
                 return elem.NowEvaluateJavaScript(context.Browser, context, ct, arg, "null");
             }));
@@ -18,7 +18,7 @@ namespace CefSharpScraper.Lambda
         {
 		    return BrowserMethod((context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], url => 
+                args[0], url => 
                 {
                     return elem.ThenLoad(context.Browser, ct, url);
                 }
@@ -35,7 +35,7 @@ namespace CefSharpScraper.Lambda
             // throws InvalidCastException.
             var context = (IScraperContext)_context;
             return TreeLanguage.Utils.StackMonad.Replace<TreeLanguage.Core.Runtime.ILambdaValue>(ct => 
-            TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], url =>
+            TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(args[0], url =>
                 RecordedElement.Reset(context.Browser, ct, url)));
         }
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> BrowserNavigate()
@@ -49,7 +49,7 @@ namespace CefSharpScraper.Lambda
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> TypeText()
         {
             return BrowserMethod((context, ct, elem, args) =>
-                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], text =>
+                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(args[0], text =>
                     {
                         // The delay between typed characters comes from the project settings, not
                         // from the script.
@@ -59,7 +59,7 @@ namespace CefSharpScraper.Lambda
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> PressKey()
         {
             return BrowserMethod((context, ct, elem, args) =>
-                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<double>(((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], key =>
+                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<double>(args[0], key =>
                     {
                         // The key arrives as a script number; Convert.ToInt32 rounds to the
                         // nearest even integer, so 13.5 becomes 14, and a value outside the int
@@ -78,7 +78,7 @@ namespace CefSharpScraper.Lambda
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> ExtractProperty()
         {
             return BrowserMethod((context, ct, elem, args) =>
-                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], name =>
+                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(args[0], name =>
                     {
                         // A null property value becomes an empty string, so scripts never see a
                         // null result and cannot tell a missing property from an empty one.
@@ -90,7 +90,7 @@ namespace CefSharpScraper.Lambda
         private static Func<TreeLanguage.Core.IContext, Utilities.ICountable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>, TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>> ExtractAttribute()
         {
             return BrowserMethod((context, ct, elem, args) =>
-                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], name =>
+                    TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(args[0], name =>
                     {
                         // As with properties, a missing attribute yields an empty string rather
                         // than null.
@@ -105,7 +105,7 @@ namespace CefSharpScraper.Lambda
             // is defined by BrowserMethod.
             return BrowserMethod(true, (context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], url => {
+                args[0], url => {
                     // No target name and no overwrite are passed, so the downloader picks the file
                     // name itself.
                     return elem.NowDownload(context.Browser, ct, url, null, false);
@@ -177,15 +177,15 @@ namespace CefSharpScraper.Lambda
         {
             return BrowserMethod(true, (context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], data => 
+                args[0], data => 
                 {
                     // Arguments are evaluated strictly in order, data then name then overwrite,
                     // each continuation starting only after the previous literal resolves.
                     return TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                        ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[1], name =>
+                        args[1], name =>
                         {
                             return TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<bool>(
-                                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[2], overwrite =>
+                                args[2], overwrite =>
                                 {
                                     // The written file name is wrapped as a string value so
                                     // scripts receive it as their result.
@@ -201,13 +201,13 @@ namespace CefSharpScraper.Lambda
         {
             return BrowserMethod(true, (context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], url =>
+                args[0], url =>
                 {
                     return TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                        ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[1], name =>
+                        args[1], name =>
                         {
                             return TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<bool>(
-                                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[2], overwrite => {
+                                args[2], overwrite => {
                                     // Unlike DownloadFile, the script chooses the file name and
                                     // whether an existing file may be replaced.
                                     return elem.NowDownload(context.Browser, ct, url, name, overwrite);
@@ -219,7 +219,7 @@ namespace CefSharpScraper.Lambda
         {
             return BrowserMethod((context, ct, elem, args) =>
             TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], name => 
+                args[0], name => 
                 {
                     return elem.NowExtract(context.Browser, context, ct, name);
                 }
@@ -230,7 +230,7 @@ namespace CefSharpScraper.Lambda
         {
             // This builtin needs no browser or context, so it works on any context.
             return TreeLanguage.Core.LambdaStackMonad.ContinueAsLiteral<string>(
-                ((Utilities.IIndexable<TreeLanguage.Utils.IStackAction<TreeLanguage.Core.Runtime.ILambdaValue>>)args)[0], str =>
+                args[0], str =>
                 {
                     return TreeLanguage.Core.LambdaStackMonad.Complete(
                         str.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
