@@ -90,14 +90,13 @@ namespace CefSharpScraper.Lambda
             return StackMonad.Complete(new SimpleAction(() =>
             {
                 IConsoleContext context = (IConsoleContext)_context;
-                var db = context.Project.Database;
 
                 // The argument must be a pair whose first element is a TypeValue. The second
                 // element is passed on as the value to convert.
                 return StackMonad.Continue(
                     StackMonad.Select(
                         StackMonad.Select(
-                            StackMonad.SelectMany(StackMonad.Cast<ILambdaPair<ILambdaValue, ILambdaValue>>((IStackAction<object>)args[0]), typed => StackMonad.Select(StackMonad.Cast<TypeValue>((IStackAction<object>)typed.First), tv => tv.Type), (typed, type) => new { typed, type }),
+                            StackMonad.SelectMany(StackMonad.Cast<ILambdaPair<ILambdaValue, ILambdaValue>>(args[0]), typed => StackMonad.Select(StackMonad.Cast<TypeValue>(typed.First), tv => tv.Type), (typed, type) => new { typed, type }),
                             a => new { a, thunk = a.typed.Second }),
                         a => (a.a.type, a.thunk)),
                     values =>
