@@ -32,7 +32,7 @@ namespace CefSharpScraper.Lambda
             return StackMonad.Complete(new SimpleAction(() =>
             {
                 var context = (IConsoleContext)_context;
-                var ctx = context.Project.Database;
+                var database = context.Project.Database;
                 // The read-only check runs only when the context is also an IScraperContext. A
                 // plain console context skips it and writes anyway.
                 if(context is IScraperContext sctx && sctx.Project.ReadOnly) return ReadonlyFail();
@@ -51,7 +51,7 @@ namespace CefSharpScraper.Lambda
                         // The table lookup or creation runs through the editor's SyncContext, so
                         // database schema work happens on that context's thread. ElseNull turns a
                         // failed GetOrAdd into null.
-                        var tab = context.Editor.SyncContext.InvokeIfRequired(() => LambdaDatabase.GetOrAdd(ctx, values.name, actual_type, true).ElseNull());
+                        var tab = context.Editor.SyncContext.InvokeIfRequired(() => LambdaDatabase.GetOrAdd(database, values.name, actual_type, true).ElseNull());
                         // A null table means a table with this name exists but its schema does not
                         // match the converted type. The action fails instead of writing into it.
                         if (tab == null) return StackMonad.Fail<LambdaVoid>(new Exception("Tables already exist with a different schema."));
