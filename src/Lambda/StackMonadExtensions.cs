@@ -33,11 +33,11 @@ namespace CefSharpScraper.Lambda
                 using (var jd = new JSONDataWriter(sw, universalType))
                 {
                     var toUniversal = new SequenceLambdaToUniversalConverter(converter.ToUniversal.Elem);
-                    var guh = toUniversal.ConvertValue(false, Substitutions.Empty, type, thunk, jd);
+                    var writeAction = toUniversal.ConvertValue(false, Substitutions.Empty, type, thunk, jd);
 
                     // Async support is chosen by a static flag that every caller shares, and the
                     // run blocks until it finishes either way.
-                    var result = AllowAsyncActions ? StackMonad.RunWithAsyncSupport(guh, context, abortToken).Result : StackMonad.Run(guh, context, abortToken);
+                    var result = AllowAsyncActions ? StackMonad.RunWithAsyncSupport(writeAction, context, abortToken).Result : StackMonad.Run(writeAction, context, abortToken);
 
                     if (!abortToken.IsCancellationRequested)
                     {
@@ -50,7 +50,7 @@ namespace CefSharpScraper.Lambda
                             tempData.SetValue(sw.ToString());
                             // The recorded elements are passed in the order the writer collected
                             // them, so the reader can match them up with the JSON again.
-                            var toLambda = new SequenceUniversalToLambdaConverter(converter.ToLambda, ((IEnumerable<RecordedElement>)toUniversal.Elements).AsLinkedList());
+                            var toLambda = new SequenceUniversalToLambdaConverter(converter.ToLambda, toUniversal.Elements.AsLinkedList());
                             // Deferred with Replace, so the conversion back runs only when the
                             // result is forced.
                             return StackMonad.Replace(() => toLambda.ConvertValue(Substitutions.Empty, type, new JSONDataReader(tempData.GetValue(), universalType)));
@@ -166,8 +166,8 @@ namespace CefSharpScraper.Lambda
             if (!factory.HasValue)
                 return new LazyLambdaCountable<ILambdaValue>(items.SelectEager(_ => StackMonad.Empty<ILambdaValue>()), 0);
 
-            var fuckTasks = LinkedList.FromEnumerable(items.Select(item => new ParallelTask(item.thunk, item.converter, new TaskCompletionSource<IStackAction<ILambdaValue>>())));
-            var taskList = fuckTasks.Select(f => f.Source.Task).ToList();
+            var parallelTasks = LinkedList.FromEnumerable(items.Select(item => new ParallelTask(item.thunk, item.converter, new TaskCompletionSource<IStackAction<ILambdaValue>>())));
+            var taskList = parallelTasks.Select(f => f.Source.Task).ToList();
             // Watches all tasks and disposes the factory once every one has finished or the token
             // is cancelled.
             Task.Run(() =>
@@ -178,10 +178,10 @@ namespace CefSharpScraper.Lambda
                     {
                         int index;
                         {
-                            var matrix = taskList.ToArray();
+                            var snapshot = taskList.ToArray();
                             // WaitAny is given a snapshot of the list, so the index it returns
                             // matches the list before removal.
-                            index = Task.WaitAny(matrix, abortToken);
+                            index = Task.WaitAny(snapshot, abortToken);
                         }
                         taskList.RemoveAt(index);
                     }
@@ -196,9 +196,9 @@ namespace CefSharpScraper.Lambda
                 }
             });
 
-            SetTaskResult(factory.Value, fuckTasks, type, extraInfo, context, abortToken);
+            SetTaskResult(factory.Value, parallelTasks, type, extraInfo, context, abortToken);
 
-            return ToLazyList(fuckTasks);
+            return ToLazyList(parallelTasks);
         }
 
         public static IStackAction<IListValue<ILambdaValue>> StatesList(this IStackAction<ILambdaValue> statesThunk, RecordedElement elem)
@@ -234,14 +234,14 @@ namespace CefSharpScraper.Lambda
             });
         }
 
-        private static IListValue<ILambdaValue> ToLazyList(ILinkedList<ParallelTask> fuckTasks)
+        private static IListValue<ILambdaValue> ToLazyList(ILinkedList<ParallelTask> parallelTasks)
         {
-            if (fuckTasks.IsEmpty)
+            if (parallelTasks.IsEmpty)
                 return NilList<ILambdaValue>.Instance;
 
             // Head and tail are both deferred, so reading one element waits only for that task's
             // result.
-            return new ConsList<ILambdaValue>(StackMonad.Replace(() => fuckTasks.Head.Source.Task.Result), StackMonad.Replace(() => StackMonad.Complete<IListValue<ILambdaValue>>(ToLazyList(fuckTasks.Tail))));
+            return new ConsList<ILambdaValue>(StackMonad.Replace(() => parallelTasks.Head.Source.Task.Result), StackMonad.Replace(() => StackMonad.Complete<IListValue<ILambdaValue>>(ToLazyList(parallelTasks.Tail))));
         }
     }
 }
