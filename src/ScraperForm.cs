@@ -287,8 +287,8 @@ namespace CefSharpScraper
                     converter: HeliumConverter.Instance,
                     project: project,
                     mainForm: this,
-                    browser: Countable.Unit(MainBrowser.Recorder),
-                    referenceCount: 1,
+                    browsers: Countable.Unit(MainBrowser.Recorder),
+                    maxBrowsers: 1,
                     savedElements: SavedElements,
                     temporaryData: TemporaryData);
 
@@ -521,8 +521,8 @@ namespace CefSharpScraper
                            converter: HeliumConverter.Instance,
                            project: project,
                            mainForm: this,
-                           browser: Countable.Unit(MainBrowser.Recorder),
-                           referenceCount: 1,
+                           browsers: Countable.Unit(MainBrowser.Recorder),
+                           maxBrowsers: 1,
                            savedElements: SavedElements,
                            temporaryData: TemporaryData,
                            debug: debug);

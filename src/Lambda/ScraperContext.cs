@@ -48,18 +48,18 @@ namespace CefSharpScraper.Lambda
         public GeneratorData GeneratorData { get; set; }
 
         /// <summary>
-        /// The first browser is this context's own; up to referenceCount of the others are lent to
+        /// The first browser is this context's own; up to maxBrowsers of the others are lent to
         /// subcontexts for parallel work. A debugging (or read-only) context resets its browsers
         /// and drops their cookies when the run ends.
         /// </summary>
-        public ScraperContext(IConverter converter, ScraperProject project, ITopElementEditor mainForm, ICountable<FullRecordingBrowser> browser, int referenceCount,
+        public ScraperContext(IConverter converter, ScraperProject project, ITopElementEditor mainForm, ICountable<FullRecordingBrowser> browsers, int maxBrowsers,
             SavedState.SavedElements savedElements, TemporaryDatabase temporaryData, bool debug = false)
-            : base(converter, project, mainForm, browser[0].ReadOnlyBrowser)
+            : base(converter, project, mainForm, browsers[0].ReadOnlyBrowser)
         {
-            AllBrowsers = browser;
-            _Browser = browser[0];
-            ChildBrowsers = browser.Skip(1).Take(Math.Max(0, referenceCount)).ToCountable();
-            MaxBrowsers = referenceCount;
+            AllBrowsers = browsers;
+            _Browser = browsers[0];
+            ChildBrowsers = browsers.Skip(1).Take(Math.Max(0, maxBrowsers)).ToCountable();
+            MaxBrowsers = maxBrowsers;
             SavedElements = savedElements;
             TemporaryData = temporaryData;
             ReadOnly = debug;
