@@ -102,7 +102,7 @@ namespace CefSharpScraper.Lambda
         /// <summary>
         /// The result keeps the current state but resets AutoParallel to false.
         /// </summary>
-        public RecordedElement Function(IImmutableDictionary<string, string> cachedValues, List<Cookie> cookies, ElementSelector elementSelector)
+        public RecordedElement InSameState(IImmutableDictionary<string, string> cachedValues, List<Cookie> cookies, ElementSelector elementSelector)
         {
             return new RecordedElement(State, cachedValues, cookies, elementSelector);
         }
@@ -176,9 +176,9 @@ namespace CefSharpScraper.Lambda
 
         public static RecordedElement Current()
         {
-            var en = States.Current();
+            var state = States.Current();
             // Selects the top document at index 0 as the starting point for the current state.
-            return Action(en, new ElementSelector(Nothing<ElementSelector>(), new IndexedSelector(Just((new PartialSelector(IndexedSelector.Document, "top", "null"), 0)))));
+            return Action(state, new ElementSelector(Nothing<ElementSelector>(), new IndexedSelector(Just((new PartialSelector(IndexedSelector.Document, "top", "null"), 0)))));
         }
 
         public static RecordedElement Reset()
@@ -316,7 +316,7 @@ namespace CefSharpScraper.Lambda
         {
             // Entering a frame drops cached values and starts with an empty cookie list; because
             // that list is non-null, ThenNavigate may still load a link.
-            return StackMonad.Complete(Function(EmptyCachedValues, new List<Cookie>(), ElementSelector.FrameDocument(ElementSelector)));
+            return StackMonad.Complete(InSameState(EmptyCachedValues, new List<Cookie>(), ElementSelector.FrameDocument(ElementSelector)));
         }
 
         /* Converting to DOMElement */
@@ -362,7 +362,7 @@ namespace CefSharpScraper.Lambda
                     var res = ListValue.ToLambda(
                         elementsInfo.Cache.Select((dict, index) => {
                             var newSelector = elementsSelector.AddIndex(index);
-                            return Function(ImmutableDictionary.ToImmutableDictionary(dict), cookies, newSelector);
+                            return InSameState(ImmutableDictionary.ToImmutableDictionary(dict), cookies, newSelector);
                             })
                         .ToList().AsCountable());
 
