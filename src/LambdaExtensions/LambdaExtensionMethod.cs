@@ -134,22 +134,22 @@ namespace CefSharpScraper.LambdaExtensions
             // Builtin methods get a '@' prefix in front of "module.name".
             Name = methodInfo.Attributes.Visibility == MethodVisibility.Builtin ? $"@{module}.{methodInfo.Name}" : $"{module}.{methodInfo.Name}";
             ResultConverter = methodInfo.Attributes.Sequence == HeliumExtensionsCore.SequenceMode.NoSequence
-                ? (IUniversalToLambdaConverter)PlainUniversalToLambdaConverter.Instance
+                ? PlainUniversalToLambdaConverter.Instance
                 : new HeliumUniversalToLambdaConverter(ToLambdaSequenceMode(methodInfo.Attributes.Sequence));
             MethodInfo = FullMethodInfo.FromMethodInfo(methodInfo, ArgumentConverter, ResultConverter);
             Locker = locker;
-            MetaType in_ = MethodInfo.ResultType.MetaType;
+            MetaType resultType = MethodInfo.ResultType.MetaType;
             if (methodInfo.Attributes.Action)
             {
                 // An action wraps its result type in Continue. Running it is then deferred into a
                 // SimpleAction instead of happening when it is evaluated.
-                in_ = CompositeType.SingleItem(BuiltInTypes.Continue, MethodInfo.ResultType.MetaType, ExplicitOrigin.Action("ACTION"));
+                resultType = CompositeType.SingleItem(BuiltInTypes.Continue, MethodInfo.ResultType.MetaType, ExplicitOrigin.Action("ACTION"));
                 Evaluate = ActionEvaluate;
             }
             else
                 Evaluate = PlainEvaluate;
             this.Type = new ClosedType(
-                HasParameters ? CompositeType.Function(this.MethodInfo.Parameters.Select(p => new FunctionArgument(p.Name, p.Type.MetaType)), in_) : in_,
+                HasParameters ? CompositeType.Function(this.MethodInfo.Parameters.Select(p => new FunctionArgument(p.Name, p.Type.MetaType)), resultType) : resultType,
                 AttributeSet.Empty);
         }
 
@@ -210,11 +210,11 @@ namespace CefSharpScraper.LambdaExtensions
                 // A shared locker, when one is given, serialises calls into the extension. Without
                 // it, calls may run at the same time.
                 if (this.Locker is null)
-                    return ErrorMonad.Unit((object)this.MethodInfo.Function(context, values));
+                    return ErrorMonad.Unit(this.MethodInfo.Function(context, values));
                 else
                 {
                     lock (this.Locker)
-                        return ErrorMonad.Unit((object)this.MethodInfo.Function(context, values));
+                        return ErrorMonad.Unit(this.MethodInfo.Function(context, values));
                 }
             }
             catch (Exception ex)
