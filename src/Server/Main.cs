@@ -48,27 +48,26 @@ namespace CefSharpScraper.Server
 		}
 
 		private static string GenerateInjectableCode(
-			IEnumerable<Gatherer> kinds,
+			IEnumerable<Gatherer> kindGatherers,
 			IEnumerable<Gatherer> extractors,
-			IEnumerable<NamedKind> kinds2,
+			IEnumerable<NamedKind> kinds,
 			string dynamicInject,
 			IEnumerable<TextGatherer> gatherers)
 		{
 			return
-				$"{kinds.GetCode("___gatherers")} {extractors.GetCode("___extractors")} {kinds2.GetCode()} {gatherers.GetCode("___transforms")} (function(){{ {dynamicInject} }})();";
+				$"{kindGatherers.GetCode("___gatherers")} {extractors.GetCode("___extractors")} {kinds.GetCode()} {gatherers.GetCode("___transforms")} (function(){{ {dynamicInject} }})();";
 		}
 
 
 		public static ScraperProject LoadProject(bool openOnBadCode = false)
 		{
 			bool hasBadCode = false;
-			bool a;
 			ScraperProject p = ScraperProject.Load(CmdArguments.FileName, true,
 				() =>
 				{
 					hasBadCode = true;
 					return openOnBadCode;
-				}, null, out a);
+				}, null, out _);
 
 			if (p == null)
 			{
@@ -124,11 +123,11 @@ namespace CefSharpScraper.Server
 			{
 				// A browserId of -1 applies the proxy to every recorder. Otherwise only the first
 				// recorder with that id is changed.
-				var platformsArr = browserId == -1
+				var changedRecorders = browserId == -1
 					? recorders
 					: recorders.WhenFirst(b => b.ScrapingBrowser.Id == browserId).AsEnumerable();
 
-				await Task.WhenAll(platformsArr.Select((browser) => browser.ScrapingBrowser.SetRuntimeSettings(
+				await Task.WhenAll(changedRecorders.Select((browser) => browser.ScrapingBrowser.SetRuntimeSettings(
 					new BrowserRuntimeSettings()
 					{
 						ProxySetting = new ProxySetting(proxyInfo)
