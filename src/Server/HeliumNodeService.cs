@@ -154,11 +154,11 @@ namespace CefSharpScraper.Server
 						var action = res.Item4(writer);
 						try
 						{
-							var monad0 = await action.RunAsync(ctx, localCts.Token);
+							var result = await action.RunAsync(ctx, localCts.Token);
 							// An error carried in the result is thrown, so it gets the same
 							// message formatting as an exception.
-							if (monad0.HasError)
-								throw monad0.Error;
+							if (result.HasError)
+								throw result.Error;
 							return stringWriter.ToString();
 						}
 						catch(Exception exception)
