@@ -14,10 +14,10 @@ namespace CefSharpScraper.Cryptography
             X509Certificate2 certificate = null;
             var x509Store = new X509Store(store, location);
             x509Store.Open(OpenFlags.ReadOnly);
-            var cert = X509Certificate2UI.SelectFromCollection(x509Store.Certificates, "Select Certificate", "", X509SelectionFlag.SingleSelection);
-            if (cert.Count > 0)
+            var selected = X509Certificate2UI.SelectFromCollection(x509Store.Certificates, "Select Certificate", "", X509SelectionFlag.SingleSelection);
+            if (selected.Count > 0)
             {
-                var enumerator = cert.GetEnumerator();
+                var enumerator = selected.GetEnumerator();
                 enumerator.MoveNext();
                 certificate = enumerator.Current;
             }
@@ -36,8 +36,8 @@ namespace CefSharpScraper.Cryptography
             // certificate able to sign again.
             using var privKey = cert.GetRSAPrivateKey();
             if (privKey == null) throw new Exception("No valid cert was found");
-            using var rsa = SHA512.Create();
-            var hash = rsa.ComputeHash(data);
+            using var sha512 = SHA512.Create();
+            var hash = sha512.ComputeHash(data);
             return privKey.SignHash(hash, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
         }
         public static byte[] Sign(string text, X509Certificate2 cert)
@@ -55,8 +55,8 @@ namespace CefSharpScraper.Cryptography
         {
 
             using var csp = new RSACryptoServiceProvider();
-            using var rsa = SHA512.Create();
-            var hash = rsa.ComputeHash(data);
+            using var sha512 = SHA512.Create();
+            var hash = sha512.ComputeHash(data);
             foreach (var publicKeyXML in publicKeysXML)
             {
                 csp.FromXmlString(publicKeyXML);
