@@ -12,7 +12,7 @@ namespace CefSharpScraper.Utils
     {
         private const string Chars = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZÀÁÂÃÄÅÆÇÈÉÊËÌÍÎÏÐÑÒÓÔÕÖØÙÚÛÜÝÞßàáâãäåæçèéêëìíîïðñòóôõöøùúûüýþÿŁłŃńŅņŇňŊŋŌōŎŏŐőŒœŔŕŖŗŘřŚśŜŝŞşŠšŢţŤťŦŧŨũŪūŬŭŮůŰűŴŵŶŷŸŹźŻżŽžſƆƎƜɐɑɒɔɘəɛɜɞɟɡɢɣɤɥɨɪɬɮɯΑΒΓΔΕΖΗΘΙΚΛΜΝΞΟΠΡΣΤΥΦΧΨΩαβγδεζηθικλμνξοπρςστυφχψω";
         private static readonly char[] BytesToChars;
-        private static readonly byte[] CharsToByes;
+        private static readonly byte[] CharsToBytes;
 
         static Base256()
         {
@@ -20,8 +20,8 @@ namespace CefSharpScraper.Utils
             // The reverse table is indexed by character code, so it is sized to the highest
             // character in the alphabet; characters outside the alphabet decode to zero or throw
             // if above that code.
-            CharsToByes = new byte[Chars.Max() + 1];
-            for (int i = 0; i < BytesToChars.Length; i++) CharsToByes[BytesToChars[i]] = (byte)i;
+            CharsToBytes = new byte[Chars.Max() + 1];
+            for (int i = 0; i < BytesToChars.Length; i++) CharsToBytes[BytesToChars[i]] = (byte)i;
         }
 
         public static string Encode(IEnumerable<byte> bytes)
@@ -34,7 +34,7 @@ namespace CefSharpScraper.Utils
         public static byte[] Decode(string code)
         {
             var result = new byte[code.Length];
-            for (int i = 0; i < code.Length; i++) result[i] = CharsToByes[code[i]];
+            for (int i = 0; i < code.Length; i++) result[i] = CharsToBytes[code[i]];
             return result;
         }
     }
