@@ -17,28 +17,28 @@ namespace CefSharpScraper.Utils
             return parser.Parse(code);
         }
 
-        static void Parse(IReadOnlyList<AstNode> tempChildren, IReadOnlyList<AstNode> codeChildren, ISet<string> lookups, Dictionary<string, AstNode> results)
+        static void Parse(IReadOnlyList<AstNode> templateChildren, IReadOnlyList<AstNode> codeChildren, ISet<string> lookups, Dictionary<string, AstNode> results)
         {
             // Both trees must have the same shape at every level; any child count difference
             // aborts the match.
-            if (tempChildren.Count != codeChildren.Count) throw new Exception("Not the same number of arguments.");
-            for (var i = 0; i < tempChildren.Count; i++)
+            if (templateChildren.Count != codeChildren.Count) throw new Exception("Not the same number of arguments.");
+            for (var i = 0; i < templateChildren.Count; i++)
             {
-                var ttemp = tempChildren[i];
+                var templateNode = templateChildren[i];
                 var codeNode = codeChildren[i];
                 // A placeholder captures the whole corresponding code subtree, whatever its kind,
                 // and its children are not compared. A placeholder used twice keeps the last
                 // capture.
-                if (ttemp.Context.Token == JSToken.Identifier && ttemp is Lookup lkp && lookups.Contains(lkp.Context.Code))
+                if (templateNode.Context.Token == JSToken.Identifier && templateNode is Lookup lkp && lookups.Contains(lkp.Context.Code))
                 {
                     results[lkp.Context.Code] = codeNode;
                     continue;
                 }
                 // Only token kinds are compared, not identifier names or literal values, so
                 // differing names still match.
-                if (ttemp.Context.Token != codeNode.Context.Token)
-                    throw new Exception($"Template '{ttemp.Context.Code}' does not match code '{codeNode.Context.Code}';");
-                Parse(ttemp.Children.ToList(), codeNode.Children.ToList(), lookups, results);
+                if (templateNode.Context.Token != codeNode.Context.Token)
+                    throw new Exception($"Template '{templateNode.Context.Code}' does not match code '{codeNode.Context.Code}';");
+                Parse(templateNode.Children.ToList(), codeNode.Children.ToList(), lookups, results);
             }
         }
 
