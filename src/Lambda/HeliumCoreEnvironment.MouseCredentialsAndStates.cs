@@ -98,7 +98,7 @@ namespace CefSharpScraper.Lambda
             {
                 // Typed credentials carry the fixed label "Explicit Credentials" in place of a
                 // stored name.
-                return (ILambdaValue)(new InternalValue<Credential>(new Credential(user, pass), "Explicit Credentials"));
+                return new InternalValue<Credential>(new Credential(user, pass), "Explicit Credentials");
 
             }));
         }
