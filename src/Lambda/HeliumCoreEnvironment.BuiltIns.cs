@@ -24,7 +24,7 @@ namespace CefSharpScraper.Lambda
             _Builder = ConsoleEnvironment.Instance.ToBuilder();
             // A finished action whose result is the empty sequence pair (Nil), kept ready for
             // reuse.
-            _TempSequence = LambdaAction.Complete(SequencePair.Nil<ILambdaValue>());
+            _NilSequence = LambdaAction.Complete(SequencePair.Nil<ILambdaValue>());
 
             // Registered lazily with a type variable a for both the value and the result. The
             // output keeps the input's type, and the element and TYPE arguments are supplied

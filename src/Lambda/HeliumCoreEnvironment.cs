@@ -27,7 +27,7 @@ namespace CefSharpScraper.Lambda
            " STRING:crawlUrl" +
            ">>";
         private static readonly EnvironmentBuilder _Builder;
-        private static IStackAction<ILambdaValue> _TempSequence = null;
+        private static IStackAction<ILambdaValue> _NilSequence = null;
         public static ITypeEnvironment Instance
         {
             get
