@@ -86,7 +86,7 @@ namespace CefSharpScraper.Utils
         /// Merges two inferred types into one that covers both. Null yields to anything, string
         /// absorbs everything, and any other mismatch widens to string.
         /// </summary>
-        static IJsonType IntersectTypes(IJsonType left, IJsonType right)
+        static IJsonType MergeTypes(IJsonType left, IJsonType right)
         {
             switch (left)
             {
@@ -105,7 +105,7 @@ namespace CefSharpScraper.Utils
                     else return new JsonStringType();
                 case JsonArrayType l:
                     // Arrays merge element types recursively.
-                    if (right is JsonArrayType r) return (new JsonArrayType(IntersectTypes(l.ItemType, r.ItemType)));
+                    if (right is JsonArrayType r) return (new JsonArrayType(MergeTypes(l.ItemType, r.ItemType)));
                     if (right is JsonNullType) return l;
                     else return new JsonStringType();
                 case JsonObjectType l:
@@ -118,7 +118,7 @@ namespace CefSharpScraper.Utils
                         foreach (var kvp in ro.Members)
                             if (members.TryGetValue(kvp.Key, out var otherType))
                             {
-                                members[kvp.Key] = IntersectTypes(otherType, kvp.Value);
+                                members[kvp.Key] = MergeTypes(otherType, kvp.Value);
                             }
                             else { members[kvp.Key] = kvp.Value; }
                         return new JsonObjectType(members);
@@ -154,7 +154,7 @@ namespace CefSharpScraper.Utils
                     foreach (var tkn in jarr)
                     {
                         var next = GetJsonType(tkn, wrapObjects, true);
-                        type = IntersectTypes(type, next);
+                        type = MergeTypes(type, next);
                     }
                     return new JsonArrayType(type);
                 case JTokenType.None:
