@@ -546,7 +546,7 @@ namespace CefSharpScraper.Lambda
 
         public IStackAction<(RecordedElement element, IErrorMonad<string> result)> NowRunJavaScript(RecordingBrowser recorder, IContext context, CancellationToken ct, string script, string argument)
         {
-            return State.Then(new RunScriptStateIdentifier(ElementSelector, script, argument), recorder, ct, async (sb, _ct) =>
+            return State.Then(new RunScriptStateIdentifier(ElementSelector, script, argument), recorder, ct, async (browser, _ct) =>
             {
                 // The argument is prefixed with a space so the loop below runs at least once; each
                 // pass feeds the previous script result back as the next argument code, and the
@@ -555,7 +555,7 @@ namespace CefSharpScraper.Lambda
                 // space.
                 var result = Unit(" " + argument);
 
-                using (var promise = sb.CreatePromise()) 
+                using (var promise = browser.CreatePromise()) 
                 {
                     while (result.HasValue && result.Value.StartsWith(" "))
                     {
@@ -567,11 +567,11 @@ namespace CefSharpScraper.Lambda
                             break;
                         }
 
-                        var elementInfo = await States.FindElement("RunScript", State, sb, context, ElementSelector, _ct);
+                        var elementInfo = await States.FindElement("RunScript", State, browser, context, ElementSelector, _ct);
 
                         var javascriptCode = GetEvaluateCode(script, elementInfo.Indexed, result.Value, promise.Id);
 
-                        var jsResult = await sb.EvaluateJavaScript(elementInfo.Frame, javascriptCode, SCRIPT_TIMEOUT);
+                        var jsResult = await browser.EvaluateJavaScript(elementInfo.Frame, javascriptCode, SCRIPT_TIMEOUT);
 
                         result = jsResult.ReadJavaScriptResult();
                     }
@@ -584,7 +584,7 @@ namespace CefSharpScraper.Lambda
                     {
                         try
                         {
-                            result = sb.WaitForPromise(promise.Id, browserIdPromiseId.Item1, browserIdPromiseId.Item2, _ct).Result;
+                            result = browser.WaitForPromise(promise.Id, browserIdPromiseId.Item1, browserIdPromiseId.Item2, _ct).Result;
                         }
                         catch (Exception ex) when (ex.InnerException is TaskCanceledException)
                         {
