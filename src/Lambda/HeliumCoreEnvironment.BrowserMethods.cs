@@ -294,16 +294,16 @@ namespace CefSharpScraper.Lambda
         }
 
         /// <summary>
-        /// The first argument is the C# code; every argument after it is passed through unevaluated
-        /// to NowRunScript.
+        /// The first argument is the JavaScript code and the second the argument text handed to it;
+        /// both are read as strings and go to NowRunJavaScript.
         /// </summary>
         private static Func<IContext, ICountable<IStackAction<ILambdaValue>>, IStackAction<ILambdaValue>> RunScript()
         {
             return BrowserMethod((scraper, ct, elem, args) =>
             {
-                return ContinueAsLiteral(args[0], (string cSharpCode) =>
+                return ContinueAsLiteral(args[0], (string script) =>
                 {
-                    return ContinueAsLiteral(args[1], (string argument) => Continue(elem.NowRunJavaScript(scraper.Browser, scraper, ct, cSharpCode, argument),
+                    return ContinueAsLiteral(args[1], (string argument) => Continue(elem.NowRunJavaScript(scraper.Browser, scraper, ct, script, argument),
                         run => run.result.Leave(result => Complete<ILambdaValue>(LambdaPair.Create(run.element, StringValue.Create(result))), Fail<ILambdaValue>)));
                 });
             });
