@@ -97,8 +97,7 @@ namespace CefSharpScraper.LambdaExtensions
                 JSchemaGenerator generator = new JSchemaGenerator();
                 JSchema jsonSchema = generator.Generate(type, false);
                 RemoveNullables(jsonSchema);
-                UniversalType universalType = UniversalType.FromJsonSchema(jsonSchema);
-                return universalType;
+                return UniversalType.FromJsonSchema(jsonSchema);
 
             }
 
