@@ -102,7 +102,7 @@ namespace CefSharpScraper.Lambda
         /// <summary>
         /// The result keeps the current state but resets AutoParallel to false.
         /// </summary>
-        public RecordedElement Function(IImmutableDictionary<string, string> cachedValues, List<Cookie> cookies, ElementSelector elementSelector)
+        public RecordedElement InSameState(IImmutableDictionary<string, string> cachedValues, List<Cookie> cookies, ElementSelector elementSelector)
         {
             return new RecordedElement(State, cachedValues, cookies, elementSelector);
         }
@@ -176,9 +176,9 @@ namespace CefSharpScraper.Lambda
 
         public static RecordedElement Current()
         {
-            var en = States.Current();
+            var state = States.Current();
             // Selects the top document at index 0 as the starting point for the current state.
-            return Action(en, new ElementSelector(Nothing<ElementSelector>(), new IndexedSelector(Just((new PartialSelector(IndexedSelector.Document, "top", "null"), 0)))));
+            return Action(state, new ElementSelector(Nothing<ElementSelector>(), new IndexedSelector(Just((new PartialSelector(IndexedSelector.Document, "top", "null"), 0)))));
         }
 
         public static RecordedElement Reset()
@@ -316,7 +316,7 @@ namespace CefSharpScraper.Lambda
         {
             // Entering a frame drops cached values and starts with an empty cookie list; because
             // that list is non-null, ThenNavigate may still load a link.
-            return StackMonad.Complete(Function(EmptyCachedValues, new List<Cookie>(), ElementSelector.FrameDocument(ElementSelector)));
+            return StackMonad.Complete(InSameState(EmptyCachedValues, new List<Cookie>(), ElementSelector.FrameDocument(ElementSelector)));
         }
 
         /* Converting to DOMElement */
@@ -362,7 +362,7 @@ namespace CefSharpScraper.Lambda
                     var res = ListValue.ToLambda(
                         elementsInfo.Cache.Select((dict, index) => {
                             var newSelector = elementsSelector.AddIndex(index);
-                            return Function(ImmutableDictionary.ToImmutableDictionary(dict), cookies, newSelector);
+                            return InSameState(ImmutableDictionary.ToImmutableDictionary(dict), cookies, newSelector);
                             })
                         .ToList().AsCountable());
 
@@ -546,7 +546,7 @@ namespace CefSharpScraper.Lambda
 
         public IStackAction<(RecordedElement element, IErrorMonad<string> result)> NowRunJavaScript(RecordingBrowser recorder, IContext context, CancellationToken ct, string script, string argument)
         {
-            return State.Then(new RunScriptStateIdentifier(ElementSelector, script, argument), recorder, ct, async (sb, _ct) =>
+            return State.Then(new RunScriptStateIdentifier(ElementSelector, script, argument), recorder, ct, async (browser, _ct) =>
             {
                 // The argument is prefixed with a space so the loop below runs at least once; each
                 // pass feeds the previous script result back as the next argument code, and the
@@ -555,7 +555,7 @@ namespace CefSharpScraper.Lambda
                 // space.
                 var result = Unit(" " + argument);
 
-                using (var promise = sb.CreatePromise()) 
+                using (var promise = browser.CreatePromise()) 
                 {
                     while (result.HasValue && result.Value.StartsWith(" "))
                     {
@@ -567,11 +567,11 @@ namespace CefSharpScraper.Lambda
                             break;
                         }
 
-                        var elementInfo = await States.FindElement("RunScript", State, sb, context, ElementSelector, _ct);
+                        var elementInfo = await States.FindElement("RunScript", State, browser, context, ElementSelector, _ct);
 
                         var javascriptCode = GetEvaluateCode(script, elementInfo.Indexed, result.Value, promise.Id);
 
-                        var jsResult = await sb.EvaluateJavaScript(elementInfo.Frame, javascriptCode, SCRIPT_TIMEOUT);
+                        var jsResult = await browser.EvaluateJavaScript(elementInfo.Frame, javascriptCode, SCRIPT_TIMEOUT);
 
                         result = jsResult.ReadJavaScriptResult();
                     }
@@ -584,7 +584,7 @@ namespace CefSharpScraper.Lambda
                     {
                         try
                         {
-                            result = sb.WaitForPromise(promise.Id, browserIdPromiseId.Item1, browserIdPromiseId.Item2, _ct).Result;
+                            result = browser.WaitForPromise(promise.Id, browserIdPromiseId.Item1, browserIdPromiseId.Item2, _ct).Result;
                         }
                         catch (Exception ex) when (ex.InnerException is TaskCanceledException)
                         {
