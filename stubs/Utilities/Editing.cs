@@ -2,6 +2,7 @@
 // that check and tell their changes, one-to-one maps, and disposables.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
@@ -184,19 +185,14 @@ namespace Utilities
     /// <summary>Lends its resources one at a time to whoever waits for one.</summary>
     public class SemaphoreQueue<T> : IDisposable
     {
-        private readonly ConcurrentQueueOf Free;
+        private readonly ConcurrentQueue<T> Free;
         private readonly SemaphoreSlim Semaphore;
         private readonly int Total;
         private bool Finished;
 
-        private class ConcurrentQueueOf : System.Collections.Concurrent.ConcurrentQueue<T>
-        {
-            public ConcurrentQueueOf(IEnumerable<T> items) : base(items) { }
-        }
-
         public SemaphoreQueue(T[] resources)
         {
-            Free = new ConcurrentQueueOf(resources);
+            Free = new ConcurrentQueue<T>(resources);
             Total = resources.Length;
             Semaphore = new SemaphoreSlim(resources.Length);
         }
